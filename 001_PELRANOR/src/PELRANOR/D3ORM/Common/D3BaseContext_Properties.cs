@@ -1,0 +1,192 @@
+using System.Text.RegularExpressions;
+using PELRANOR.D3ORM.Common.Abstract;
+using PELRANOR.D3ORM.Common.Models;
+
+namespace PELRANOR.D3ORM.Common
+{
+    public partial class D3BaseContext
+    {
+        private string _dateFormat;
+        /// <summary>
+        /// Format cho DbParameter khi giá trị là DateOnly hoặc DateTime
+        /// </summary>
+        public string DateFormat { get => _dateFormat; set => _dateFormat = value; }
+
+        private string _dbIdColumnFormat;
+        /// <summary>
+        /// Cột Id khi select, insert trong DB
+        /// </summary>
+        public string DbIdColumnFormat { get => _dbIdColumnFormat; set => _dbIdColumnFormat = value; }
+
+        /// <summary>
+        /// This is the default name pattern. The field initializer does not run the setter, so the
+        /// regexes stay null until DtoPatternFormat is assigned.
+        /// </summary>
+        private string _dtoPatternFormat = "<ENTITY>DTO";
+        /// <summary>
+        /// Định dạng tên có cả tol cả bol
+        /// </summary>
+        public string DtoPatternFormat
+        {
+            get => _dtoPatternFormat;
+            
+            set
+            {
+                _dtoPatternFormat = value;
+                // The value is stored before this check. When the check throws, the regexes keep
+                // what the previous value built.
+                if (!value.Contains("<ENTITY>"))
+                {
+                    throw ExceptionFactory.CreateSimpleException;
+                }
+
+                // The value is used as a regex, so "<ENTITY>DTO" becomes "(?<entityName>.*)DTO".
+                // Regex metacharacters in the format keep their regex meaning.
+                this.DtoPatternRegex = new Regex(value.Replace("<ENTITY>", "(?<entityName>.*)"));
+                var patterns = value.Split("<ENTITY>", StringSplitOptions.RemoveEmptyEntries);
+                // The prefix and suffix regexes are rebuilt only when the format has exactly one
+                // non-empty literal part. "<ENTITY>DTO" has the single part "DTO".
+                if (patterns.Length == 1)
+                {
+                    this.DtoPatternPrefixRegex = new Regex("<ENTITY>(?=" + patterns.First() + ")");
+                    this.DtoPatternSufixRegex = new Regex("(?=" + patterns.Last() + ")<ENTITY>");
+                }
+            }
+        }
+
+        private Regex _dtoPatternRgx;
+        /// <summary>
+        /// Biểu thức lấy tên entity từ tên instance
+        /// </summary>
+        public Regex DtoPatternRegex { get => _dtoPatternRgx; protected set => _dtoPatternRgx = value; }
+
+        private Regex _dtoPatternPrefixRegex;
+        /// <summary>
+        /// Biểu thức lấy tên entity từ tên instance nếu nó bắt đầu bằng chữ thường
+        /// </summary>
+        public Regex DtoPatternPrefixRegex { get => _dtoPatternPrefixRegex; protected set => _dtoPatternPrefixRegex = value; }
+
+        private Regex _dtoPatternSufixRegex;
+        /// <summary>
+        /// Biểu thức lấy tên entity từ tên instance nếu nó bắt đầu bằng chữ thường
+        /// </summary>
+        public Regex DtoPatternSufixRegex { get => _dtoPatternSufixRegex; protected set => _dtoPatternSufixRegex = value; }
+
+        /// <summary>
+        /// Entity Mappings.
+        /// </summary>
+        public Dictionary<Type, EntityMapping> EntityMappings { get; set; }
+
+        /// <summary>
+        /// This is set once in the constructor from the namespace of the first mapped type.
+        /// </summary>
+        private readonly string _entitiesNameSpace;
+        /// <summary>
+        /// Namespace of Entity classes.
+        /// </summary>
+        public string EntitiesNameSpace => _entitiesNameSpace;
+
+        /// <summary>
+        /// Defines exceptional dbName for entity property. dbName is stored in Db.
+        /// </summary>
+        public Dictionary<string, string> ExceptionalDbColumnNames { get; set; } = new();
+
+        private string _notEqualOperator;
+        /// <summary>
+        /// Toán tử dùng cho Distinct
+        /// </summary>
+        public string NotEqualOperator => _notEqualOperator;
+
+        private readonly char _parameterPrefix;
+        public char ParameterPrefix => _parameterPrefix;
+
+        /// <summary>
+        /// Properties in Entity class.
+        /// </summary>
+        /// <param name="name"></param>
+        protected abstract string GetDbNameInner(string name);
+
+        public string EntityIdPropFormat { get; set; }
+
+        string _entityIdPropPermPart;
+        /// <summary>
+        /// Remove <ENTITY> from <see cref="EntityIdPropFormat"/>
+        /// </summary>
+        public string EntityIdPropPermPart => _entityIdPropPermPart;
+
+        /// <summary>
+        /// Use <see cref="D3Specification.GetList"/>.
+        /// </summary>
+        public List<string> OtherModelNamespaces { get; set; } = new();
+
+
+        /// <summary>
+        /// Default value is false
+        /// </summary>
+        public bool UseFullIdOrderBy { get; set; }
+
+        /// <summary>
+        /// Derived types may override the quote characters. The base constructor reads them through
+        /// virtual calls, so an override must not depend on state the derived constructor sets.
+        /// </summary>
+        private readonly char _idefStart = '[';
+        /// <summary>
+        /// Start of idefier Default is '['
+        /// </summary>
+        public virtual char IdefStart => _idefStart;
+
+        private readonly char _idefEnd = ']';
+        /// <summary>
+        /// End of idefier Default is ']'
+        /// </summary>
+        public virtual char IdefEnd => _idefEnd;
+
+        string _innerJoinTableIdefStart;
+        /// <summary>
+        /// Prefix for SQL join. Default is <see cref="IdefStart"/> + <see cref="JoinPrefixChar"/><see cref="IdefEnd"/> + '.'
+        /// </summary>
+        public string InnerJoinPrefix { get; set; }
+
+        /// <summary>
+        /// <see cref="InnerJoinPrefix"/> + '.'
+        /// </summary>
+        public string InnerJoinTableIdefStart => _innerJoinTableIdefStart;
+
+        public char JoinPrefixChar { get; set; }
+
+        /// <summary>
+        /// <see cref="IdefStart"/> + <see cref="JoinPrefix"/> + <see cref="IdefEnd"/>
+        /// </summary>
+        public string JoinPrefix { get; set; }
+
+        /// <summary>
+        /// This is true when the format ends with &lt;ENTITY&gt;, such as "Id&lt;ENTITY&gt;". It is
+        /// false when the format starts with it.
+        /// </summary>
+        private readonly bool _startsWithEntityIdPermPart;
+        /// <summary>
+        /// Nếu <see cref="EntityIdPropFormat"/> có dạng <ENTITY>Id*<br></br>
+        /// [note]: Luôn đảm bảo <see cref="EntityIdPropFormat"/> không bị null.
+        /// </summary>
+        public bool StartsWithEntityIdPermPart => _startsWithEntityIdPermPart;
+
+        /// <summary>
+        /// Given the formats the constructor accepts, this is true only for formats that start with
+        /// &lt;ENTITY&gt;.
+        /// </summary>
+        private bool _useEntityIdProperty;
+        /// <summary>
+        /// Use <see cref="EntityIdPropFormat"/>
+        /// </summary>
+        private bool UseEntityIdProperty => _useEntityIdProperty;
+
+        private bool _useAutoIncrement = true;
+        /// <summary>
+        /// Nếu Id field là Auto increment thì Db sẽ luôn giá trị này.
+        /// <br></br>
+        /// <br></br>[note]: Default = TRUE.
+        /// <br></br>[note]: Chỉ có giá trị trong phương thức Create.
+        /// </summary>
+        public bool UseAutoIncrement { get => _useAutoIncrement; set => _useAutoIncrement = value; }
+    }
+}

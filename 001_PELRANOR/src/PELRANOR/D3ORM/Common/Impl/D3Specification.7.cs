@@ -1,0 +1,483 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using PELRANOR.D3ORM.Common.Abstract;
+using PELRANOR.D3ORM.Common.Impl.Models;
+#pragma warning disable CS8618 // 属性或字段必须为非 null。请考虑添加 "required" 修饰符，或者声明为可以为 null。
+
+namespace PELRANOR.D3ORM.Common.Impl;
+#pragma warning disable S1144
+#pragma warning disable S3400
+public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecification<TEntity>, ISpecification
+	where TEntity : class
+		{
+
+		#region __I__
+		/// <summary>
+		/// 生成SpecificationItem
+		/// 查询相关属性
+		/// </summary>
+		private AggregateDescriptor BuildSpecificationTree(AggregateDescriptor specificationItem,
+										  ref int rootKey,
+										  Stack<(LogicalNode current, LogicalNode pop)> customStack,
+										  LogicalNode lastKey,
+										  LogicalOp? op)
+		{
+			// The item's parent is the node on top of the stack, so it becomes that node's next
+			// child. Otherwise the stack is unwound until an ancestor matches.
+			if (customStack.Count > 0
+				&& specificationItem.ParentTreeKey is not null
+				&& specificationItem.ParentTreeKey == customStack.Peek().current.TreeKey)
+			{
+				AggregateDescriptor prtItem = specificationItem;
+
+				specificationItem = D3Specification<TEntity>.CloneTreeNode(specificationItem);
+				specificationItem.TreeKey = NextChildKey(customStack.Peek().pop);
+
+				PushTreeEntry(customStack, prtItem, specificationItem);
+			}
+			else
+			{
+				// The top entry is dropped first because the item is not its child, so only deeper
+				// ancestors are searched.
+				if (customStack.Count > 0)
+					customStack.Pop();
+
+				bool sign = false;
+
+				while (0 < customStack.Count)
+				{
+					if (specificationItem.ParentTreeKey is not null
+						&& specificationItem.ParentTreeKey == customStack.Peek().current.TreeKey)
+					{
+						AggregateDescriptor prtItem = specificationItem;
+
+						specificationItem = D3Specification<TEntity>.CloneTreeNode(specificationItem);
+						specificationItem.TreeKey = NextChildKey(customStack.Peek().pop);
+
+						PushTreeEntry(customStack, prtItem, specificationItem);
+
+						sign = true;
+						break;
+					}
+
+					customStack.Pop();
+				}
+
+				// No ancestor matched: the item goes under lastKey if there is one, otherwise it
+				// takes the next root key and rootKey moves forward by one.
+				if (sign is false)
+				{
+					AggregateDescriptor prtItem = specificationItem;
+
+					if (lastKey is not null)
+					{
+						specificationItem = D3Specification<TEntity>.CloneTreeNode(specificationItem);
+						specificationItem.TreeKey = NextChildKey(lastKey);
+						PushTreeEntry(customStack, prtItem, specificationItem);
+					}
+					else
+					{
+						specificationItem = D3Specification<TEntity>.CloneTreeNode(specificationItem);
+						specificationItem.TreeKey = D3CoreSpecification.FormatTreeKeySuffix(rootKey, null);
+
+						rootKey++;
+
+						PushTreeEntry(customStack, prtItem, specificationItem);
+					}
+				}
+			}
+
+			// The operator is set only when given, so a clone keeps its own operator otherwise.
+			if (op.HasValue)
+				specificationItem.LogicalOp = op.Value;
+
+			return specificationItem;
+		}
+
+		#endregion
+
+		#region __D__
+		/// <summary>
+		/// Only pairs where both items are LogicalNode are pushed; other items leave the stack as
+		/// it was.
+		/// </summary>
+		private void PushTreeEntry(Stack<(LogicalNode current, LogicalNode pop)> stack, AggregateDescriptor by, AggregateDescriptor specificationItem)
+		{
+			if (by is LogicalNode keyBy && specificationItem is LogicalNode keySpecificationItem)
+			{
+				stack.Push((keyBy, keySpecificationItem));
+			}
+		}
+		#endregion
+
+		#region __H__
+		internal static D3Specification<TEntity> AddComparisonSpecification(D3Specification<TEntity> sorthing,
+														LambdaExpression reference,
+														PropertyInfo? property,
+														ComparisonOp comparisonOp,
+														object? value,
+														LogicalOp op,
+														int aggIdx,
+														bool f,
+														AggregateContext? aggCtx = null,
+														PropertyInfo? obj0 = null)
+		{
+			switch (obj0)
+			{
+				case null:
+					obj0 = sorthing.ResolveAggregateContext(reference, out aggCtx);
+					break;
+			}
+
+			switch (f)
+			{
+				case false:
+				{
+					string? s = value?.ToString();
+					switch (s)
+					{
+						// A value written as "-N." (e.g. "-3.") is read as an index: f becomes
+						// true and value becomes the int 3. Other values are left as given.
+						case not null when s.StartsWith('-') && s.EndsWith('.'):
+						{
+							if (int.TryParse(s.Trim('-', '.'), out int number))
+							{
+								f = true;
+								value = number;
+							}
+							break;
+						}
+					}
+				}
+					break;
+			}
+
+			// A zero (unset) operator defaults to And before it is normalized.
+			switch (op)
+			{
+				case 0:
+					op = LogicalOp.And;
+					break;
+			}
+
+			op = D3Specification<TEntity>.NormalizeFlag(op);
+
+			foreach (D3CoreSpecification item in D3Specification<TEntity>.CollectSpecifications(sorthing, aggIdx))
+			{
+
+				int cnt = item.FilterEntries.Count(IsWildcardMiddle);
+				// Counted before this filter is added, so it becomes the next free root slot;
+				// TryAdd ignores a key that is already present, so the new entry is dropped if
+				// that slot is taken.
+				List<AggregateDescriptor> innerSpecification = new();
+
+				OperatorCondition rootKey = new OperatorCondition { Position = Math.Max(0, aggIdx) };//start
+
+				rootKey.Index = f ? (int?)value : null;
+				rootKey.Op = comparisonOp;
+				rootKey.RelatedAggTreeKey = aggCtx?.TreeKey ?? String.Empty;
+				rootKey.Property = property;
+				// When f is true the value is wrapped in single quotes and also stored as Index;
+				// this cast needs value to be an int or null by this point.
+				rootKey.Value = f ? $"'{value}'" : value;
+				rootKey.Logic = op;
+
+				if (obj0 is not null)
+				{
+					innerSpecification.Add(rootKey);
+				}
+				else if (D3Specification<TEntity>.CloneTreeNode(rootKey) is OperatorCondition related)
+				{
+					foreach (KeyValuePair<string, AggregateContext> k in item.AggregateContexts)
+					{
+						if (D3Specification<TEntity>.HasMatchingType(k.Value, rootKey))
+						{
+							related.RelatedAggTreeKey = k.Value.TreeKey;
+							innerSpecification.Add(related);
+						}
+					}
+				}
+
+				switch (innerSpecification.Count)
+				{
+					// Several matches are grouped under a new logical node in the root slot, and
+					// each child gets the key parent + separator + index. Only the first child
+					// carries the operator.
+					case > 1:
+					{
+						LogicalNode pop = new()
+						{
+							Operation = op,
+							TreeKey = D3CoreSpecification.FormatTreeKeySuffix(cnt, null)
+						};
+						item.FilterEntries.TryAdd(pop.TreeKey, pop);
+
+						for (int i = 0; i < innerSpecification.Count; i++)
+						{
+							AggregateDescriptor innerSpecificationItem = innerSpecification[i];
+
+							innerSpecificationItem.TreeKey = string.Concat(pop.TreeKey,
+																		   (char)ConstantData.GetInt(37),
+																		   D3CoreSpecification.FormatTreeKeySuffix(i, null));
+
+							if (i is 0) //first
+								innerSpecificationItem.LogicalOp = op;
+							item.FilterEntries.TryAdd(innerSpecificationItem.TreeKey, innerSpecificationItem);
+						}
+
+						break;
+					}
+					case 1:
+					{
+						var innerSpecificationItem = innerSpecification[0];
+
+						innerSpecificationItem.TreeKey = D3CoreSpecification.FormatTreeKeySuffix(cnt, null);
+						innerSpecificationItem.LogicalOp = op;
+
+						item.FilterEntries.TryAdd(innerSpecificationItem.TreeKey, innerSpecificationItem);
+						break;
+					}
+					// No match at all means the property belongs to no known aggregate, so this
+					// throws instead of adding an empty filter.
+					default:
+						throw ExceptionFactory.CreateNameTypeException(rootKey.ToString()!, property!.DeclaringType!);
+				}
+
+
+			}
+
+			return sorthing;
+		}
+		internal static D3Specification<TEntity> AddPropertySpecification(D3Specification<TEntity> sorthing,
+														LambdaExpression reference,
+														LambdaExpression others,
+														ComparisonOp comparisonOp,
+														object? value,
+														LogicalOp op,
+														int aggIdx,
+														bool f)
+		{
+			PropertyInfo? others0 = CollectionExtensions2.GetPropertyFromLambda(others);
+
+			if (others0 is null)
+				throw ExceptionFactory.CreateExpressionException(others, "");
+
+			PropertyInfo? property = sorthing.ResolveAggregateContext(reference, out AggregateContext? aggCtx);
+			sorthing = D3Specification<TEntity>.WithAggregateSpecification(sorthing, aggCtx);
+			return D3Specification<TEntity>.AddComparisonSpecification(sorthing: sorthing,
+										reference: reference,
+										property: others0,
+										comparisonOp: comparisonOp,
+										value: value,
+										op: op,
+										aggIdx: aggIdx,
+										f: f,
+										aggCtx: aggCtx,
+										obj0: property
+			);
+		}
+
+		/// <summary>
+		/// aggIdx 0 targets only this specification, a negative value adds every child spec, and a
+		/// positive value selects the children indexed at that depth. An empty result throws.
+		/// </summary>
+		internal static List<D3CoreSpecification> CollectSpecifications(D3CoreSpecification specification, int aggIdx)
+		{
+			List<D3CoreSpecification> array = new(1);
+
+
+			switch (aggIdx)
+			{
+				case 0:
+					array.Add(specification);
+					break;
+				case < 0:
+					array.Add(specification);
+					foreach (var item in specification.ChildSpecs)
+						array.Add(item);
+					break;
+				default:
+
+					switch (specification.DepthIndexes.TryGetValue(aggIdx, out var itemArray))
+					{
+						case true:
+							foreach (int idx in itemArray)
+							{
+								// Indexes past the end of ChildSpecs are skipped rather than
+								// thrown.
+								var t = specification.ChildSpecs.ElementAtOrDefault(idx);
+								if (t is not null) array.Add(t);
+							}
+							break;
+					}
+					break;
+			}
+
+			switch (array.Count)
+			{
+				case 0:
+					throw ExceptionFactory.CreateIndexException(aggIdx);
+			}
+			return array;
+
+		}
+
+		#endregion
+
+		#region __J__
+
+		private ISpecification<TEntity> AddAggregateSpecification(D3Specification<TEntity> sorthing, LambdaExpression reference, LambdaExpression others,
+												   bool f = false,
+												   uint g = 0,
+												   bool e = true
+												   )
+		{
+			PropertyInfo? others0 = CollectionExtensions2.GetPropertyFromLambda(others);
+
+			if (others0 is null)
+				throw ExceptionFactory.CreateExpressionException(others!, @"");
+
+			PropertyInfo? property = sorthing.ResolveAggregateContext(reference, out AggregateContext? aggCtx);
+
+			// Ordinal 0 means "append": the item gets one more than the current number of groups,
+			// e.g. 3 groups gives 4.
+			ComputedItem joinCondition = new()
+			{
+				IsRequired = f,
+				Property = others0,
+				Ordinal = g is 0 ? (uint)(sorthing.OrderedGroups.Count + 1) : g,
+				RelatedAggTreeKey = aggCtx?.TreeKey ?? String.Empty
+			};
+			sorthing = D3Specification<TEntity>.WithAggregate(sorthing, aggCtx);
+
+			// A property that resolved directly is added once. Otherwise one clone is linked for
+			// each matching aggregate context.
+			if (property is not null)
+			{
+				sorthing.AddRelated(joinCondition, null);
+				return sorthing;
+			}
+			foreach (var k in sorthing.AggregateContexts)
+			{
+				switch (D3Specification<TEntity>.HasMatchingType(k.Value, joinCondition))
+				{ case true:
+						joinCondition = D3Specification<TEntity>.CloneAggregateNode(joinCondition);
+						joinCondition.RelatedAggTreeKey = k.Value.TreeKey;
+						sorthing.ApplyAggregateLinks(joinCondition, e);
+						break;
+				}
+			}
+			return sorthing;
+		}
+
+		/// <summary>
+		/// An existing item with the same type, context key and property name is replaced when e is
+		/// true, when it has a higher ordinal, or when it has the same ordinal but a different
+		/// IsRequired flag. Otherwise the existing item is kept. An item with no match is added.
+		/// </summary>
+		private void ApplyAggregateLinks(ComputedItem joinCondition, bool e)
+		{
+			bool found = false;
+
+			for (int i = 0; i < OrderedGroups.Count; i++)
+			{
+				List<ComputedItem> group = OrderedGroups.ElementAt(i).Value;
+
+				for (int j = 0; j < group.Count; j++)
+				{
+					ComputedItem existing = group[j];
+
+					if (existing.PropertyClrType == joinCondition.PropertyClrType
+						&& existing.RelatedAggTreeKey == joinCondition.RelatedAggTreeKey
+						&& existing.Property.Name == joinCondition.Property.Name)
+					{
+						if (e
+							|| existing.Ordinal > joinCondition.Ordinal
+							|| existing.Ordinal == joinCondition.Ordinal && existing.IsRequired != joinCondition.IsRequired)
+						{
+							// The item is removed from the group named by its own ordinal, which
+							// assumes it was stored under that key.
+							OrderedGroups[existing.Ordinal].RemoveAt(j);
+							AddRelated(joinCondition, null);
+						}
+
+						found = true;
+						break;
+					}
+				}
+			}
+
+			if (!found)
+				AddRelated(joinCondition, null);
+		}
+
+		#endregion
+
+		/// <summary>
+		/// Matches an aggregate context by property name and declaring type. The property is
+		/// returned even when no context matches, and aggCtx is then null.
+		/// </summary>
+		private PropertyInfo? ResolveAggregateContext(LambdaExpression? expression, out AggregateContext? aggCtx)
+		{
+			PropertyInfo? property = expression is not null ? CollectionExtensions2.GetPropertyFromLambda(expression) : null;
+			aggCtx = null;
+
+			if (property is null)
+				return null;
+
+			foreach (KeyValuePair<string, AggregateContext> item in AggregateContexts)
+			{
+				if (item.Value.Property.Name == property.Name
+					&& item.Value.Property.DeclaringType == property.DeclaringType)
+				{
+					aggCtx = item.Value;
+					break;
+				}
+			}
+
+			return property;
+		}
+
+		protected void AddInnerSpecification(D3CoreSpecification specification)
+		{
+			ChildSpecs.Add(specification);
+			// Records the new child's position under its context id so that CollectSpecifications
+			// can find it by depth.
+			CollectionExtensions2.AddToListDictionary<int, int>(DepthIndexes, specification.InnerContextId, ChildSpecs.Count - 1, false);
+		}
+
+		internal static ISpecification<TEntity> AddCollectionSpecification<T0, T1>(D3Specification<TEntity> specification,
+																				   Expression<Func<T0, IEnumerable<T1>>> selector,
+																				   int? position,
+																				   bool flag,
+																				   Expression<Func<T1, IComparable>>[] keySelectors,
+																				   ComputeType computeType)
+		{
+			return D3Specification<TEntity>.AddComputedSpecification<T1>(specification,
+																		 selector is not null ? CollectionExtensions2.GetPropertyInfo<T0, IEnumerable<T1>>(selector) : null,
+																		 position,
+																		 flag,
+																		 keySelectors,
+																		 computeType);
+		}
+
+		internal static ISpecification<TEntity> AddSelectorSpecification<T0, T1>(D3Specification<TEntity> specification,
+																				 Expression<Func<T0, T1>> selector,
+																				 int? position,
+																				 bool flag,
+																				 Expression<Func<T1, IComparable>>[] keySelectors,
+																				 ComputeType computeType)
+		{
+			return D3Specification<TEntity>.AddComputedSpecification<T1>(specification,
+																		 selector is not null ? CollectionExtensions2.GetPropertyInfo<T0, T1>(selector) : null,
+																		 position,
+																		 flag,
+																		 keySelectors,
+																		 computeType);
+		}
+		}
+#pragma warning restore S3400
+#pragma warning restore S1144

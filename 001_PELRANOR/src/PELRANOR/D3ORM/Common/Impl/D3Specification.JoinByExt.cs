@@ -1,0 +1,384 @@
+using PELRANOR.D3ORM.Common.Abstract;
+using PELRANOR.D3ORM.Common.Extensions;
+using PELRANOR.D3ORM.Common.Impl.Models;
+using System.Linq.Expressions;
+using System.Reflection;
+using PELRANOR.D3ORM.Common.Models;
+
+namespace PELRANOR.D3ORM.Common.Impl;
+
+partial class D3Specification<TEntity>
+{
+    /// <summary>
+    /// Joins the specification `by` into `self` with operator `op` and returns the resulting
+    /// specification, which may be a different instance than `self`. A non-positive `id` is
+    /// replaced by a generated inner context id in the include branch.
+    /// </summary>
+    private static ISpecification<TEntity> ApplyJoin(D3Specification<TEntity> self, ISpecification by, Operator op, int id, LogicalOp? logicalOp = null, LambdaExpression? selectChild = null, bool requestForInclusion = false)
+    {
+        // Only specifications derived from D3BaseSpecification can be joined; any other
+        // implementation of ISpecification is rejected below.
+        var selfNullable = (by as D3BaseSpecification)?.GetSelf();
+        if (selfNullable == null)
+        {
+            throw ExceptionFactory.CreateNotSupportedException(by.GetType());
+        }
+
+        //include
+        if (op is Operator.LeftJoin or Operator.InnerJoin)
+        {
+            // Include joins run with no aggregate specification set. Caches are reset only when an
+            // inner specification was already pre-built, because the new inner specification added
+            // below changes what those caches describe.
+            self = WithAggregateSpecification(self, null);
+
+            if (self.PreBuiltInner)
+            {
+                self.ResetCachesB();
+            }
+
+            if (!self.D3Context.EntityMappings.TryGetValue(by.GetInternalType(), out var entityMapping))
+            {
+                throw ExceptionFactory.CreateTypeNotFoundException(selfNullable.EntityType);
+            }
+
+            var singlePropertyIsValidForComparing = new List<PropertyInfo>();
+
+            // By default the join compares on the primary key of the joined type. A selector in
+            // `selectChild` can replace it.
+            var primaryKeyPropInfo = by.GetInternalType().GetProperty(entityMapping.PrimaryKeyPropName);
+            if (primaryKeyPropInfo == null)
+            {
+                throw ExceptionFactory.CreateTypeInvalidException(by.GetInternalType());
+            }
+
+            if (selectChild != null)
+            {
+                var selectedProp = CollectionExtensions2.GetPropertyFromLambda(selectChild);
+
+                if (selectedProp != null)
+                {
+                    // Only a property that can be stored in a single database cell can be
+                    // compared. Any other selected property leaves the list empty, which leads to
+                    // the no-join path below.
+                    if (D3CommonHelpers.CanBeDatabaseCellType(selectedProp.PropertyType))
+                    {
+                        singlePropertyIsValidForComparing.Add(selectedProp);
+
+                        // The selected property is looked up by exact name on the joined type
+                        // first, then case-insensitively. If neither matches, the name must be an
+                        // entity id property, and the root aggregate's primary key is used in its
+                        // place.
+                        primaryKeyPropInfo = by.GetInternalType().GetProperty(selectedProp.Name);
+                        if (primaryKeyPropInfo == null)
+                        {
+                            primaryKeyPropInfo = by.GetInternalType().GetProperties()
+                                .FirstOrDefault(x => x.Name.Equals(selectedProp.Name, StringComparison.OrdinalIgnoreCase));
+
+                            if (primaryKeyPropInfo == null)
+                            {
+                                if (!self.D3Context.IsEntityIdProp(selectedProp.Name))
+                                {
+                                    throw ExceptionFactory.CreateTypePairException(selectedProp.Name, self.EntityType, by.GetInternalType());
+                                }
+
+                                primaryKeyPropInfo = selfNullable.RootAggregate.EntityMapping.PrimaryKeyProp;
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                // With no selector, an aggregate that shares the joined type's primary key gives a
+                // direct key-to-key join. Otherwise every aggregate foreign key pointing at the
+                // joined entity type's name becomes a comparison, so several rows may be added.
+                var aggregateContext = self.AggregateContexts.Values.FirstOrDefault(x => x.EntityMapping.PrimaryKeyProp == primaryKeyPropInfo);
+
+                if (aggregateContext != null)
+                {
+                    singlePropertyIsValidForComparing.Add(aggregateContext.EntityMapping.PrimaryKeyProp!);
+                }
+                else
+                {
+                    foreach (var keyValuePair in self.AggregateContexts.Values)
+                    {
+                        foreach (var fKeyValuePair in keyValuePair.EntityMapping.ForeignKeys.Where(x => x.Value == selfNullable.EntityType.Name).ToList())
+                        {
+                            if (keyValuePair.EntityMapping.Props.TryGetValue(fKeyValuePair.Key, out var foreignKeyProp) && foreignKeyProp.PropertyInfo != null)
+                            {
+                                singlePropertyIsValidForComparing.Add(foreignKeyProp.PropertyInfo);
+                            }
+                        }
+                    }
+                }
+            }
+
+            // No comparable property was found. Depending on ThrowWhenExpectedJoinNotSuccessful,
+            // the query is either returned unchanged or an error is thrown.
+            if (singlePropertyIsValidForComparing.Count == 0)
+            {
+                if (D3Specification.ThrowWhenExpectedJoinNotSuccessful == false)
+                {
+                    return self;
+                }
+
+                throw ExceptionFactory.CreateTypeUnsupportedException(by.GetInternalType());
+            }
+
+            // The joined specification is cloned and its aggregates are re-prefixed. This keeps
+            // its aliases from colliding with those of `self` when it is nested as an inner query.
+            var anotherSpecificationAsSelf = selfNullable.CloneSpecification();
+
+            var anotherPrefix = self.D3Context.InnerJoinPrefix + (char)ConstantData.GetInt(5);
+
+            foreach (var aggregateContext1 in anotherSpecificationAsSelf.AggregateContexts.Values)
+            {
+                aggregateContext1.JoinPrefix = anotherPrefix;
+            }
+
+            for (var d = 0; d < singlePropertyIsValidForComparing.Count; d++)
+            {
+                var singlePropertyIsValidForComparingItem = singlePropertyIsValidForComparing[d];
+
+                // The inner query selects only the comparison key. Filter entries and the inner
+                // context share one id, so the built expressions can be tied back to this join.
+                anotherSpecificationAsSelf.SelectIdPropOnly = primaryKeyPropInfo;
+
+                // The id is generated only once. Every comparison in this loop therefore reuses
+                // the same id, which also stays positive for later iterations.
+                if (id <= 0)
+                {
+                    id = ConstantData.GetInt(42) - self.RandomSource.Next(1, ConstantData.GetInt(43));
+                }
+
+                foreach (var item3 in anotherSpecificationAsSelf.FilterEntries)
+                {
+                    item3.ExpressionId = id;
+                }
+
+                anotherSpecificationAsSelf.InnerContextId = id;
+
+                // The inner specification must be pre-built before it is attached as a comparison
+                // target and as an inner specification.
+                anotherSpecificationAsSelf.PreBuild();
+
+                AddComparisonSpecification(self, null, singlePropertyIsValidForComparingItem, op, anotherSpecificationAsSelf, logicalOp ?? LogicalOp.And, self.InnerContextId, false, null, null);
+                self.AddInnerSpecification(anotherSpecificationAsSelf);
+            }
+
+            return self;
+        }
+
+        HashSet<AggregateContext>? contexts;
+        var mergedDirectly = false;
+
+        // Direct merge is used when the joined specification has no aggregates of its own and
+        // inclusion was not requested. It needs at least one aggregate of `self` that maps the
+        // same entity type.
+        if (!selfNullable.HasAggregates && !requestForInclusion)
+        {
+            contexts = self.AggregateContexts.Values.Where(x => x.EntityMapping.EntityType == selfNullable.EntityType).ToHashSet();
+
+            if (contexts != null && contexts.Count > 0)
+            {
+                var queryPart = default(QueryPart);
+
+                if (selfNullable.FilterEntries.Count > 0)
+                {
+                    queryPart |= QueryPart.Where;
+                }
+
+                if (selfNullable.OrderedGroups.Count > 0)
+                {
+                    queryPart |= QueryPart.OrderBy;
+                }
+
+                bool mergeAsInner;
+                // The joined specification can merge on its filter and ordering alone only when it
+                // has no selections, property maps, cross-column state or forced join kind. Even
+                // then, a positive push-down level forces an inner merge.
+                if (self.HasCrossColumnOps == selfNullable.HasCrossColumnOps
+                    && selfNullable.SelectedKeys.Count == 0
+                    && selfNullable.PropertyMap.Count == 0
+                    && selfNullable.PropertySet.Count == 0
+                    && selfNullable.CrossColumnMap.Count == 0
+                    && !selfNullable.RootAggregate.SQLForceInnerJoin
+                    && !selfNullable.RootAggregate.SQLForceLeftJoin)
+                {
+                    mergeAsInner = selfNullable.RootAggregate.PushDownInJoinContextUnsafe > 0;
+                }
+                else
+                {
+                    mergeAsInner = true;
+                }
+
+                // Merging as inner, or a difference in nesting, requires MergeFrom plus
+                // propagation of join settings. The matching branch only applies the where/order
+                // parts.
+                if (self.IsNested != selfNullable.IsNested || mergeAsInner)
+                {
+                    if (mergeAsInner)
+                    {
+                        self = EnsurePreBuiltInner(self);
+                    }
+                    else if (selfNullable.FilterEntries.Count == 0 && selfNullable.OrderedGroups.Count == 0)
+                    {
+                        self = self.CloneAs<TEntity>(self, false);
+                    }
+                    else
+                    {
+                        self = ApplyQueryPart(self, null, queryPart);
+                    }
+
+                    MergeFrom(self, selfNullable);
+
+                    foreach (var anotherContextSelf in contexts)
+                    {
+                        anotherContextSelf.SQLForceInnerJoin |= selfNullable.RootAggregate.SQLForceInnerJoin;
+                        anotherContextSelf.SQLForceLeftJoin |= selfNullable.RootAggregate.SQLForceLeftJoin;
+                        // Each matching context gets the smaller push-down level of the two roots,
+                        // capped by a constant. This means merging can only lower push-down, never
+                        // raise it.
+                        anotherContextSelf.PushDownInJoinContextUnsafe = Math.Min((uint)ConstantData.GetInt(28), Math.Min(self.RootAggregate.PushDownInJoinContextUnsafe, selfNullable.RootAggregate.PushDownInJoinContextUnsafe));
+
+                        UpdateExprByNameAdvanced(self, selfNullable, anotherContextSelf.TreeKey, StringResources.GetString(12623));
+                    }
+
+                    AddNewEntityFKTreeKeys(self, selfNullable.PropertyMap);
+                }
+                else
+                {
+                    self = ApplyQueryPart(self, null, queryPart);
+                }
+
+                self.CreateWhereCheckAndExpressions(selfNullable, op, contexts);
+
+                mergedDirectly = true;
+            }
+        }
+
+        // Fallback: `self` is made a pre-built inner specification and searched for join contexts.
+        // This makes at most two passes, the second with tryAgain set.
+        if (!mergedDirectly)
+        {
+            self = EnsurePreBuiltInner(self);
+
+            MergeFrom(self, selfNullable);
+
+            var tryAgain = false;
+            var joined = false;
+
+            List<AggregateContext>? secondaryContexts = null;
+
+            while (true)
+            {
+                List<AggregateContext>? candidateContexts;
+
+                // A joined parent property declared on the joined entity type fixes the single
+                // candidate context and skips the search.
+                if (self.JoinedParentProperty != null && self.JoinedParentProperty.DeclaringType == selfNullable.EntityType)
+                {
+                    candidateContexts = new List<AggregateContext>();
+                    candidateContexts.Add(self.AggregateContexts[StringResources.GetString(12619)]);
+                }
+                else
+                {
+                    candidateContexts = null;
+                }
+
+                if (candidateContexts != null || self.TryGetJoinContexts(ref selfNullable, tryAgain, out candidateContexts, out secondaryContexts))
+                {
+                    // Secondary contexts are preferred when the search returned them, or when it
+                    // returned null. A non-empty secondary list replaces the candidates.
+                    var useSecondary = secondaryContexts == null || secondaryContexts.Count > 0;
+
+                    List<AggregateContext> joinContexts;
+                    if (!useSecondary || secondaryContexts == null)
+                    {
+                        joinContexts = candidateContexts!.Count <= 0 ? new List<AggregateContext>() : candidateContexts;
+                    }
+                    else
+                    {
+                        joinContexts = secondaryContexts;
+                    }
+
+                    if (joinContexts.Count > 0)
+                    {
+                        contexts = new HashSet<AggregateContext>();
+
+                        for (var i = 0; i < joinContexts.Count; i++)
+                        {
+                            var joinContext = joinContexts[i];
+
+                            // When the joined specification names a parent property to include,
+                            // only the secondary context for that property is joined and
+                            // collected. Contexts are collected only in this case, so the
+                            // where-check receives an empty set otherwise.
+                            if (useSecondary && selfNullable.ParentPropToIncludeOnly != null)
+                            {
+                                if (joinContext.Property.Name != selfNullable.ParentPropToIncludeOnly.Name)
+                                {
+                                    continue;
+                                }
+
+                                contexts.Add(joinContext);
+                            }
+
+                            if (!joined)
+                            {
+                                joined = true;
+                            }
+
+                            if (useSecondary)
+                            {
+                                self.BuildLocalPath(joinContext, true);
+                            }
+
+                            JoinAggregateContext(self, selfNullable, joinContext, i, useSecondary, joinContexts.Count > 1);
+                        }
+
+                        self.CreateWhereCheckAndExpressions(selfNullable, op, contexts);
+                    }
+                }
+
+                if (joined)
+                {
+                    break;
+                }
+
+                // The second pass also failed. The query is returned unchanged or a descriptive
+                // error is thrown, depending on ThrowWhenExpectedJoinNotSuccessful.
+                if (tryAgain)
+                {
+                    if (D3Specification.ThrowWhenExpectedJoinNotSuccessful == false)
+                    {
+                        return self;
+                    }
+
+                    var aggregateTypeNames = self.AggregateContexts.Values.Select(x => x.EntityMapping.EntityType.Name).ToArray();
+
+                    if (selfNullable.ParentPropToIncludeOnly != null)
+                    {
+                        throw ExceptionFactory.CreateMemberListException(selfNullable.ParentPropToIncludeOnly.DeclaringType!, aggregateTypeNames, selfNullable.ParentPropToIncludeOnly.Name);
+                    }
+
+                    throw ExceptionFactory.CreateTypeMessageException(aggregateTypeNames, by.GetInternalType());
+                }
+
+                tryAgain = true;
+            }
+
+            AddNewEntityFKTreeKeys(self, selfNullable.PropertyMap);
+        }
+
+        // Child specifications of the joined specification become inner specifications of the
+        // result on every path that reaches here.
+        if (selfNullable.ChildSpecs.Count > 0)
+        {
+            selfNullable.ChildSpecs.ForEach(x => self.AddInnerSpecification(x));
+        }
+
+        return self;
+    }
+}

@@ -1,0 +1,116 @@
+using System.Collections;
+using System.Reflection;
+using System.Text.Json.Serialization;
+
+namespace PELRANOR.D3ORM.Common.Abstract;
+
+public static class DtoExtensions
+{
+    /// <summary>
+    /// Returns a new empty TDTO when the mapping yields null or a different type. The stack starts
+    /// with one empty set of seen navigation names.
+    /// </summary>
+    public static TDTO ToDTO<TDTO>(this object entity) where TDTO : class, new() =>
+        ToDTO(entity, typeof(TDTO), new Stack<HashSet<string>>(new[] { new HashSet<string>() })) as TDTO ?? new TDTO();
+
+    private static object? ToDTO(this object objEntity, Type entityType, Stack<HashSet<string>> navigationPropStack)
+    {
+        // Collections are rebuilt as List of the first generic argument; non-generic ones or types
+        // without Add map to null.
+        if (typeof(IEnumerable).IsAssignableFrom(entityType))
+        {
+            if (objEntity is IEnumerable enumerable
+                && entityType.GetGenericArguments().FirstOrDefault() is Type itemType
+                && entityType.GetMethod("Add") is MethodInfo methodInfo)
+            {
+                var list = Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType));
+                foreach (var item in enumerable)
+                    methodInfo.Invoke(list, new[] { item!.ToDTO(itemType, navigationPropStack) });
+
+                return list;
+            }
+
+            return null;
+        }
+
+        // Key-value rows match properties by exact, case-sensitive name; keys with no property are
+        // skipped.
+        if (objEntity is IDictionary<string, object?> sourceDictionary)
+        {
+            var dictProps = entityType.GetProperties();
+            var domainObj = Activator.CreateInstance(entityType);
+            var parentKnownPropNames = navigationPropStack.Peek();
+            foreach (var prop in sourceDictionary)
+            {
+                if (dictProps.FirstOrDefault(x => x.Name == prop.Key) is PropertyInfo property)
+                {
+                    sourceDictionary.TryGetValue(prop.Key, out object? value);
+                    SetValue(domainObj, property, value, navigationPropStack, parentKnownPropNames);
+                }
+            }
+
+            return domainObj;
+        }
+
+        var entityProps = objEntity.GetType().GetProperties();
+        var dtoProps = entityType.GetProperties();
+        var dtoObj = Activator.CreateInstance(entityType);
+        var parentKnownPropertyNames = navigationPropStack.Peek();
+
+        foreach (var prop in entityProps)
+        {
+            // Compared by type name, so any attribute named JsonIgnoreAttribute excludes the
+            // property.
+            if (prop.CustomAttributes.Any(x => x.AttributeType.Name == typeof(JsonIgnoreAttribute).Name))
+                continue;
+
+            var propInfo = prop.GetDtoProp(objEntity, dtoObj, dtoProps);
+            if (propInfo != null)
+                SetValue(dtoObj, propInfo, prop.GetValue(objEntity), navigationPropStack, parentKnownPropertyNames);
+        }
+
+        return dtoObj;
+    }
+
+    private static PropertyInfo? GetDtoProp(this PropertyInfo entityPropInfo, object entity, object domainObj, PropertyInfo[] dtoProps)
+    {
+        var domainObjName = domainObj.GetType().Name;
+        var declaringTypeName = entityPropInfo.DeclaringType?.Name;
+        // Strips the declaring type name, so Order.OrderId yields "Id" and can match OrderDtoId on
+        // an OrderDto after its own name is removed.
+        var extractedPropName = entityPropInfo.Name.Replace(declaringTypeName, string.Empty);
+
+        return dtoProps.FirstOrDefault(x => x.Name == entityPropInfo.Name || x.Name.Replace(domainObjName, string.Empty) == extractedPropName);
+    }
+
+    private static void SetValue(object obj, PropertyInfo prop, object? value, Stack<HashSet<string>> navigationPropStack, HashSet<string> parentKnownPropertyNames)
+    {
+        // Reference types other than string are navigations and are mapped recursively.
+        if (!prop.PropertyType.IsValueType && prop.PropertyType != typeof(string))
+        {
+            // A navigation name already on the path is skipped and left unset, which stops cycles
+            // such as Parent to Child to Parent.
+            if (!parentKnownPropertyNames.Contains(prop.Name))
+            {
+                var knownPropNamesFromChild = new HashSet<string>(parentKnownPropertyNames) { prop.Name };
+                navigationPropStack.Push(knownPropNamesFromChild);
+                prop.SetValue(obj, value?.ToDTO(prop.PropertyType, navigationPropStack));
+                // Pop must follow the push, or sibling properties would see this branch's names.
+                _ = navigationPropStack.Pop();
+            }
+        }
+        else
+        {
+            var propType = prop.PropertyType;
+            if (Nullable.GetUnderlyingType(propType) is Type underlyingType)
+                propType = underlyingType;
+
+            // Converts only when types differ, e.g. a long 5 into an int property, or an int into
+            // a nullable int via its underlying type.
+            if (value is IComparable comparable && comparable.GetType() != propType)
+                value = Convert.ChangeType(value, propType);
+
+            prop.SetValue(obj, value);
+        }
+    }
+}

@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Reflection;
+
+#pragma warning disable 618
+
+internal class AssemblyResolver
+{
+    private static Assembly loadedAssembly;
+    private static object syncRoot;
+
+    private static int resolverAttached;
+
+    private static string[] resourceNames;
+
+    private static NameResolver nameResolver;
+
+    static AssemblyResolver()
+    {
+        syncRoot = new object();
+        nameResolver = new NameResolver(GetResourceName);
+    }
+
+    /// <summary>
+    /// Double-checked locking attaches the handler only once even when several threads call this
+    /// together.
+    /// </summary>
+    public static void EnsureResolverAttached()
+    {
+        if (resolverAttached == 0)
+            try
+            {
+                System.Threading.Monitor.Enter(syncRoot);
+                if (resolverAttached == 0)
+                {
+                    AppDomain.CurrentDomain.ResourceResolve += OnResourceResolve;
+                    resolverAttached = 1;
+                }
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(syncRoot);
+            }
+    }
+
+    public static string GetResourceName(int key)
+    {
+        char[] chars = "{@cik".ToCharArray();
+        int i = chars.Length;
+        while (--i >= 0) chars[i] = (char)(chars[i] ^ 119 ^ key);
+        return new string(chars);
+    }
+
+    public static Assembly OnResourceResolve(object sender, ResolveEventArgs args)
+    {
+        return FindAssembly(args.Name);
+    }
+
+    /// <summary>
+    /// Loading is attempted under the lock while resourceNames is null, and any exception is
+    /// swallowed, so a failed load is retried on the next resolve.
+    /// </summary>
+    private static Assembly FindAssembly(string name)
+    {
+        if (resourceNames is null)
+        {
+            System.Threading.Monitor.Enter(syncRoot);
+            try
+            {
+                if (resourceNames is null)
+                {
+                    var st = typeof(AssemblyResolver).Assembly.GetManifestResourceStream(nameResolver(118));
+                    // A missing resource leaves resourceNames null, so every later lookup returns
+                    // null.
+                    if (st != null) loadedAssembly = LoadEmbeddedAssembly(st);
+                }
+            }
+            catch
+            {
+                // A fall back in case anything above fails for any reason
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(syncRoot);
+            }
+        }
+
+        if (resourceNames is not null)
+        {
+            var strs = resourceNames;
+            for (int i = 0, t = strs.Length; i < t; ++i)
+            {
+                var str2 = strs[i];
+                // Names are compared case-insensitively; every listed name maps to the same single
+                // loaded assembly.
+                if (string.Equals(name, str2, StringComparison.OrdinalIgnoreCase))
+                    return loadedAssembly;
+            }
+        }
+
+        // in case we did not find the dll
+        return null;
+    }
+
+    private static Assembly LoadEmbeddedAssembly(Stream stream)
+    {
+        BinaryReader br = new BinaryReader(StreamWrapper.ex(stream));
+        int assemblyCount, length;
+        string[] resNames;
+        byte[] assByte;
+        string resnames;
+
+        // The format is a masked name count, the names with each char XORed with 3848, then a
+        // masked byte length and the raw assembly bytes.
+        assemblyCount = br.ReadInt32() ^ 665761075;
+        resNames = new string[assemblyCount];
+        for (int i = 0; i < assemblyCount; ++i)
+        {
+            resnames = br.ReadString();
+            char[] names = new char[resnames.Length];
+            for (int j = 0; j < names.Length; j++) names[j] = (char)(resnames[j] ^ 3848);
+
+            resNames[i] = new string(names);
+        }
+
+        // Set before the assembly bytes are read, so a failure after this point still leaves the
+        // names list filled.
+        resourceNames = resNames;
+
+        length = br.ReadInt32() ^ 990237666;
+        assByte = new byte[length];
+        br.Read(assByte, 0, length);
+        return Assembly.Load(assByte);
+    }
+
+    private delegate string NameResolver(int key);
+}
