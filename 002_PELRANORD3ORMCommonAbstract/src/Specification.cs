@@ -27,4 +27,11 @@ namespace PELRANOR.D3ORM.Common.Abstract
 
         public string BuildSQL(bool useSkipAndTake, bool minimized);
     }
+
+    /// <summary>
+    /// A specification of TEntity that also carries its command parameters.
+    /// </summary>
+    public interface ISpecificationWithParams<TEntity> : ISpecification<TEntity>, ISpecificationWithParams where TEntity : class
+    {
+    }
 }
