@@ -19,6 +19,34 @@ internal static class CollectionExtensions2
         => str.FirstOrDefault() != '\"' && str.IEq("safe");
 
     /// <summary>
+    /// Equality that ignores case.
+    /// </summary>
+    internal static bool IEq(this string? str, string? other)
+        => string.Equals(str, other, StringComparison.OrdinalIgnoreCase);
+
+    internal static bool IsNullOrWhiteSpace(this string? str) => string.IsNullOrWhiteSpace(str);
+
+    /// <summary>
+    /// Drops the last token after <paramref name="separator"/>: "a_b_c" gives "a_b". Null when
+    /// there is no separator.
+    /// </summary>
+    internal static string? RemoveLastToken(this string? str, char separator)
+    {
+        var index = str?.LastIndexOf(separator) ?? -1;
+        return index < 0 ? null : str!.Substring(0, index);
+    }
+
+    /// <summary>
+    /// Drops the first token before <paramref name="separator"/>: "a.b.c" gives "b.c". Null when
+    /// there is no separator.
+    /// </summary>
+    internal static string? RemoveFirstToken(this string? str, char separator)
+    {
+        var index = str?.IndexOf(separator) ?? -1;
+        return index < 0 ? null : str!.Substring(index + 1);
+    }
+
+    /// <summary>
     /// Extracts <see cref="PropertyInfo"/> from a given <paramref name="exp"/>ression.
     /// </summary>
     /// <param name="exp">The expression, which allows to access one single property of a type.</param>

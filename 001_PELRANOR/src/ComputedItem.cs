@@ -1,3 +1,4 @@
+using PELRANOR.D3ORM.Common.Abstract;
 using PELRANOR.D3ORM.Common.Extensions;
 using PELRANOR.D3ORM.Common.Impl.Models;
 using PELRANOR.D3ORM.Common.Models;
@@ -17,7 +18,7 @@ internal class ComputedItem : ContextBaseItem
     {
         get
         {
-            if (!Category.HasValue || Category.Value.Compute == ComputeType.None)
+            if (!Category.HasValue || Category.Value.Compute == ComputeType.NONE)
             {
                 return null;
             }

@@ -98,13 +98,13 @@ internal static class EntityPersistence
         this IDbConnection connection,
         string deletion,
         string? table,
-        int? affectionLen = null)
+        int? commandTimeout = null)
     {
         // An empty command text is rejected before anything is sent to the database.
         if (deletion.IsEmpty())
-            throw D3OrmException.OnEmptyDeletionCmd(deletion);
+            throw ExceptionFactory.CreateEmptyException;
 
-        connection.ExecuteCommand(deletion, affectionLen);
+        connection.ExecuteCommand(deletion, commandTimeout);
     }
 
     internal static int ExecuteScalarInt(

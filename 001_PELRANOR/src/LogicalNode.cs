@@ -1,6 +1,7 @@
 using PELRANOR.D3ORM.Common.Abstract;
 using PELRANOR.D3ORM.Common.Impl;
 using PELRANOR.D3ORM.Common.Impl.Models;
+using PELRANOR.D3ORM.Common.Models;
 using System;
 
 internal class LogicalNode : AggregateDescriptor, ITreeKeyItem
@@ -17,10 +18,15 @@ internal class LogicalNode : AggregateDescriptor, ITreeKeyItem
     public int ChildrenCount { get; set; }
     [Obsolete]
     public LogicalOp? LegacyOperation { get; set; }
+    public int ExpressionId { get; set; }
+
+    LogicalOp AggregateDescriptor.LogicalOp { get => Operation; set => Operation = value; }
+    Operator AggregateDescriptor.Op => (Operator)Operation;
+    int AggregateDescriptor.Depth => Level;
 
     public override string ToString()
     {
         // Appends "(" only when grouped, then always ends with ")".
-        return $"{OperatorExt.GetOperatorFromNode(this).AsStringWhiteSpaced()}{(IsGrouped ? "(" : string.Empty)})";
+        return $"{OperatorExt.GetOperatorFromNode(this).AsStringWhiteSpaced(null)}{(IsGrouped ? "(" : string.Empty)})";
     }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Dataworks.D3ORM.Common.Impl.Models;
+using PELRANOR.D3ORM.Common.Impl.Models;
 
 /// <summary>
 /// Holds the mutable state of one query while it is built. Setters replace whole collections, and

@@ -45,6 +45,14 @@ internal static class StringExtensions
         return false;
     }
 
+    public static bool IsEmpty(this string? current) => string.IsNullOrEmpty(current);
+
+    /// <summary>
+    /// Fills the format items with the given values; with no values the text is returned as it is.
+    /// </summary>
+    public static string Fmt(this string current, params string[] formatArgs)
+        => formatArgs.Length == 0 ? current : string.Format(current, formatArgs);
+
     public static string Repeat(this char current, int times)
     {
         var result = new StringBuilder();

@@ -13,18 +13,18 @@ namespace PELRANOR.D3ORM.Common
             this._notEqualOperator = NotEqualOperator;
             this.DbIdColumnFormat = DbIdColumnFormat;
             this._parameterPrefix = ParameterPrefix;
-            // EntityIdPropPermPart is the format with the <ENTITY> placeholder removed, so
-            // "<ENTITY>Id" gives "Id".
-            _entityIdPropPermPart = EntityIdPropFormat.Replace("<ENTITY>", string.Empty);
+            // EntityIdPropPermPart is the format with the {0} placeholder removed, so
+            // "{0}Id" gives "Id".
+            _entityIdPropPermPart = EntityIdPropFormat.Replace(EntityPlaceholder, string.Empty);
             this.DateFormat = DateFormat;
             this.EntityIdPropFormat = EntityIdPropFormat;
             // The placeholder must sit at one end of the format. A format without it, or with it
             // only in the middle, is rejected here.
-            if (EntityIdPropFormat.StartsWith("<ENTITY>"))
+            if (EntityIdPropFormat.StartsWith(EntityPlaceholder))
             {
                 _startsWithEntityIdPermPart = false;
             }
-            else if (EntityIdPropFormat.EndsWith("<ENTITY>"))
+            else if (EntityIdPropFormat.EndsWith(EntityPlaceholder))
             {
                 _startsWithEntityIdPermPart = true;
             }
@@ -46,7 +46,7 @@ namespace PELRANOR.D3ORM.Common
                 throw ExceptionFactory.NullKeyException;
             }
             _entitiesNameSpace = dtoType.Namespace;
-            _useEntityIdProperty = this.EntityIdPropFormat.StartsWith("<ENTITY>") || !this.EntityIdPropFormat.EndsWith("<ENTITY>");
+            _useEntityIdProperty = this.EntityIdPropFormat.StartsWith(EntityPlaceholder) || this.EntityIdPropFormat.EndsWith(EntityPlaceholder);
             _innerJoinTableIdefStart = IdefStart + InnerJoinPrefix + ".";
             // This is assigned last because the DtoPatternFormat setter builds the name regexes
             // and throws when the placeholder is missing.

@@ -94,7 +94,7 @@ namespace PELRANOR.D3ORM.Common
         {
             if (IsEntityIdProp(propName))
             {
-                // This strips the fixed part, so with "<ENTITY>Id", "OrderId" gives "Order". A
+                // This strips the fixed part, so with "{0}Id", "OrderId" gives "Order". A
                 // bare "Id" gives an empty string.
                 return this.StartsWithEntityIdPermPart
                     ? propName[EntityIdPropPermPart.Length..]

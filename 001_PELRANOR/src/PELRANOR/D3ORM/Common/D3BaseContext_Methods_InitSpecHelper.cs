@@ -20,7 +20,7 @@ namespace PELRANOR.D3ORM.Common
                 isIniting = true;
                 // TContext needs a public constructor taking these six arguments in this order.
                 var context = Activator.CreateInstance(typeof(TContext), entityMappings, entityIdPropFormat, dbIdColumnFormat, dtoPatternFormat, joinPrefixChar, dateFormat);
-                D3Specification.Instance = Activator.CreateInstance(typeof(TSpecification), context) as D3BaseSpecification;
+                D3Specification.Helper = Activator.CreateInstance(typeof(TSpecification), context) as D3BaseSpecification;
                 isInited = true;
             }
         }

@@ -19,10 +19,15 @@ namespace PELRANOR.D3ORM.Common
         public string DbIdColumnFormat { get => _dbIdColumnFormat; set => _dbIdColumnFormat = value; }
 
         /// <summary>
+        /// The placeholder that stands for the entity name in the name formats, as in "{0}Id".
+        /// </summary>
+        internal const string EntityPlaceholder = "{0}";
+
+        /// <summary>
         /// This is the default name pattern. The field initializer does not run the setter, so the
         /// regexes stay null until DtoPatternFormat is assigned.
         /// </summary>
-        private string _dtoPatternFormat = "<ENTITY>DTO";
+        private string _dtoPatternFormat = EntityPlaceholder + "DTO";
         /// <summary>
         /// Định dạng tên có cả tol cả bol
         /// </summary>
@@ -35,21 +40,23 @@ namespace PELRANOR.D3ORM.Common
                 _dtoPatternFormat = value;
                 // The value is stored before this check. When the check throws, the regexes keep
                 // what the previous value built.
-                if (!value.Contains("<ENTITY>"))
+                if (!value.Contains(EntityPlaceholder))
                 {
                     throw ExceptionFactory.CreateSimpleException;
                 }
 
-                // The value is used as a regex, so "<ENTITY>DTO" becomes "(?<entityName>.*)DTO".
+                // The value is used as a regex, so "{0}DTO" becomes "(?<entityName>.*)DTO".
                 // Regex metacharacters in the format keep their regex meaning.
-                this.DtoPatternRegex = new Regex(value.Replace("<ENTITY>", "(?<entityName>.*)"));
-                var patterns = value.Split("<ENTITY>", StringSplitOptions.RemoveEmptyEntries);
+                this.DtoPatternRegex = new Regex(value.Replace(EntityPlaceholder, "(?<entityName>.*)"));
+                var patterns = value.Split(EntityPlaceholder, StringSplitOptions.RemoveEmptyEntries);
                 // The prefix and suffix regexes are rebuilt only when the format has exactly one
-                // non-empty literal part. "<ENTITY>DTO" has the single part "DTO".
+                // non-empty literal part. "{0}DTO" has the single part "DTO".
                 if (patterns.Length == 1)
                 {
-                    this.DtoPatternPrefixRegex = new Regex("<ENTITY>(?=" + patterns.First() + ")");
-                    this.DtoPatternSufixRegex = new Regex("(?=" + patterns.Last() + ")<ENTITY>");
+                    // The literal part is a prefix when the format ends with the placeholder, a
+                    // suffix when it starts with it; the other regex is cleared.
+                    this.DtoPatternPrefixRegex = value.StartsWith(EntityPlaceholder) ? null : new Regex("^" + patterns.First());
+                    this.DtoPatternSufixRegex = value.EndsWith(EntityPlaceholder) ? null : new Regex(patterns.Last() + "$");
                 }
             }
         }
@@ -110,7 +117,7 @@ namespace PELRANOR.D3ORM.Common
 
         string _entityIdPropPermPart;
         /// <summary>
-        /// Remove <ENTITY> from <see cref="EntityIdPropFormat"/>
+        /// Remove {0} from <see cref="EntityIdPropFormat"/>
         /// </summary>
         public string EntityIdPropPermPart => _entityIdPropPermPart;
 
@@ -160,19 +167,19 @@ namespace PELRANOR.D3ORM.Common
         public string JoinPrefix { get; set; }
 
         /// <summary>
-        /// This is true when the format ends with &lt;ENTITY&gt;, such as "Id&lt;ENTITY&gt;". It is
+        /// This is true when the format ends with {0}, such as "Id{0}". It is
         /// false when the format starts with it.
         /// </summary>
         private readonly bool _startsWithEntityIdPermPart;
         /// <summary>
-        /// Nếu <see cref="EntityIdPropFormat"/> có dạng <ENTITY>Id*<br></br>
+        /// Nếu <see cref="EntityIdPropFormat"/> có dạng {0}Id*<br></br>
         /// [note]: Luôn đảm bảo <see cref="EntityIdPropFormat"/> không bị null.
         /// </summary>
         public bool StartsWithEntityIdPermPart => _startsWithEntityIdPermPart;
 
         /// <summary>
-        /// Given the formats the constructor accepts, this is true only for formats that start with
-        /// &lt;ENTITY&gt;.
+        /// True when the placeholder sits at either end of the format, which the constructor
+        /// requires.
         /// </summary>
         private bool _useEntityIdProperty;
         /// <summary>

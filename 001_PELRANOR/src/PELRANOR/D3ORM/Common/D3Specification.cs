@@ -291,7 +291,7 @@ namespace PELRANOR.D3ORM.Common
                     (char)ConstantData.GetInt(4));
 
                 resultContext.JoinAlias = localPath;
-                resultContext.Property.SetTargetType(typeof(TResult));
+                resultContext.Property.SetUnderlyingType(typeof(TResult));
                 inverseRootContext.SetEntityLocalPath(localPath);
 
                 return result;

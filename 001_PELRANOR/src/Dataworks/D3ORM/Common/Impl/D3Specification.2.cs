@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using Dataworks.D3ORM.Common.Abstract;
-using Dataworks.D3ORM.Common.Impl.Models;
-using Dataworks.D3ORM.Common.Models;
+using PELRANOR.D3ORM.Common.Abstract;
+using PELRANOR.D3ORM.Common.Impl.Models;
+using PELRANOR.D3ORM.Common.Models;
 
-namespace Dataworks.D3ORM.Common.Impl
+namespace PELRANOR.D3ORM.Common.Impl
 {
     public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecification<TEntity>, ISpecification
         where TEntity : class
@@ -64,9 +64,9 @@ namespace Dataworks.D3ORM.Common.Impl
                         continue;
                     }
 
-                    // Each logical operator is replaced by its complement: AND and OR swap, XOR
-                    // and XNOR swap, NAND and NOR swap. Any other value, including a combination
-                    // of flags, becomes AND.
+                    // Each logical operator is replaced by its complement: AND and OR swap, and so
+                    // do the AND/OR parts of a combination with DuplicitAnd/DuplicitOr. Any other
+                    // value becomes AND.
                     switch (node.Value.LogicalOp)
                     {
                         case LogicalOp.AND:
@@ -75,17 +75,17 @@ namespace Dataworks.D3ORM.Common.Impl
                         case LogicalOp.OR:
                             node.Value.LogicalOp = LogicalOp.AND;
                             break;
-                        case LogicalOp.XNOR:
-                            node.Value.LogicalOp = LogicalOp.XOR;
+                        case LogicalOp.AND | LogicalOp.DuplicitAnd:
+                            node.Value.LogicalOp = LogicalOp.OR | LogicalOp.DuplicitOr;
                             break;
-                        case LogicalOp.XOR:
-                            node.Value.LogicalOp = LogicalOp.XNOR;
+                        case LogicalOp.OR | LogicalOp.DuplicitOr:
+                            node.Value.LogicalOp = LogicalOp.AND | LogicalOp.DuplicitAnd;
                             break;
-                        case LogicalOp.NAND:
-                            node.Value.LogicalOp = LogicalOp.NOR;
+                        case LogicalOp.AND | LogicalOp.DuplicitOr:
+                            node.Value.LogicalOp = LogicalOp.OR | LogicalOp.DuplicitAnd;
                             break;
-                        case LogicalOp.NOR:
-                            node.Value.LogicalOp = LogicalOp.NAND;
+                        case LogicalOp.OR | LogicalOp.DuplicitAnd:
+                            node.Value.LogicalOp = LogicalOp.AND | LogicalOp.DuplicitOr;
                             break;
                         default:
                             node.Value.LogicalOp = LogicalOp.AND;
@@ -107,8 +107,8 @@ namespace Dataworks.D3ORM.Common.Impl
 
                     // Comparison operators are replaced by their logical complement, so a strict
                     // bound becomes the opposite inclusive bound: GREATER_THAN becomes
-                    // LESS_THAN_OR_EQUAL, not LESS_THAN. Any operator not listed, IS_NULL
-                    // included, becomes IS_NOT_NULL.
+                    // LESS_THAN_OR_EQUAL, not LESS_THAN. Any operator not listed,
+                    // Bitwise_AND_INCLUDED included, becomes Bitwise_AND_EXCLUDED.
                     switch (baseNode.Op)
                     {
                         case Operator.IN:
@@ -141,11 +141,11 @@ namespace Dataworks.D3ORM.Common.Impl
                         case Operator.NOT_LIKE:
                             baseNode.Op = Operator.LIKE;
                             break;
-                        case Operator.IS_NOT_NULL:
-                            baseNode.Op = Operator.IS_NULL;
+                        case Operator.Bitwise_AND_EXCLUDED:
+                            baseNode.Op = Operator.Bitwise_AND_INCLUDED;
                             break;
                         default:
-                            baseNode.Op = Operator.IS_NOT_NULL;
+                            baseNode.Op = Operator.Bitwise_AND_EXCLUDED;
                             break;
                     }
                 }
@@ -281,24 +281,24 @@ namespace Dataworks.D3ORM.Common.Impl
 
         private static LogicalOp NormalizeFlag(LogicalOp logicalOp)
         {
-            // Adds ABOVE_THIS when it is already fully set, otherwise adds NOT; the original bits
+            // Adds OR when it is already fully set, otherwise adds AND; the original bits
             // are always kept.
-            return logicalOp | ((logicalOp & LogicalOp.ABOVE_THIS) == LogicalOp.ABOVE_THIS
-                ? LogicalOp.ABOVE_THIS
-                : LogicalOp.NOT);
+            return logicalOp | ((logicalOp & LogicalOp.OR) == LogicalOp.OR
+                ? LogicalOp.OR
+                : LogicalOp.AND);
         }
 
         private LogicalOp NegateLogicalOp(LogicalOp? logicalOp)
         {
             // Null and the zero value both give AND. Otherwise the result is OR only when all
-            // ABOVE_THIS bits are present.
+            // OR bits are present.
             if (logicalOp == null || logicalOp == default)
             {
                 return LogicalOp.AND;
             }
 
-            var temp = logicalOp & LogicalOp.ABOVE_THIS;
-            return temp != LogicalOp.ABOVE_THIS
+            var temp = logicalOp & LogicalOp.OR;
+            return temp != LogicalOp.OR
                 ? LogicalOp.AND
                 : LogicalOp.OR;
         }

@@ -1,6 +1,6 @@
-using Dataworks.D3ORM.Common.Abstract;
-using Dataworks.D3ORM.Common.Impl.Models;
-using Dataworks.D3ORM.Common.Models;
+using PELRANOR.D3ORM.Common.Abstract;
+using PELRANOR.D3ORM.Common.Impl.Models;
+using PELRANOR.D3ORM.Common.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 
-namespace Dataworks.D3ORM.Common.Impl
+namespace PELRANOR.D3ORM.Common.Impl
 {
     public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecification<TEntity>, ISpecification
         where TEntity : class
@@ -168,6 +168,45 @@ namespace Dataworks.D3ORM.Common.Impl
             // weights, groups and records.
             _BuildJoinClauses(ChildAliasInfo, null);
             _BuildJoinClauses(RootAliasInfo, references2);
+        }
+
+        private D3CoreSpecification.ValueMixer _CreateAliasFilter(SessionState state, AggregateContext aggCtx, D3CoreSpecification.ValueMixer rootFilter)
+        {
+            var filter = new D3CoreSpecification.ValueMixer();
+            // The filter is found again by the context's TreeKey, which is also the pattern the
+            // context's join clause is registered under.
+            filter.FilterText = aggCtx.TreeKey;
+            // Primary: the state selects at least one column of this context.
+            filter.HasPrimaryFilter = state.Entries.Values.Any(column => column.DisplayName == aggCtx.TreeKey);
+            // Secondary: a filter condition or an ordering item reads this context.
+            filter.HasSecondaryFilter = FilterEntries.Values.OfType<OperatorCondition>().Any(condition => condition.RelatedAggTreeKey == aggCtx.TreeKey)
+                || OrderedGroups.Values.Any(group => group.Any(item => item.RelatedAggTreeKey == aggCtx.TreeKey));
+            // A child filter also keeps what the root filter of the same context needs, so a
+            // context joined in the root query is joined in the child query too.
+            if (rootFilter != null)
+            {
+                filter.HasPrimaryFilter |= rootFilter.HasPrimaryFilter;
+                filter.HasSecondaryFilter |= rootFilter.HasSecondaryFilter;
+            }
+            return filter;
+        }
+
+        private PatternClause _AddJoinClause(SessionState state, PatternClause parentClause, AggregateContext aggCtx, out string joinAlias, bool isNegated)
+        {
+            joinAlias = GetAliasName(aggCtx);
+            // A clause without a parent starts a tree, so its pattern holds no '%'; every level
+            // below adds one, which is what PercentCount counts.
+            var clause = new PatternClause
+            {
+                Pattern = parentClause == null ? aggCtx.TreeKey : parentClause.Pattern + '%' + aggCtx.TreeKey,
+                Parent = parentClause,
+                JoinContext = aggCtx,
+                EntityContext = parentClause?.JoinContext,
+                IsNegated = isNegated
+            };
+            state.Records[clause.Pattern] = clause;
+            _AddTableIfNotExists(state, aggCtx, null, clause);
+            return clause;
         }
 
         private void _SetAliasLabels(AggregateContext rootAggCtx, string rootAggName)

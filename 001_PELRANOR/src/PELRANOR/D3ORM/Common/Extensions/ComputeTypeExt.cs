@@ -13,7 +13,7 @@ public static class ComputeTypeExt
             ComputeType.Min => StringResources.GetString(15140),
             ComputeType.Max => StringResources.GetString(15338),
             ComputeType.Sum => StringResources.GetString(15248),
-            ComputeType.Average => StringResources.GetString(15244),
+            ComputeType.Avg => StringResources.GetString(15244),
             ComputeType.Count => StringResources.GetString(15240),
             _ => string.Empty,
         };
@@ -24,7 +24,7 @@ public static class ComputeTypeExt
             ComputeType.Min => StringResources.GetString(15236),
             ComputeType.Max => StringResources.GetString(15232),
             ComputeType.Sum => StringResources.GetString(15292),
-            ComputeType.Average => StringResources.GetString(15288),
+            ComputeType.Avg => StringResources.GetString(15288),
             ComputeType.Count => StringResources.GetString(15284),
             _ => string.Empty,
         };

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using System.Text;
 using PELRANOR.D3ORM.Common.Models;
@@ -147,8 +148,8 @@ public static class D3CommonHelpers
     }
 
     /// <summary>
-    /// Nullable wrappers on both sides are ignored. Integer to floating is Cast, floating to
-    /// integer is Round, and DateTime and DateTimeOffset convert either way.
+    /// Nullable wrappers on both sides are ignored. Integer to floating is ConvertToFloat, floating
+    /// to integer is ConvertToInteger, and DateTime and DateTimeOffset convert either way.
     /// </summary>
     public static TypeConvertibility IsConvertibleFrom(this Type that, Type type)
     {
@@ -162,24 +163,24 @@ public static class D3CommonHelpers
         {
             if (that.IsFloatingOrDecimal())
             {
-                if (type.IsFloatingOrDecimal()) return TypeConvertibility.Yes;
-                return type.IsIntegerType() ? TypeConvertibility.Cast : TypeConvertibility.No;
+                if (type.IsFloatingOrDecimal()) return TypeConvertibility.Assignable;
+                return type.IsIntegerType() ? TypeConvertibility.ConvertToFloat : TypeConvertibility.NotSupported;
             }
 
             if (that.IsIntegerType())
             {
-                if (type.IsIntegerType()) return TypeConvertibility.Yes;
-                return type.IsFloatingOrDecimal() ? TypeConvertibility.Round : TypeConvertibility.No;
+                if (type.IsIntegerType()) return TypeConvertibility.Assignable;
+                return type.IsFloatingOrDecimal() ? TypeConvertibility.ConvertToInteger : TypeConvertibility.NotSupported;
             }
 
             if ((that == typeof(DateTimeOffset) || that == typeof(DateTime)) &&
                 (type == typeof(DateTimeOffset) || type == typeof(DateTime)))
             {
-                return TypeConvertibility.Yes;
+                return TypeConvertibility.Assignable;
             }
         }
 
-        return that.IsAssignableFrom(type) ? TypeConvertibility.Yes : TypeConvertibility.No;
+        return that.IsAssignableFrom(type) ? TypeConvertibility.Assignable : TypeConvertibility.NotSupported;
     }
 
     internal static bool IsFloatingOrDecimal(this Type type)
@@ -193,6 +194,12 @@ public static class D3CommonHelpers
                type == typeof(int) || type == typeof(uint) || type == typeof(long) || type == typeof(ulong);
     }
 
+    /// <summary>
+    /// Pairs a property expression with the value it is to take.
+    /// </summary>
+    public static Tuple<LambdaExpression, object?> AsTuple<TEntity, TProperty>(this Expression<Func<TEntity, TProperty>> prop, TProperty value)
+        => Tuple.Create<LambdaExpression, object?>(prop, value);
+
     public static string? Reformat(this string str)
     {
         if (str.Contains('-') || str.Contains('.'))
@@ -205,7 +212,7 @@ public static class D3CommonHelpers
         return str;
     }
 
-    public static string? ToSqlValueString(ID3Context d3Context, object? value)
+    public static string? ToSqlValueString(this ID3Context d3Context, object? value)
     {
         // Null, DBNull and the exact string "NULL" all produce the bare SQL keyword NULL, so a
         // string whose text is "NULL" is never emitted as a quoted literal.

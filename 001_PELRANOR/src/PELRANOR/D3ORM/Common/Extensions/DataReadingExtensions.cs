@@ -584,12 +584,112 @@ public static partial class DataReadingExtensions
                     , PropertyInfo? inverseRootCollectionProperty
                     , PropertyInfo? inverseRootDirectProperty)
     {
-        return GetColumnIdentifiers(context, dataReader.FieldCount
+        return CreateReaderContext(context, dataReader.FieldCount
                             , (int i) => dataReader.GetName(i)
                             , (int i) => dataReader.GetFieldType(i)
                             , rootTypeOfObjecteferece, resultType
                             , isChildObject, columnAsIdentifier
                             , inverseRootCollectionProperty, inverseRootDirectProperty);
+    }
+
+    /// <summary>
+    /// Reads the column layout of a result: one argument per column, and a descriptor for each
+    /// column that starts an object. Such a column ends with the enclosed name of the property it
+    /// fills (the object's key); the text before it names the navigation the object is read into,
+    /// on the innermost open object that has it. The first such column is the root object's key.
+    /// Every other column is a value of the object open before it; with isChildObject a computed
+    /// column takes the alias of its aggregate.
+    /// </summary>
+    internal static Metadata.ParameterBatch CreateReaderContext(ID3Context context, int fieldCount
+                    , Func<int, string> getName
+                    , Func<int, Type> getType
+                    , Type rootTypeOfObjecteferece
+                    , Type resultType
+                    , bool isChildObject
+                    , List<string>? columnAsIdentifier
+                    , PropertyInfo? inverseRootCollectionProperty
+                    , PropertyInfo? inverseRootDirectProperty)
+    {
+        var batch = new Metadata.ParameterBatch();
+        var sessionProperties = new Stack<Metadata.TypeDescriptor>();
+        Metadata.TypeDescriptor? root = null;
+        Metadata.TypeDescriptor? lastObject = null;
+
+        for (int fieldIndex = 0; fieldIndex < fieldCount; fieldIndex++)
+        {
+            var name = columnAsIdentifier?.ElementAtOrDefault(fieldIndex) ?? getName(fieldIndex);
+            var argument = new Metadata.ArgumentSpec() { Name = name, Alias = name, Expression = name, ElementType = getType(fieldIndex) };
+            batch.Arguments.Add(argument);
+
+            if (isChildObject && ResolveAlias(argument, name))
+                continue;
+
+            var alias = new StringBuilder();
+            int index = name.Length - 1;
+            ReadEnclosed(alias, name, out bool found, ref index);
+            if (!found)
+                continue;
+            argument.Alias = alias.ToString();
+            argument.Expression = name.Substring(0, index + 1);
+
+            var owner = sessionProperties.FirstOrDefault(p => p.ClrType.GetProperty(argument.Expression) != null) ?? root;
+            var isCollection = false;
+            PropertyInfo? property = null;
+            Type? clrType = resultType;
+            if (owner is not null)
+            {
+                // The column that refers back to the inverse navigation holds the queried objects.
+                property = ResolvePropertyFormColumnName(inverseRootCollectionProperty, inverseRootDirectProperty, owner.ClrType, name.Substring(0, index + 2))
+                    ? inverseRootCollectionProperty
+                    : owner.ClrType.GetProperty(argument.Expression);
+                if (property is null)
+                    continue;
+                clrType = property == inverseRootCollectionProperty
+                    ? rootTypeOfObjecteferece
+                    : D3CommonHelpers.GetEntityUnderlyingType(property.PropertyType, out isCollection);
+                isCollection |= property == inverseRootCollectionProperty;
+            }
+
+            var descriptor = new Metadata.TypeDescriptor()
+            {
+                ClrType = clrType!,
+                PropertyInfo = property!,
+                MethodInfo = isCollection ? property!.PropertyType.GetMethod(nameof(ICollection<object>.Add))! : null!,
+                Argument = argument,
+                Name = name,
+                Order = owner is null ? -1 : batch.Lookup.First(x => x.Value == owner).Key,
+                // A collection item seen before resumes at the column after its key.
+                Depth = fieldIndex + 1,
+                IsKey = isCollection
+            };
+            batch.Lookup.Add(fieldIndex, descriptor);
+
+            // The values of the object before end here; an owner seen before resumes at its first
+            // object column.
+            if (lastObject is not null && !lastObject.Precision.HasValue)
+                lastObject.Precision = fieldIndex;
+            if (owner is not null && !owner.Scale.HasValue)
+                owner.Scale = fieldIndex;
+            lastObject = descriptor;
+
+            if (owner is null)
+            {
+                root = descriptor;
+                batch.Offset = fieldIndex;
+                batch.IsPaged = fieldIndex == 1;
+                continue;
+            }
+            // The objects opened after the owner's last child end where this one starts.
+            var sibling = sessionProperties.TakeWhile(p => p != owner).LastOrDefault();
+            if (sibling is not null)
+                BuildObjectProperties(sessionProperties, sibling.Argument, fieldIndex, true);
+            sessionProperties.Push(descriptor);
+        }
+
+        BuildObjectProperties(sessionProperties, null, fieldCount, false);
+        if (root is not null)
+            root.Length = fieldCount;
+        return batch;
     }
 
     /// <summary>

@@ -120,7 +120,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             // query.
             if (statement != null && statement.StatementType != SQL.D3SQLStatementType.NoStatement)
             {
-                var script = PELRANOR.D3ORM.Common.D3Specification.BuildSQL(self, GenerateTableAlias: true, WithCommandParams: true, Retrieve.CommandParams(specification).ToArray());
+                var script = PELRANOR.D3ORM.Common.D3Specification.BuildSQL(self, useSkipAndTakeFormat: true, debugMode: true, specification.Parameters);
                 return Connection.AggCompute<T1>(D3Context, script, commandTimeout: commandTimeout);
             }
             return new List<T1>();
@@ -146,11 +146,11 @@ namespace PELRANOR.D3ORM.Common.Impl
             {
                 await Task.Run(() =>
                 {
-                    // Bulk work runs on its own connection built from a cloned connection string
-                    // and a new session id, so it does not share the caller's IDbConnection with
-                    // other threads. The clone is disposed in the finally block even when the
+                    // Bulk work runs on its own connection (a new session) of the same type, built
+                    // from a cloned connection string, so it does not share the caller's
+                    // IDbConnection with other threads. The clone is disposed in the finally block even when the
                     // statement throws.
-                    var cloned = D3Context.CreateAnonymousConnection(Connection.ClonedConnectionString(), Connection.NewSessionID());
+                    var cloned = D3Context.CreateAnonymousConnection(Connection.GetType(), Connection.ClonedConnectionString());
                     try
                     {
                         EntityPersistence.ExecuteNonQuery(cloned, bulkDeleteScript, typeof(TEntity).Name, commandTimeout);
@@ -202,7 +202,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 {
                     // Same pattern as BulkDeleteAsync: a separate connection per bulk update,
                     // disposed whether or not the statement succeeds.
-                    var cloned = D3Context.CreateAnonymousConnection(Connection.ClonedConnectionString(), Connection.NewSessionID());
+                    var cloned = D3Context.CreateAnonymousConnection(Connection.GetType(), Connection.ClonedConnectionString());
                     try
                     {
                         EntityPersistence.ExecuteNonQuery(cloned, bulkUpdateScript, typeof(TEntity).Name, commandTimeout);
@@ -237,13 +237,14 @@ namespace PELRANOR.D3ORM.Common.Impl
                     reuseableCommand.CommandText = insertSql;
                     reuseableCommand.CommandType = CommandType.Text;
                     // Parameters are added in the order the entity's properties are returned by
-                    // reflection, and only for properties whose type can be a database cell. The
-                    // id property is skipped unless includeId is true, so the parameter set
-                    // matches what GetParameterizedInsert was asked to produce.
+                    // reflection, and only for the mapped, non-complex properties GetParameterizedInsert
+                    // names in its SQL. The id property is skipped unless includeId is true, so the
+                    // parameter set matches what GetParameterizedInsert was asked to produce.
+                    var mappedProps = D3Context.EntityMappings[typeof(TEntity)].Props.Values;
                     for (int i = 0; i < props.Length; i++)
                     {
                         var prop = props[i];
-                        if (prop.PropertyType.CanBeDatabaseCellType())
+                        if (mappedProps.Any(p => p.Property == prop.Name && !p.IsComplexType && (includeId || !p.IsPrimaryKey)))
                         {
                             if (!includeId && prop.Name.Equals(entityId?.Name))
                                 continue;
@@ -284,7 +285,7 @@ namespace PELRANOR.D3ORM.Common.Impl
         public int CountRows(ISpecificationWithParams<TEntity> specification)
         {
             var statement = (specification as ISpecification<TEntity>).CountRows();
-            var script = D3Specification.BuildSQL(statement, GenerateTableAlias: true, WithCommandParams: true, Retrieve.CommandParams(specification).ToArray());
+            var script = D3Specification.BuildSQL(statement, useSkipAndTakeFormat: true, debugMode: true, specification.Parameters);
 
             // Only the SkipTakeSql form of the built script is run. An empty string array is
             // passed as the parameter values.
@@ -357,12 +358,26 @@ namespace PELRANOR.D3ORM.Common.Impl
             var mapping = D3Context.EntityMappings[typeof(TEntity)];
             var script = D3Context.FindByIdQuery(mapping, id);
             // When no row has this id, the result is null.
-            return Connection.AggSelect<TEntity, TEntity>(D3Context, script: script).FirstOrDefault();
+            return Connection.AggSelect<TEntity, TEntity>(D3Context, null, null, script).FirstOrDefault();
         }
 
         public List<TResultDto> FindManyBy<TResultDto>(ISpecificationWithParams<TResultDto> specification, int? commandTimeout = null) where TResultDto : class, new()
         {
             return FindManyBy<TResultDto>(specification, countAllItems: false, out _, null, null, commandTimeout);
+        }
+
+        public List<TResultDto> FindManyBy<TResultDto>(ISpecificationWithParams<TResultDto> specification, bool countAllItems, out int? allItemsCount, int? skip, int? take, int? commandTimeout = null) where TResultDto : class, new()
+        {
+            // The total is counted as CountRows does, over all matching rows, not only the page.
+            allItemsCount = null;
+            if (countAllItems)
+            {
+                var countScript = D3Specification.BuildSQL((specification as ISpecification<TResultDto>).CountRows(), useSkipAndTakeFormat: true, debugMode: true, specification.Parameters);
+                allItemsCount = EntityPersistence.ExecuteScalarInt(Connection, countScript.SkipTakeSql, Array.Empty<string>());
+            }
+            // Only a paged query is built with its skip and take statement.
+            var script = D3Specification.BuildSQL(specification, useSkipAndTakeFormat: skip.HasValue, debugMode: true, specification.Parameters);
+            return Connection.AggSelect<TResultDto>(D3Context, script, skip, take, commandTimeout);
         }
 
         public List<TEntity> FindManyBy(ISpecificationWithParams<TEntity> specification, int? commandTimeout = null)
@@ -451,9 +466,9 @@ namespace PELRANOR.D3ORM.Common.Impl
 
         void ExecUpdateCommandInternal(TEntity entity, params Tuple<LambdaExpression, object?>[] valuesByProp)
         {
-            // Only changed columns plus the given property values go into the script. A null
-            // script means no statement is sent.
-            var updateSql = D3Context.GetUpdateScript(entity, onlyChanged: true, valuesByProp);
+            // Only the given property values go into the script, and they are set on the entity
+            // too. A null script means no statement is sent.
+            var updateSql = D3Context.GetUpdateScript(entity, setValues: true, valuesByProp);
             if (updateSql != null)
                 EntityPersistence.ExecuteNonQuery(Connection, updateSql, typeof(TEntity).Name, null);
         }

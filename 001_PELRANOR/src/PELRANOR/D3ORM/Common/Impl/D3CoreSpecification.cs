@@ -35,22 +35,22 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
         get => _dtoType;
         set
         {
-            if (InverseRootCollectionProperty is null ||
+            if (CollectionProperty is null ||
                 value is null ||
-                D3CommonHelpers.GetEntityType(InverseRootCollectionProperty) == value)
+                D3CommonHelpers.GetEntityType(CollectionProperty) == value)
             {
                 _dtoType = value;
                 return;
             }
 
-            var entityName = D3Context.GetEntityNameFromDTO(InverseRootCollectionProperty.Name) ??
-                             InverseRootCollectionProperty.Name;
+            var entityName = D3Context.GetEntityNameFromDTO(CollectionProperty.Name) ??
+                             CollectionProperty.Name;
             var prop = value.GetProperties().FirstOrDefault(x =>
                 (D3Context.GetEntityNameFromDTO(x.Name) ?? x.Name) == entityName);
             Type propType = prop is null ? null : D3CommonHelpers.GetEntityType(prop);
             if (propType is null)
-                throw ExceptionFactory.CreateTypeNameMismatchException(InverseRootCollectionProperty.DeclaringType,
-                    InverseRootCollectionProperty.Name);
+                throw ExceptionFactory.CreateTypeNameMismatchException(CollectionProperty.DeclaringType,
+                    CollectionProperty.Name);
             _dtoType = propType;
         }
     }
@@ -138,21 +138,21 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
     /// otherwise the collection's element type is preferred.
     /// </summary>
     internal Type ResolveType(bool svMode) => !svMode
-        ? (InverseRootCollectionProperty is null
+        ? (CollectionProperty is null
               ? null
-              : D3CommonHelpers.GetEntityType(InverseRootCollectionProperty)) ?? DtoType ?? EntityType
-        : InverseRootCollectionProperty?.DeclaringType ?? DtoType ?? (HasCrossColumns
+              : D3CommonHelpers.GetEntityType(CollectionProperty)) ?? DtoType ?? EntityType
+        : CollectionProperty?.DeclaringType ?? DtoType ?? (HasCrossColumns
             ? typeof(object)
             : EntityType);
 
-    internal override D3SQLAdapter BuildSQLStatementInner(bool cleanAfterBuild, bool forCount,
+    internal override D3SQLAdapter BuildSqlAdapter(bool cleanAfterBuild, bool forCount,
         IDictionary<int, object> parameters)
     {
         PreBuild();
         var sqlQuery = new D3SQLAdapter(this, parameters)
         {
-            InverseRootCollectionProperty = InverseRootCollectionProperty,
-            InverseRootDirectProperty = InverseRootDirectProperty,
+            InverseRootCollectionProperty = CollectionProperty,
+            InverseRootDirectProperty = IdProperty,
             SkipAndTakeColumns = RootAliasInfo.Details.Values,
             MainSqlColumns = ChildAliasInfo.Details.Values,
             RootBatch = RootAliasInfo.Details.Context,
@@ -600,7 +600,7 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
                 i => state.Details.Values.ElementAtOrDefault(i) ?? columnNames[i],
                 i => columnTypes[i],
                 ResolveType(false), ResolveType(true), HasCrossColumns, state.Details.Values,
-                InverseRootCollectionProperty, InverseRootDirectProperty);
+                CollectionProperty, IdProperty);
         }
         else
         {

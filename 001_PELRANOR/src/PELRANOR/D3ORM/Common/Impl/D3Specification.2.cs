@@ -52,70 +52,70 @@ namespace PELRANOR.D3ORM.Common.Impl
         }
 
         /// <summary>
-        /// Creates a new <see cref="D3Specification{TEntity}"/> with <see cref="Operator.NotIn"/> and applies it to the next logical operation
+        /// Creates a new <see cref="D3Specification{TEntity}"/> with <see cref="Operator.NOT_IN"/> and applies it to the next logical operation
         /// </summary>
         /// <param name="leftSideFilterProp">Left side expected filtered property</param>
         /// <param name="specification">Included <see cref="D3Specification{TEntity}"/> right side</param>
-        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.And"/></param>
+        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.AND"/></param>
         /// <param name="innerContextId">Set to positive value to append to that specific aggregate property</param>
         /// <returns>Same query (<see cref="D3Specification{TEntity}"/> with additional filter of NOT IN (subquery)</returns>
         public ISpecification<TEntity> NotIn(Expression<Func<TEntity, IComparable>> leftSideFilterProp, ISpecification specification
-            , LogicalOp appendWithOp = LogicalOp.And, int innerContextId = -1)
+            , LogicalOp appendWithOp = LogicalOp.AND, int innerContextId = -1)
         {
             // The final true argument is passed the same way by every ApplyJoin call in this
             // class.
-            return ApplyJoin(this, specification, Operator.NotIn, innerContextId
+            return ApplyJoin(this, specification, Operator.NOT_IN, innerContextId
                 , appendWithOp, leftSideFilterProp, true);
         }
 
         /// <summary>
-        /// Creates a new <see cref="D3Specification{TEntity}"/> with <see cref="Operator.NotIn"/> and applies it to the next logical operation
+        /// Creates a new <see cref="D3Specification{TEntity}"/> with <see cref="Operator.NOT_IN"/> and applies it to the next logical operation
         /// </summary>
         /// <param name="specification">Included <see cref="D3Specification{TEntity}"/> left side and right side</param>
-        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.And"/></param>
+        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.AND"/></param>
         /// <param name="innerContextId">Set to positive value to append to that specific child context</param>
         /// <returns>Same query (<see cref="D3Specification{TEntity}"/> with additional filter of NOT IN (subquery)</returns>
-        public ISpecification<TEntity> NotIn(ISpecification specification, LogicalOp appendWithOp = LogicalOp.And, int innerContextId = -1)
+        public ISpecification<TEntity> NotIn(ISpecification specification, LogicalOp appendWithOp = LogicalOp.AND, int innerContextId = -1)
         {
             // No left-side property is given, so both sides of the NOT IN are taken from the
             // included specification.
-            return ApplyJoin(this, specification, Operator.NotIn, innerContextId
+            return ApplyJoin(this, specification, Operator.NOT_IN, innerContextId
                 , appendWithOp, null, true);
         }
 
         /// <summary>
-        /// Creates a new <see cref="D3Specification{TEntity}"/> with <see cref="Operator.NotIn"/> and applies it to the next logical operation
+        /// Creates a new <see cref="D3Specification{TEntity}"/> with <see cref="Operator.NOT_IN"/> and applies it to the next logical operation
         /// </summary>
         /// <typeparam name="TChild">Child navigation property</typeparam>
         /// <typeparam name="TProp">Property datatype</typeparam>
         /// <param name="directParentNavigationProp">Direct parent of the included child</param>
         /// <param name="prop">property for filtering</param>
         /// <param name="array">array of values</param>
-        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.And"/></param>
+        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.AND"/></param>
         /// <returns>Same query (<see cref="D3Specification{TEntity}"/> with additional filter of NOT IN (value1, value2, ...)</returns>
         public ISpecification<TEntity> NotIn
             <TChild, TProp>(Expression<Func<TEntity, TChild>> directParentNavigationProp
             , Expression<Func<TChild, TProp>> prop
-            , TProp[] array, LogicalOp appendWithOp = LogicalOp.And)
+            , TProp[] array, LogicalOp appendWithOp = LogicalOp.AND)
             where TChild : class
         {
-            // NOT IN over literal values is expressed as ComparisonOp.NotEq together with the
+            // NOT IN over literal values is expressed as ComparisonOp.NOT_IN together with the
             // array and a final true argument. -1 is used as the inner context here.
-            return AddPropertySpecification(this, directParentNavigationProp, prop, ComparisonOp.NotEq, array, appendWithOp, -1, true);
+            return AddPropertySpecification(this, directParentNavigationProp, prop, ComparisonOp.NOT_IN, array, appendWithOp, -1, true);
         }
 
         /// <summary>
-        /// Creates a new <see cref="D3Specification{TEntity}"/> with <see cref="Operator.NotIn"/> and applies it to the next logical operation
+        /// Creates a new <see cref="D3Specification{TEntity}"/> with <see cref="Operator.NOT_IN"/> and applies it to the next logical operation
         /// </summary>
         /// <param name="prop">property for filtering</param>
         /// <param name="array">array of values</param>
-        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.And"/></param>
+        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.AND"/></param>
         /// <returns>Same query (<see cref="D3Specification{TEntity}"/> with additional filter of NOT IN (value1, value2, ...)</returns>
         public ISpecification<TEntity> NotIn
             <TProp>(Expression<Func<TEntity, TProp>> prop
-            , TProp[] array, LogicalOp appendWithOp = LogicalOp.And)
+            , TProp[] array, LogicalOp appendWithOp = LogicalOp.AND)
         {
-            return AddPropertySpecification(this, null, prop, ComparisonOp.NotEq, array, appendWithOp, -1, true);
+            return AddPropertySpecification(this, null, prop, ComparisonOp.NOT_IN, array, appendWithOp, -1, true);
         }
 
         /// <summary>
@@ -125,17 +125,17 @@ namespace PELRANOR.D3ORM.Common.Impl
         /// <param name="directParentNavigationProp">Direct parent of the included child</param>
         /// <param name="prop">property for filtering</param>
         /// <param name="placeholderIdx">placeholder int representation (pos)</param>
-        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.And"/></param>
+        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.AND"/></param>
         /// <returns>Same query (<see cref="D3Specification{TEntity}"/> with additional filter of NOT IN (value1, value2, ...)</returns>
         public ISpecification<TEntity> NotInFormat<TChild>(Expression<Func<TEntity, TChild>> directParentNavigationProp
             , Expression<Func<TChild, IComparable>> prop
             , int placeholderIdx
-            , LogicalOp appendWithOp = LogicalOp.And)
+            , LogicalOp appendWithOp = LogicalOp.AND)
             where TChild : class
         {
             // The placeholder variants pass a position instead of a value array, and false as the
             // final argument, which is where they differ from the literal-array overloads.
-            return AddPropertySpecification(this, directParentNavigationProp, prop, ComparisonOp.NotEq, placeholderIdx, appendWithOp, -1, false);
+            return AddPropertySpecification(this, directParentNavigationProp, prop, ComparisonOp.NOT_IN, placeholderIdx, appendWithOp, -1, false);
         }
 
         /// <summary>
@@ -143,13 +143,13 @@ namespace PELRANOR.D3ORM.Common.Impl
         /// </summary>
         /// <param name="prop">property for filtering</param>
         /// <param name="placeholderIdx">placeholder int representation (pos)</param>
-        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.And"/></param>
+        /// <param name="appendWithOp">Append result with operation / by default its <see cref="LogicalOp.AND"/></param>
         /// <returns>Same query (<see cref="D3Specification{TEntity}"/> with additional filter of NOT IN (value1, value2, ...)</returns>
         public ISpecification<TEntity> NotInFormat
             (Expression<Func<TEntity, IComparable>> prop
-            , int placeholderIdx, LogicalOp appendWithOp = LogicalOp.And)
+            , int placeholderIdx, LogicalOp appendWithOp = LogicalOp.AND)
         {
-            return AddPropertySpecification(this, null, prop, ComparisonOp.NotEq, placeholderIdx, appendWithOp, -1, false);
+            return AddPropertySpecification(this, null, prop, ComparisonOp.NOT_IN, placeholderIdx, appendWithOp, -1, false);
         }
 
         /// <summary>
@@ -161,7 +161,7 @@ namespace PELRANOR.D3ORM.Common.Impl
         {
             // OR passes no left-side property and no logical operator. innerContextId takes its
             // default of 0, not -1 as in NotIn.
-            return ApplyJoin(this, specification, Operator.Or, default, null, null, true);
+            return ApplyJoin(this, specification, Operator.OR, default, null, null, true);
         }
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             , params Expression<Func<TEntity, IComparable>>[] properties)
         {
             // The entity is summed over itself, so no parent navigation is passed.
-            return AddEntitySpecification<TEntity>(this, null, propertySortOrder, includeAllPropsByDefault, properties, ComputeType.Sum);
+            return AddComputedSpecification<TEntity>(this, null, propertySortOrder, includeAllPropsByDefault, properties, ComputeType.Sum);
         }
 
         /// <summary>
@@ -293,7 +293,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             {
                 // The union is built on a copy with a deep-copied Where part, so this instance is
                 // not modified by the union.
-                var specif = WithQueryPart(QueryPart.Where, true);
+                var specif = WithQueryPart(QueryPart.Filter, true);
 
                 // The appended specification is cloned as well, so later changes by the caller to
                 // the argument do not affect this union.
@@ -366,7 +366,7 @@ namespace PELRANOR.D3ORM.Common.Impl
         {
             // Only the Where part is deep-copied here. OrderBy and Select entries stay shared with
             // spec.
-            return ApplyQueryPart(spec, QueryPart.Where, removeAllJoinResultFilter ? 1 : 0);
+            return ApplyQueryPart(spec, QueryPart.Filter, removeAllJoinResultFilter ? 1 : 0);
         }
 
         internal D3Specification<TIn> CloneAs<TIn>(D3CoreSpecification spec, bool removeAllJoinResultFilter)
@@ -374,7 +374,7 @@ namespace PELRANOR.D3ORM.Common.Impl
         {
             // Works like CloneCore, but the result is typed for another entity. It returns null
             // when spec does not produce a D3Specification<TIn>.
-            return ApplyQueryPart(spec, QueryPart.Where, removeAllJoinResultFilter ? 1 : 0) as D3Specification<TIn>;
+            return ApplyQueryPart(spec, QueryPart.Filter, removeAllJoinResultFilter ? 1 : 0) as D3Specification<TIn>;
         }
 
         #endregion
@@ -433,7 +433,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             #endregion
 
             //Filter that part
-            if ((removePartFilter & QueryPart.Where) == QueryPart.Where)
+            if ((removePartFilter & QueryPart.Filter) == QueryPart.Filter)
             {
                 var aggregatedConextCloned = AggregateContexts;
 
@@ -479,7 +479,7 @@ namespace PELRANOR.D3ORM.Common.Impl
 
             // The OrderBy part follows the same rule as Where: a deep copy when its flag is set,
             // otherwise a shared reference.
-            if ((removePartFilter & QueryPart.OrderBy) == QueryPart.OrderBy)
+            if ((removePartFilter & QueryPart.Sort) == QueryPart.Sort)
             {
                 var orderByCloned = FilterEntries;
 

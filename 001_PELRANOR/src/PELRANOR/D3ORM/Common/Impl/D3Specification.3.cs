@@ -10,20 +10,20 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     {
         quickRead.PreBuilt2 = spec.PreBuilt2;
         quickRead.QueryPart = spec.QueryPart;
-        quickRead.UniqueContextId = spec.UniqueContextId;
+        quickRead.CollectionProperty = spec.CollectionProperty;
         quickRead.DtoType = spec.DtoType;
         quickRead.CountRowsOnly = spec.CountRowsOnly;
         quickRead.InnerContextId = spec.InnerContextId;
         quickRead.ChildSpecs = ChildSpecCopier.Copy(spec.ChildSpecs);
         quickRead.SQLCommandsCount = spec.SQLCommandsCount;
         quickRead.SelectIdPropOnly = spec.SelectIdPropOnly;
-        quickRead.ParentDependenciesFilter = spec.ParentDependenciesFilter;
+        quickRead.IdProperty = spec.IdProperty;
         quickRead.ParentPropToIncludeOnly = spec.ParentPropToIncludeOnly;
         // A new dictionary is built so that adding or removing keys on the copy leaves the source
         // alone; the lists inside are still shared with the source.
         quickRead.DepthIndexes = new Dictionary<int, List<int>>(spec.DepthIndexes);
         quickRead.EntityType = spec.EntityType;
-        quickRead.SelectPropsFilterDeep = spec.SelectPropsFilterDeep;
+        quickRead.RelationPath = spec.RelationPath;
         // Each entry is rekeyed and its value rebuilt, so the copy gets a new outer map instead of
         // sharing the source's one.
         quickRead.CrossColumnMap = spec.CrossColumnMap
@@ -76,6 +76,34 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         }
 
         throw ExceptionFactory.CreateInvalidException;
+    }
+
+    private static AggregateContext CloneAggregateContext(AggregateContext context)
+    {
+        // The mapping and the property description are shared; every value the builder changes
+        // on a context (keys, aliases, paths, join settings) is copied, so the clone can be
+        // changed without touching the source.
+        var clone = new AggregateContext
+        {
+            TreeKey = context.TreeKey,
+            ChildrenCount = context.ChildrenCount,
+            AliasLocalPath = context.AliasLocalPath,
+            CommandIndex = context.CommandIndex,
+            EntityMapping = context.EntityMapping,
+            JoinAlias = context.JoinAlias,
+            TableAlias = context.TableAlias,
+            Ignored = context.Ignored,
+            Property = context.Property,
+            JoinPrefix = context.JoinPrefix,
+            HasDuplicity = context.HasDuplicity,
+            SQLForceInnerJoin = context.SQLForceInnerJoin,
+            SQLForceLeftJoin = context.SQLForceLeftJoin,
+            PushDownInJoinContextUnsafe = context.PushDownInJoinContextUnsafe,
+            OneToManyReverseFkProp = context.OneToManyReverseFkProp
+        };
+        clone.SetOneToManyOverride(context.OneToMany);
+        clone.SetAllLocalPaths(context.EntityLocalPath, context.DtoLocalPath);
+        return clone;
     }
 
     private static ComputedItem CloneAggregateNode(ComputedItem item)
@@ -157,7 +185,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
             if (!StringComparer.IsMatch(state.Aggregate.TreeKey, StringResources.GetString(14342))
                 || UsedAliasLookup.Contains(spec.UsedAliases, state.Aggregate.TreeKey)
                 || FilterEntryLookup.Contains(spec.FilterEntries, state.Aggregate.TreeKey)
-                || spec.ChildAliasInfo.Clauses.Any(state.MatchesTreeKey))
+                || spec.ChildAliasInfo.Records.Values.Any(state.MatchesTreeKey))
             {
                 return queryParts;
             }
@@ -174,7 +202,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         // A full compile runs when the spec is not pre-built, or when it has more than one
         // cross-column entry and no root joins. Because && binds tighter than ||, those last two
         // tests form one group.
-        if (!PreBuiltInner || Counter.Count(CrossColumnMap) > ConstantData.GetInt(1) && EntryCounter.Count(RootAliasInfo.Joins) == 0)
+        if (!PreBuiltInner || Counter.Count(CrossColumnMap) > ConstantData.GetInt(1) && EntryCounter.Count(RootAliasInfo.Entries) == 0)
         {
             Compile(this);
         }
@@ -182,10 +210,10 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         {
             // Joins are collected only when none exist yet, so a second run does not add the same
             // joins again.
-            if (EntryCounter.Count(RootAliasInfo.Joins) == 0)
+            if (EntryCounter.Count(RootAliasInfo.Entries) == 0)
                 CollectJoins(RootAggregate, RootAliasInfo, null);
 
-            PrepareSelection();
+            _ExpandTables();
             ProcessAggregateRows();
         }
         else if ((int)QueryPart != ConstantData.GetInt(0))

@@ -39,7 +39,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         {
             string parentCondition;
 
-            if (context.TreeKey == RootTreeKey)
+            if (context.TreeKey == RelationPath)
             {
                 parentCondition = parentAlias + (char)ConstantData.GetInt(33) +
                                   ResolveDbColumn(ownerContext.TreeKey, clause, true, ownerContext.OneToManyReverseFkProp, false);
@@ -89,7 +89,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
             // there; the outer join condition needs that column to link the block back to its
             // owner.
             if (fkColumn != null && !aliases.ContainsKey(fkColumn))
-                AddColumnAlias(aliases, clause, null, context.OneToManyReverseFkProp, null, parent, 0);
+                _AddColumnAlias(aliases, clause, null, context.OneToManyReverseFkProp, null, parent, 0);
 
             AppendNestedJoins(session, parent, sb, clause, clause, childItems, aliases, true, null, stack);
 
@@ -153,6 +153,19 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         }
     }
 
+    private void AppendJoinCondition(StringBuilder sb, string alias, PatternClause root, PatternClause current,
+        Dictionary<string, string> aliases, int index, Stack<PatternClause> stack)
+    {
+        // Writes the column at index of the nested block's select list, read through the clause's
+        // alias. A column whose resolved name differs from its quoted name is labelled with it.
+        var column = aliases.ElementAt(index);
+
+        sb.Append(alias).Append((char)ConstantData.GetInt(33)).Append(column.Key);
+
+        if (column.Value != null && column.Value != column.Key)
+            sb.Append(StringResources.GetString(15997)).Append(column.Value);
+    }
+
     private string GetQuotedAlias(PatternClause clause, bool fromParent, bool quoted)
     {
         if (quoted)
@@ -212,12 +225,12 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
     private void AddPropertyPath(PatternClause clause, string propertyPath, HashSet<string> processed, AggregateContext context)
     {
-        AddPath(clause, null, propertyPath, processed, context, 0);
+        _AddColumnAliasIfPresent(clause, null, propertyPath, processed, context, 0);
     }
 
     private void AddRelatedPath(PatternClause clause, ContextBaseItem item, HashSet<string> processed, AggregateContext context)
     {
-        AddPath(clause, null, item.Property.Name, processed, context, 0);
+        _AddColumnAliasIfPresent(clause, null, item.Property.Name, processed, context, 0);
         EnsureColumnName(item.RelatedAggTreeKey, item);
     }
 
@@ -247,7 +260,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                 var entryContext = AggregateContexts[entry.Key];
 
                 CollectionExtensions2.AddOrUpdate(items, entryContext.TreeKey,
-                    CreateRelatedClause(ChildAliasInfo, related, entryContext, out alias, false), true);
+                    _AddJoinClause(ChildAliasInfo, related, entryContext, out alias, false), true);
 
                 found = true;
             }
@@ -257,7 +270,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     }
 
     private void ProcessPropertyGroups(SortedList<string, List<CrossColumnSpec>> groups,
-        Dictionary<string, Dictionary<PropertyInfo, HashSet<CrossColumnSpec>>> mappings, RelatedContextItem item,
+        Dictionary<string, Dictionary<PropertyInfo, HashSet<CrossColumnSpec>>> mappings, ContextBaseItem item,
         HashSet<string> processed)
     {
         // Collects the mappings of a related aggregate only once, and only when other groups exist

@@ -7,7 +7,7 @@ namespace PELRANOR.D3ORM.Common.Impl
     using System.Reflection;
     using System.Text;
     using Abstract;
-    using Extensions;
+    using PELRANOR.D3ORM.Common.Extensions;
     using Models;
 
     public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecification<TEntity> where TEntity : class
@@ -141,7 +141,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             // sides. The range form adds its own wrapping inside AppendCondition.
             if (isOuter)
             {
-                if ((dependency.LeftOp & CrossColumnOp.Between) != CrossColumnOp.Between)
+                if ((dependency.LeftOp & CrossColumnOp.CaseWhenThenElse) != CrossColumnOp.CaseWhenThenElse)
                 {
                     sbDependOn.Insert(0, StringResources.GetString(16089));
                     sbDependOn.Append(StringResources.GetString(16090));
@@ -150,7 +150,7 @@ namespace PELRANOR.D3ORM.Common.Impl
 
             // A closing wrapper is still owed only if the secondary op is not a range either. This
             // flag is passed by ref to the RightOp call, so that call can clear it.
-            isOuter &= (dependency.SecondaryOp & CrossColumnOp.Between) != CrossColumnOp.Between;
+            isOuter &= (dependency.SecondaryOp & CrossColumnOp.CaseWhenThenElse) != CrossColumnOp.CaseWhenThenElse;
 
             // The secondary conditions are wrapped only for non-outer dependencies. For outer ones
             // the flag set above handles the closing text instead.
@@ -192,49 +192,49 @@ namespace PELRANOR.D3ORM.Common.Impl
                 lengthIndex = 0;
             }
 
-            var isBetween = (op & CrossColumnOp.Between) == CrossColumnOp.Between;
-            var isIn = op == CrossColumnOp.In;
+            var isBetween = (op & CrossColumnOp.CaseWhenThenElse) == CrossColumnOp.CaseWhenThenElse;
+            var isIn = op == CrossColumnOp.Avg;
             if (isBetween)
             {
-                // Between is treated as a flag test, so any op value that carries the Between bits
+                // CaseWhenThenElse is treated as a flag test, so any op value that carries its bits
                 // takes this prefix.
                 sb.Insert(lengthIndex, StringResources.GetString(16124));
             }
 
             switch (op)
             {
-                case CrossColumnOp.Eq:
+                case CrossColumnOp.DiffOrNone:
                     sb.Append(StringResources.GetString(16115));
                     break;
-                case CrossColumnOp.In:
+                case CrossColumnOp.Avg:
                     sb.Insert(lengthIndex, StringResources.GetString(16111));
                     sb.Append(StringResources.GetString(16107));
                     break;
-                case CrossColumnOp.GreaterOrEq:
+                case CrossColumnOp.Sum:
                     sb.Append(StringResources.GetString(16107));
                     break;
-                case CrossColumnOp.LessOrEq:
+                case CrossColumnOp.Multiple:
                     sb.Append(StringResources.GetString(16103));
                     break;
-                case CrossColumnOp.NotLike:
+                case CrossColumnOp.Divide:
                     sb.Append(StringResources.GetString(16099));
                     break;
-                case CrossColumnOp.Like:
+                case CrossColumnOp.Modulo:
                     sb.Append(StringResources.GetString(16031));
                     break;
-                case CrossColumnOp.LessThan:
+                case CrossColumnOp.CaseWhenThenElseEquals:
                     sb.Append(StringResources.GetString(16021));
                     break;
-                case CrossColumnOp.GreaterThan:
+                case CrossColumnOp.CaseWhenThenElseGreaterThan:
                     sb.Append(StringResources.GetString(16017));
                     break;
-                case CrossColumnOp.NotEq:
+                case CrossColumnOp.CaseWhenThenElseGreaterThanOrEquals:
                     sb.Append(StringResources.GetString(16009));
                     break;
-                case CrossColumnOp.NotIn:
+                case CrossColumnOp.CaseWhenThenElseLessThan:
                     sb.Append(StringResources.GetString(16013));
                     break;
-                case CrossColumnOp.IsNull:
+                case CrossColumnOp.CaseWhenThenElseLessThanOrEquals:
                     sb.Append(StringResources.GetString(16004));
                     break;
                 default:
@@ -353,7 +353,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 var primaryKey = filter.tableMapping.EntityMapping.Props[filter.tableMapping.EntityMapping.PrimaryKeyPropName];
                 tableDependencies = new Dictionary<PropertyInfo, HashSet<CrossColumnSpec>>
                 {
-                    { primaryKey.PropertyInfo, new HashSet<CrossColumnSpec> { new CrossColumnSpec(primaryKey.PropertyInfo, ComputeType.None, true, true) } }
+                    { primaryKey.PropertyInfo, new HashSet<CrossColumnSpec> { new CrossColumnSpec(primaryKey.PropertyInfo, ComputeType.NONE, true, true) } }
                 };
 
                 if (first)
@@ -397,7 +397,7 @@ namespace PELRANOR.D3ORM.Common.Impl
 
             if (ReferenceEquals(state, _this.RootAliasInfo))
             {
-                if (spec.HasValue && spec.Value.Compute != ComputeType.None)
+                if (spec.HasValue && spec.Value.Compute != ComputeType.NONE)
                 {
                     return;
                 }

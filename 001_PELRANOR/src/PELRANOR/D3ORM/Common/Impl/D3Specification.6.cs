@@ -399,5 +399,127 @@ namespace PELRANOR.D3ORM.Common.Impl
             return true;
         }
 
+        /// <summary>
+        /// Copies the contexts below the joined specification's root under the given context, so
+        /// the whole joined branch exists in this specification. A child already present under the
+        /// same parent through the same property is reused instead of added again.
+        /// </summary>
+        private static void CtorInternalAltBranchCreateAggregate(
+            D3Specification<TEntity> specification,
+            D3CoreSpecification parentSpecification,
+            AggregateContext context,
+            int index,
+            bool registerContext,
+            bool hasDuplicity)
+        {
+            var branchContexts = new Dictionary<string, AggregateContext>();
+            branchContexts.Add(parentSpecification.RootAggregate.TreeKey, context);
+            foreach (var entry in parentSpecification.AggregateContexts)
+            {
+                if (entry.Value.ParentTreeKey == null
+                    || !branchContexts.TryGetValue(entry.Value.ParentTreeKey, out var parent))
+                {
+                    continue;
+                }
+
+                var existing = registerContext || entry.Value.Property.Property == null
+                    ? null
+                    : specification.AggregateContexts.Values.FirstOrDefault(x =>
+                        x.ParentTreeKey == parent.TreeKey && MatchesPropertyInfo(x, entry.Value.Property.Property));
+                if (existing != null)
+                {
+                    branchContexts.Add(entry.Key, existing);
+                    continue;
+                }
+
+                var branchContext = new AggregateContext()
+                {
+                    CommandIndex = parent.CommandIndex,
+                    EntityMapping = entry.Value.EntityMapping,
+                    TableAlias = parent.JoinAlias ?? string.Empty,
+                    TreeKey = specification.NextChildKeyFor(parent, entry.Value.OneToMany),
+                    Property = entry.Value.Property,
+                    HasDuplicity = hasDuplicity,
+                    SQLForceInnerJoin = entry.Value.SQLForceInnerJoin,
+                    SQLForceLeftJoin = entry.Value.SQLForceLeftJoin,
+                    PushDownInJoinContextUnsafe = entry.Value.PushDownInJoinContextUnsafe,
+                    OneToManyReverseFkProp = entry.Value.OneToManyReverseFkProp,
+                };
+                branchContext.SetAllLocalPaths(entry.Value.EntityLocalPath, null);
+                branchContexts.Add(entry.Key, branchContext);
+                specification.AggregateContexts.Add(branchContext.TreeKey, branchContext);
+                specification.AllocateAlias(branchContext);
+                specification.BuildLocalPath(branchContext, true);
+            }
+        }
+
+        /// <summary>
+        /// The included entity type, and whether it is included one-to-many.
+        /// </summary>
+        private class EntityTypeFilter
+        {
+            public bool IsOneToMany;
+            public D3Specification<TEntity> Specification;
+            public Type EntityType;
+
+            public bool IsEntityTypeMatch(KeyValuePair<string, AggregateContext> entry)
+            {
+                return entry.Value.Property.UnderlyingType == EntityType;
+            }
+        }
+
+        /// <summary>
+        /// One existing context; matches the foreign keys that link it with the included entity.
+        /// </summary>
+        private class ContextKeyFilter
+        {
+            public EntityTypeFilter Owner;
+            public KeyValuePair<string, AggregateContext> Entry;
+
+            public bool IsContextKeyMatch(KeyValuePair<string, string> foreignKey)
+            {
+                // One-to-many keys belong to the included entity and point at the context's type;
+                // other keys belong to the context's type and point at the included entity.
+                return foreignKey.Value == (Owner.IsOneToMany
+                    ? Entry.Value.Property.UnderlyingType.Name
+                    : Owner.EntityType.Name);
+            }
+        }
+
+        /// <summary>
+        /// One foreign key; matches the navigation property named by it.
+        /// </summary>
+        private class EntityNameFilter
+        {
+            public ContextKeyFilter Owner;
+            public KeyValuePair<string, string> ForeignKey;
+
+            public bool IsEntityNameMatch(PropertyInfo property)
+            {
+                return property.PropertyType == Owner.Owner.EntityType
+                    && property.Name == Owner.Owner.Specification.D3Context.TryGetEntityNameFromIdProp(ForeignKey.Key);
+            }
+        }
+
+        private class WildcardPatternFilter
+        {
+            public Regex Pattern;
+
+            public bool MatchesWildcardPattern(PropertyInfo property)
+            {
+                return Pattern.IsMatch(property.Name);
+            }
+        }
+
+        private class SecondaryPatternFilter
+        {
+            public Regex Pattern;
+
+            public bool MatchesSecondaryPattern(PropertyInfo property)
+            {
+                return Pattern.IsMatch(property.Name);
+            }
+        }
+
     }
 }

@@ -5,6 +5,7 @@ using System.Linq.Expressions;
 using System.Reflection;
 using PELRANOR.D3ORM.Common.Abstract;
 using PELRANOR.D3ORM.Common.Impl.Models;
+using PELRANOR.D3ORM.Common.Models;
 #pragma warning disable CS8618 // 属性或字段必须为非 null。请考虑添加 "required" 修饰符，或者声明为可以为 null。
 
 namespace PELRANOR.D3ORM.Common.Impl;
@@ -159,7 +160,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			switch (op)
 			{
 				case 0:
-					op = LogicalOp.And;
+					op = LogicalOp.AND;
 					break;
 			}
 
@@ -177,7 +178,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				OperatorCondition rootKey = new OperatorCondition { Position = Math.Max(0, aggIdx) };//start
 
 				rootKey.Index = f ? (int?)value : null;
-				rootKey.Op = comparisonOp;
+				rootKey.Op = (Operator)comparisonOp;
 				rootKey.RelatedAggTreeKey = aggCtx?.TreeKey ?? String.Empty;
 				rootKey.Property = property;
 				// When f is true the value is wrapped in single quotes and also stored as Index;
@@ -462,6 +463,40 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 																		 flag,
 																		 keySelectors,
 																		 computeType);
+		}
+
+		/// <summary>
+		/// True for an entry at the root of the filter tree, one with no parent key.
+		/// </summary>
+		private static bool IsWildcardMiddle(KeyValuePair<string, AggregateDescriptor> entry)
+		{
+			return string.IsNullOrWhiteSpace(entry.Value.ParentTreeKey);
+		}
+
+		/// <summary>
+		/// Adds one computed column of computeType for each selected property, under the given
+		/// parent navigation property, or under the root entity when it is null.
+		/// </summary>
+		internal static ISpecification<TEntity> AddComputedSpecification<T1>(D3Specification<TEntity> specification,
+																			  PropertyInfo? parentProperty,
+																			  int? position,
+																			  bool flag,
+																			  Expression<Func<T1, IComparable>>[] keySelectors,
+																			  ComputeType computeType)
+		{
+			List<CrossColumnSpec> computations = new();
+
+			foreach (Expression<Func<T1, IComparable>> keySelector in keySelectors)
+			{
+				PropertyInfo? property = CollectionExtensions2.GetPropertyInfo(keySelector);
+
+				if (property is null)
+					throw ExceptionFactory.CreateExpressionException(keySelector, "");
+
+				computations.Add(new CrossColumnSpec(property, computeType, true, false));
+			}
+
+			return D3Specification<TEntity>.BuildOrdered<T1>(specification, parentProperty, position, flag, computations);
 		}
 
 		internal static ISpecification<TEntity> AddSelectorSpecification<T0, T1>(D3Specification<TEntity> specification,

@@ -16,7 +16,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         PropertyInfo modProperty, int? level,
         bool isInitialized, List<CrossColumnSpec> byStatement)
     {
-        var newBuilder = builder.WithQueryPart(QueryPart.OrderBy, false);
+        var newBuilder = builder.WithQueryPart(QueryPart.Sort, false);
         var localOrdered = new SortedList<uint, List<ComputedItem>>();
         string? relatedTreekey = null;
         if (modProperty != null)
@@ -105,7 +105,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         var clr = self as D3Specification<TEntity>;
         if (clr == null) throw ExceptionFactory.CreateNotSupportedException(builder.GetType());
 
-        clr = clr.WithQueryPart(QueryPart.WhereStatement, false);
+        clr = clr.WithQueryPart(QueryPart.Filter, false);
         var newBuilder = new D3Specification<T0>(clr, typeof(T0));
         var keymapping = new Dictionary<PropertyInfo, PropertyInfo?>();
         if (projectionBetweenMainandDependentEntities.Length > 0)
@@ -123,16 +123,16 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         // A dependent specification reached through a parent navigation compares the parent
         // aggregate's property type with the resolved navigation type; otherwise the two DTO types
         // are compared directly.
-        if (newBuilder.NavigationProperty == null && newBuilder.ParentNavigationProperty != null &&
-            newBuilder.ParentNavigationKey != null)
+        if (newBuilder.IdProperty == null && newBuilder.CollectionProperty != null &&
+            newBuilder.RelationPath != null)
         {
             var navigationType = D3CommonHelpers.ResolveNavigationType(clr.D3Context,
-                newBuilder.ParentNavigationProperty.DeclaringType!, newBuilder.EntityType, newBuilder.DtoType,
+                newBuilder.CollectionProperty.DeclaringType!, newBuilder.EntityType, newBuilder.DtoType,
                 out var message);
             if (navigationType == null)
                 throw ExceptionFactory.CreateTypeNameException(typeof(T0), message);
             CollectRelatedProperties(newBuilder, keymapping,
-                newBuilder.AggregateContexts[newBuilder.ParentNavigationKey].Property.UnderlyingType,
+                newBuilder.AggregateContexts[newBuilder.RelationPath].Property.UnderlyingType,
                 navigationType, new HashSet<Type>());
         }
         else
@@ -151,22 +151,48 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                     p.Name == primaryKeyPropName || p.Name == clr.RootAggregate.EntityMapping.PrimaryKeyProp.Name))
                 throw ExceptionFactory.CreateTypePairMismatchException(newBuilder.DtoType, newBuilder.EntityType);
 
-        if (newBuilder.ParentNavigationProperty != null)
+        if (newBuilder.CollectionProperty != null)
         {
             // The parent navigation property must have a mapping in the new type, or creation
             // fails; the child navigation property is replaced only when a mapping exists.
-            if (newBuilder.PropertyMap.TryGetValue(newBuilder.ParentNavigationProperty, out var mappedParent))
-                newBuilder.ParentNavigationProperty = mappedParent;
+            if (newBuilder.PropertyMap.TryGetValue(newBuilder.CollectionProperty, out var mappedParent))
+                newBuilder.CollectionProperty = mappedParent;
             else
-                throw ExceptionFactory.CreateFourTypeException(newBuilder.ParentNavigationProperty.Name,
-                    newBuilder.ParentNavigationProperty.DeclaringType!, newBuilder.EntityType, newBuilder.DtoType);
+                throw ExceptionFactory.CreateFourTypeException(newBuilder.CollectionProperty.Name,
+                    newBuilder.CollectionProperty.DeclaringType!, newBuilder.EntityType, newBuilder.DtoType);
 
-            if (newBuilder.NavigationProperty != null &&
-                newBuilder.PropertyMap.TryGetValue(newBuilder.NavigationProperty, out var mappedNavigation))
-                newBuilder.NavigationProperty = mappedNavigation;
+            if (newBuilder.IdProperty != null &&
+                newBuilder.PropertyMap.TryGetValue(newBuilder.IdProperty, out var mappedNavigation))
+                newBuilder.IdProperty = mappedNavigation;
         }
 
         return newBuilder;
+    }
+
+    /// <summary>
+    /// Gives each aggregate context the DTO path that its navigation property maps to, so that
+    /// column aliases can be rewritten from entity paths to DTO paths. An override takes precedence
+    /// over the property map; a context whose property maps to nothing keeps no DTO path.
+    /// </summary>
+    private static void ApplyPropertyMappings(D3CoreSpecification newBuilder,
+        Dictionary<PropertyInfo, PropertyInfo>? overrides)
+    {
+        foreach (var context in newBuilder.AggregateContexts.Values)
+        {
+            // The root has no navigation property; its path is the DTO type itself.
+            if (context.ParentTreeKey == null)
+            {
+                context.SetAllLocalPaths(null, newBuilder.DtoType?.Name);
+                continue;
+            }
+
+            var property = context.Property?.Property;
+            if (property == null) continue;
+            PropertyInfo? mapped = null;
+            if (overrides == null || !overrides.TryGetValue(property, out mapped))
+                newBuilder.PropertyMap.TryGetValue(property, out mapped);
+            context.SetAllLocalPaths(null, mapped?.Name);
+        }
     }
 
     internal static void CollectRelatedProperties(D3CoreSpecification newBuilder,
@@ -232,7 +258,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                         : p.Name == expectedName);
             }
 
-            InjectMapping(newBuilder, dictCol, mainp, np, usedpropssecondary);
+            TryGetNavigationPath(newBuilder, dictCol, mainp, np, usedpropssecondary);
             if (!isCellType)
             {
                 if (np == null)
@@ -252,7 +278,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         // they still appear in the map.
         foreach (var item in props2)
             if (!usedpropssecondary.Contains(item))
-                InjectMapping(newBuilder, dictCol, item, item, null);
+                TryGetNavigationPath(newBuilder, dictCol, item, item, null);
     }
 
     public override ISpecification<T> HelperCreateNew<T>(ID3Context d3Context, bool forceInnerJoin = false,

@@ -25,7 +25,7 @@ partial class D3Specification<TEntity>
         }
 
         //include
-        if (op is Operator.LeftJoin or Operator.InnerJoin)
+        if (op is Operator.IN or Operator.NOT_IN)
         {
             // Include joins run with no aggregate specification set. Caches are reset only when an
             // inner specification was already pre-built, because the new inner specification added
@@ -37,7 +37,7 @@ partial class D3Specification<TEntity>
                 self.ResetCachesB();
             }
 
-            if (!self.D3Context.EntityMappings.TryGetValue(by.GetInternalType(), out var entityMapping))
+            if (!self.D3Context.EntityMappings.TryGetValue(by.EntityType, out var entityMapping))
             {
                 throw ExceptionFactory.CreateTypeNotFoundException(selfNullable.EntityType);
             }
@@ -46,10 +46,10 @@ partial class D3Specification<TEntity>
 
             // By default the join compares on the primary key of the joined type. A selector in
             // `selectChild` can replace it.
-            var primaryKeyPropInfo = by.GetInternalType().GetProperty(entityMapping.PrimaryKeyPropName);
+            var primaryKeyPropInfo = by.EntityType.GetProperty(entityMapping.PrimaryKeyPropName);
             if (primaryKeyPropInfo == null)
             {
-                throw ExceptionFactory.CreateTypeInvalidException(by.GetInternalType());
+                throw ExceptionFactory.CreateTypeInvalidException(by.EntityType);
             }
 
             if (selectChild != null)
@@ -69,17 +69,17 @@ partial class D3Specification<TEntity>
                         // first, then case-insensitively. If neither matches, the name must be an
                         // entity id property, and the root aggregate's primary key is used in its
                         // place.
-                        primaryKeyPropInfo = by.GetInternalType().GetProperty(selectedProp.Name);
+                        primaryKeyPropInfo = by.EntityType.GetProperty(selectedProp.Name);
                         if (primaryKeyPropInfo == null)
                         {
-                            primaryKeyPropInfo = by.GetInternalType().GetProperties()
+                            primaryKeyPropInfo = by.EntityType.GetProperties()
                                 .FirstOrDefault(x => x.Name.Equals(selectedProp.Name, StringComparison.OrdinalIgnoreCase));
 
                             if (primaryKeyPropInfo == null)
                             {
                                 if (!self.D3Context.IsEntityIdProp(selectedProp.Name))
                                 {
-                                    throw ExceptionFactory.CreateTypePairException(selectedProp.Name, self.EntityType, by.GetInternalType());
+                                    throw ExceptionFactory.CreateTypePairException(selectedProp.Name, self.EntityType, by.EntityType);
                                 }
 
                                 primaryKeyPropInfo = selfNullable.RootAggregate.EntityMapping.PrimaryKeyProp;
@@ -123,7 +123,7 @@ partial class D3Specification<TEntity>
                     return self;
                 }
 
-                throw ExceptionFactory.CreateTypeUnsupportedException(by.GetInternalType());
+                throw ExceptionFactory.CreateTypeUnsupportedException(by.EntityType);
             }
 
             // The joined specification is cloned and its aggregates are re-prefixed. This keeps
@@ -154,7 +154,7 @@ partial class D3Specification<TEntity>
 
                 foreach (var item3 in anotherSpecificationAsSelf.FilterEntries)
                 {
-                    item3.ExpressionId = id;
+                    item3.Value.ExpressionId = id;
                 }
 
                 anotherSpecificationAsSelf.InnerContextId = id;
@@ -163,7 +163,7 @@ partial class D3Specification<TEntity>
                 // target and as an inner specification.
                 anotherSpecificationAsSelf.PreBuild();
 
-                AddComparisonSpecification(self, null, singlePropertyIsValidForComparingItem, op, anotherSpecificationAsSelf, logicalOp ?? LogicalOp.And, self.InnerContextId, false, null, null);
+                AddComparisonSpecification(self, null, singlePropertyIsValidForComparingItem, (ComparisonOp)op, anotherSpecificationAsSelf, logicalOp ?? LogicalOp.AND, self.InnerContextId, false, null, null);
                 self.AddInnerSpecification(anotherSpecificationAsSelf);
             }
 
@@ -178,7 +178,7 @@ partial class D3Specification<TEntity>
         // same entity type.
         if (!selfNullable.HasAggregates && !requestForInclusion)
         {
-            contexts = self.AggregateContexts.Values.Where(x => x.EntityMapping.EntityType == selfNullable.EntityType).ToHashSet();
+            contexts = self.AggregateContexts.Values.Where(x => x.EntityMapping.Entity == selfNullable.EntityType.Name).ToHashSet();
 
             if (contexts != null && contexts.Count > 0)
             {
@@ -186,12 +186,12 @@ partial class D3Specification<TEntity>
 
                 if (selfNullable.FilterEntries.Count > 0)
                 {
-                    queryPart |= QueryPart.Where;
+                    queryPart |= QueryPart.Filter;
                 }
 
                 if (selfNullable.OrderedGroups.Count > 0)
                 {
-                    queryPart |= QueryPart.OrderBy;
+                    queryPart |= QueryPart.Sort;
                 }
 
                 bool mergeAsInner;
@@ -277,7 +277,7 @@ partial class D3Specification<TEntity>
 
                 // A joined parent property declared on the joined entity type fixes the single
                 // candidate context and skips the search.
-                if (self.JoinedParentProperty != null && self.JoinedParentProperty.DeclaringType == selfNullable.EntityType)
+                if (self.IdProperty != null && self.IdProperty.DeclaringType == selfNullable.EntityType)
                 {
                     candidateContexts = new List<AggregateContext>();
                     candidateContexts.Add(self.AggregateContexts[StringResources.GetString(12619)]);
@@ -287,7 +287,7 @@ partial class D3Specification<TEntity>
                     candidateContexts = null;
                 }
 
-                if (candidateContexts != null || self.TryGetJoinContexts(ref selfNullable, tryAgain, out candidateContexts, out secondaryContexts))
+                if (candidateContexts != null || self.TryGetNavPropsRecursively(ref selfNullable, tryAgain, out candidateContexts, out secondaryContexts))
                 {
                     // Secondary contexts are preferred when the search returned them, or when it
                     // returned null. A non-empty secondary list replaces the candidates.
@@ -335,7 +335,7 @@ partial class D3Specification<TEntity>
                                 self.BuildLocalPath(joinContext, true);
                             }
 
-                            JoinAggregateContext(self, selfNullable, joinContext, i, useSecondary, joinContexts.Count > 1);
+                            CtorInternalSetShortNNames(self, selfNullable, joinContext, i, useSecondary, joinContexts.Count > 1);
                         }
 
                         self.CreateWhereCheckAndExpressions(selfNullable, op, contexts);
@@ -356,14 +356,14 @@ partial class D3Specification<TEntity>
                         return self;
                     }
 
-                    var aggregateTypeNames = self.AggregateContexts.Values.Select(x => x.EntityMapping.EntityType.Name).ToArray();
+                    var aggregateTypeNames = self.AggregateContexts.Values.Select(x => x.EntityMapping.Entity).ToArray();
 
                     if (selfNullable.ParentPropToIncludeOnly != null)
                     {
                         throw ExceptionFactory.CreateMemberListException(selfNullable.ParentPropToIncludeOnly.DeclaringType!, aggregateTypeNames, selfNullable.ParentPropToIncludeOnly.Name);
                     }
 
-                    throw ExceptionFactory.CreateTypeMessageException(aggregateTypeNames, by.GetInternalType());
+                    throw ExceptionFactory.CreateTypeMessageException(aggregateTypeNames, by.EntityType);
                 }
 
                 tryAgain = true;
@@ -380,5 +380,114 @@ partial class D3Specification<TEntity>
         }
 
         return self;
+    }
+
+    /// <summary>
+    /// Appends the filter of the joined specification to this one as one group, joined to the
+    /// existing filter by the logical operator that op stands for. Each condition is re-pointed
+    /// from its context in the joined specification to the matching context here: the joined root
+    /// goes to the first join context, other contexts are found by type and alias path. Without
+    /// collected contexts, every context of the joined root's type is a join context.
+    /// </summary>
+    private void CreateWhereCheckAndExpressions(D3CoreSpecification specification, Operator op, HashSet<AggregateContext>? contexts)
+    {
+        if (specification.FilterEntries.Count == 0)
+        {
+            return;
+        }
+
+        var joinContexts = contexts != null && contexts.Count > 0
+            ? contexts.ToList()
+            : AggregateContexts.Values.Where(x => HasSameUnderlyingType(x, specification.RootAggregate, null)).ToList();
+        var paths = joinContexts
+            .Select(x => string.IsNullOrEmpty(x.JoinAlias) ? string.Empty : x.JoinAlias + (char)ConstantData.GetInt(33))
+            .ToList();
+
+        var group = new LogicalNode
+        {
+            Operation = NegateLogicalOp((LogicalOp)op),
+            Level = 1,
+            TreeKey = FormatTreeKeySuffix(FilterEntries.Count(IsWildcardMiddle), null)
+        };
+        FilterEntries.Add(group.TreeKey, group);
+
+        var rootKey = 0;
+        var stack = new Stack<(LogicalNode current, LogicalNode pop)>();
+        foreach (var entry in specification.FilterEntries)
+        {
+            // Each entry is cloned and re-keyed below the group, keeping its own operator.
+            var item = BuildSpecificationTree(entry.Value, ref rootKey, stack, group, null);
+
+            if (item is OperatorCondition condition
+                && joinContexts.Count > 0
+                && specification.AggregateContexts.TryGetValue(condition.RelatedAggTreeKey ?? string.Empty, out var joinedContext))
+            {
+                var context = joinedContext.ParentTreeKey == null
+                    ? joinContexts[0]
+                    : AggregateContexts.Values.FirstOrDefault(x => MatchesAggregatePath(x, joinedContext, paths, string.Empty));
+
+                if (context != null)
+                {
+                    condition.RelatedAggTreeKey = context.TreeKey;
+                }
+            }
+
+            FilterEntries.Add(item.TreeKey, item);
+        }
+    }
+
+    /// <summary>
+    /// Copies the computed columns and the ordering that the joined specification keeps under its
+    /// root key to the given tree key of self. The joined specification is left unchanged, so it
+    /// can be copied to several contexts in turn.
+    /// </summary>
+    private static void UpdateExprByNameAdvanced(D3Specification<TEntity> self, D3CoreSpecification specification, string treeKey, string rootKey)
+    {
+        if (specification.CrossColumnMap.TryGetValue(rootKey, out var expressions))
+        {
+            foreach (var expression in expressions)
+            {
+                foreach (var spec in expression.Value)
+                {
+                    CollectionExtensions2.AddNestedEntry(self.CrossColumnMap, treeKey, expression.Key, spec, true, false);
+                }
+            }
+        }
+
+        var ordered = new SortedList<uint, List<ComputedItem>>();
+        foreach (var group in specification.OrderedGroups)
+        {
+            foreach (var item in group.Value)
+            {
+                if (item.RelatedAggTreeKey != rootKey)
+                {
+                    continue;
+                }
+
+                var clone = CloneAggregateNode(item);
+                clone.RelatedAggTreeKey = treeKey;
+                CollectionExtensions2.AddToListDictionary(ordered, group.Key, clone, false);
+            }
+        }
+
+        if (ordered.Count > 0)
+        {
+            self.MergeAggregateLists(self.OrderedGroups, ordered);
+        }
+    }
+
+    /// <summary>
+    /// Adds the property mappings of the joined specification that self does not have yet; a
+    /// mapping self already has is kept.
+    /// </summary>
+    private static void AddNewEntityFKTreeKeys(D3Specification<TEntity> self, Dictionary<PropertyInfo, PropertyInfo> propertyMap)
+    {
+        foreach (var mapping in propertyMap)
+        {
+            if (!self.PropertyMap.ContainsKey(mapping.Key))
+            {
+                self.PropertyMap.Add(mapping.Key, mapping.Value);
+            }
+        }
     }
 }

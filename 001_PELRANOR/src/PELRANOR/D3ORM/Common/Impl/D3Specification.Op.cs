@@ -32,7 +32,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                     _this.QueryPart = (PELRANOR.D3ORM.Common.Models.QueryPart)ConstantData.GetInt(0);
                 }
                 _this.PrepareSelect();
-                _this.CompleteSelect();
+                _this._ExpandTables();
                 // Aggregate rows are processed only for the outermost context. Inner contexts,
                 // which have a nonzero id, leave this to their parent.
                 if (_this.InnerContextId == 0)
@@ -109,7 +109,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                         keyProperties.Add(context.EntityMapping.Props[context.EntityMapping.PrimaryKeyPropName].PropertyInfo);
                     }
                 }
-                _this.SelectAllProperties(hasCrossColumnOps, keyProperties, computedProps, collector.AddComputation, treeRegex);
+                _this._AddParentsHierarchy(hasCrossColumnOps, keyProperties, computedProps, collector.AddComputation, treeRegex);
             }
             #endregion
 
@@ -221,7 +221,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 if (patternClauses.ContainsKey(context.TreeKey))
                 {
                     var clause = patternClauses[context.TreeKey];
-                    _this.ApplyPatternClause(_this.ChildAliasInfo, clause.JoinContext, clause.EntityContext, clause);
+                    _this._AddTableIfNotExists(_this.ChildAliasInfo, clause.JoinContext, clause.EntityContext, clause);
                     patternClauses.Remove(context.TreeKey);
                 }
             }
@@ -236,14 +236,14 @@ namespace PELRANOR.D3ORM.Common.Impl
             // them; the child selection is written without entries.
             var entries = new List<D3CoreSpecification.ValueMixer>();
             foreach (var context in _this.AggregateContexts.Values)
-                entries.Add(_this.CreateContextEntry(_this.RootAliasInfo, context, null));
+                entries.Add(_this._CreateAliasFilter(_this.RootAliasInfo, context, null));
 
             _this.ResolveAggregates(_this.RootAliasInfo);
             _this.ResolveAggregates(_this.ChildAliasInfo);
             // TreeFilters must be set before the selections are written.
             _this.TreeFilters = collector.OrderedComputations;
-            _this.WriteSelection(_this.ChildAliasInfo, null);
-            _this.WriteSelection(_this.RootAliasInfo, entries);
+            _this._BuildJoinClauses(_this.ChildAliasInfo, null);
+            _this._BuildJoinClauses(_this.RootAliasInfo, entries);
 
             if (_this.InnerContextId == 0)
                 _this.ProcessAggregateRows();
@@ -280,7 +280,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 return;
             }
 
-            SelectAllProperties(ConstantData.GetInt(0) != 0, new HashSet<PropertyInfo>(), new HashSet<PropertyInfo>(), processor.Process, null);
+            _AddParentsHierarchy(ConstantData.GetInt(0) != 0, new HashSet<PropertyInfo>(), new HashSet<PropertyInfo>(), processor.Process, null);
             ResolveAggregates(RootAliasInfo);
             ResolveAggregates(ChildAliasInfo);
         }
@@ -304,7 +304,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             // Count-only and id-only modes select no context properties, but the given states are
             // still cleared and resolved.
             if (!CountRowsOnly && SelectIdPropOnly == null)
-                SelectContextProperties(context, new(), ConstantData.GetInt(0) != 0, new HashSet<PropertyInfo>(), new HashSet<PropertyInfo>(), processor.Process, null);
+                _AddOrInsertParents(context, new(), ConstantData.GetInt(0) != 0, new HashSet<PropertyInfo>(), new HashSet<PropertyInfo>(), processor.Process, null);
 
             if (processor.First != null)
                 ResolveAggregates(processor.First);
@@ -336,6 +336,73 @@ namespace PELRANOR.D3ORM.Common.Impl
                 ProcessPropertyBinding(_this, childState, column, aliasedProperty, context, mapping.PropertyInfo, counter, null);
         }
         #endregion
+
+        #region # private void AddRootKey(...
+        /// <summary>
+        /// Registers the primary key column of the root context in both session states.
+        /// </summary>
+        private void AddRootKey(AggregateContext context, string aliasName)
+        {
+            var primaryKey = D3Context.GetDbNameQuoted(context.EntityMapping.PrimaryKeyPropName);
+            RegisterAggregate(RootAliasInfo, aliasName + (char)ConstantData.GetInt(33) + primaryKey, null, context, null, null);
+            RegisterAggregate(ChildAliasInfo, aliasName + (char)ConstantData.GetInt(33) + primaryKey, null, context, null, null);
+        }
+        #endregion
+
+        /// <summary>
+        /// The computations gathered by Compile; AddComputation adds a plain column for a selected
+        /// property not computed yet.
+        /// </summary>
+        private class ComputeCollector
+        {
+            public Dictionary<string, Dictionary<PropertyInfo, HashSet<CrossColumnSpec>>> ComputedByKey;
+            public HashSet<PropertyInfo> ProcessedProperties;
+            public SortedList<string, List<CrossColumnSpec>> OrderedComputations;
+
+            public void AddComputation(string alias, AggregateContext context, PropertyMapping mapping)
+            {
+                if (mapping.PropertyInfo == null || !ProcessedProperties.Add(mapping.PropertyInfo))
+                    return;
+
+                if (!OrderedComputations.TryGetValue(context.TreeKey, out var computations))
+                {
+                    computations = new List<CrossColumnSpec>();
+                    OrderedComputations.Add(context.TreeKey, computations);
+                }
+                computations.Add(new CrossColumnSpec(mapping.PropertyInfo, ComputeType.NONE, true, false));
+            }
+        }
+
+        /// <summary>
+        /// Appends each selected column to both session states of the specification.
+        /// </summary>
+        private class IndexedProcessor
+        {
+            public D3Specification<TEntity> Specification;
+            public int Index;
+
+            public void Process(string alias, AggregateContext context, PropertyMapping mapping)
+            {
+                AppendCondition(Specification, context, Specification.RootAliasInfo, Specification.ChildAliasInfo, ref Index, alias, mapping);
+            }
+        }
+
+        /// <summary>
+        /// Appends each selected column to the two given session states, either of which may be
+        /// null.
+        /// </summary>
+        private class ArgumentProcessor
+        {
+            public SessionState First;
+            public SessionState Second;
+            public D3Specification<TEntity> Specification;
+            public int Position;
+
+            public void Process(string alias, AggregateContext context, PropertyMapping mapping)
+            {
+                AppendCondition(Specification, context, First, Second, ref Position, alias, mapping);
+            }
+        }
     }
     #endregion
 }

@@ -81,7 +81,7 @@ public partial class D3Specification<TEntity>
           // tree filters.
           command.TreeKey = string.Concat(StringResources.GetString(12639), prevFi.Label, StringResources.GetString(12633));
 
-          prevFi.IsHidden = !this.TreeFilters.Contains(prevFi.RelatedAggTreeKey)
+          prevFi.IsHidden = !this.TreeFilters.ContainsKey(prevFi.RelatedAggTreeKey)
             || this.AliasToId.Keys.Any(command.MatchesTreeKey);
         }
         else
@@ -117,8 +117,8 @@ public partial class D3Specification<TEntity>
     {
       // Include paths force the common table expression part on, switching only when the flag is
       // not already set.
-      if ((d3Spec.QueryPart & QueryPart.CommonTableExpression) != QueryPart.CommonTableExpression)
-        d3Spec = d3Spec.WithQueryPart(QueryPart.CommonTableExpression, false);
+      if ((d3Spec.QueryPart & QueryPart.Filter) != QueryPart.Filter)
+        d3Spec = d3Spec.WithQueryPart(QueryPart.Filter, false);
 
       foreach (var d3VirtualField in propertyPaths)
       {
@@ -155,8 +155,8 @@ public partial class D3Specification<TEntity>
 
     if (d3Spec != null)
     {
-      if ((d3Spec.QueryPart & QueryPart.CommonTableExpression) != QueryPart.CommonTableExpression)
-        d3Spec = d3Spec.WithQueryPart(QueryPart.CommonTableExpression, false);
+      if ((d3Spec.QueryPart & QueryPart.Filter) != QueryPart.Filter)
+        d3Spec = d3Spec.WithQueryPart(QueryPart.Filter, false);
 
       foreach (var d3VirtualLambdaExpression in propertyPaths)
       {
@@ -246,7 +246,7 @@ public partial class D3Specification<TEntity>
     // switched again.
     if (!d3Spec.CountRowsOnly)
     {
-      d3Spec = d3Spec.WithQueryPart(QueryPart.CommonTableExpression, false);
+      d3Spec = d3Spec.WithQueryPart(QueryPart.Filter, false);
       d3Spec.CountRowsOnly = true;
     }
 
@@ -277,10 +277,10 @@ public partial class D3Specification<TEntity>
   {
     // Switches when the inner flag is set or the part differs, then assigns PreBuilt explicitly so
     // the part is exactly PreBuilt.
-    if (spec.PreBuiltInner || spec.QueryPart != QueryPart.PreBuilt)
+    if (spec.PreBuiltInner || spec.QueryPart != QueryPart.PrebuildClone)
     {
-      spec = spec.WithQueryPart(QueryPart.PreBuilt, false);
-      spec.QueryPart = QueryPart.PreBuilt;
+      spec = spec.WithQueryPart(QueryPart.PrebuildClone, false);
+      spec.QueryPart = QueryPart.PrebuildClone;
     }
 
     // Pending changes are applied only for inner pre-built specifications.

@@ -11,7 +11,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     where TEntity : class
 {
     #region Properties, constructors, low-level utilities
-    private readonly Random random;
+    private readonly Random random = new();
 
     private Random RandomSource => random;
 
@@ -27,6 +27,31 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     public  D3Specification(ID3Context D3Context
                           ) : this(D3Context, 
                                    false, false) {}
+
+    /// <summary>
+    /// Creates a specification bound to the given D3-ORM context, with the root aggregate of
+    /// <typeparamref name="TEntity"/> registered under the root tree key.
+    /// </summary>
+    /// <param name="D3Context">D3-ORM Context instance</param>
+    /// <param name="forceInnerJoin">Forces an inner join for the root aggregate</param>
+    /// <param name="forceLeftJoin">Forces a left join for the root aggregate</param>
+    public  D3Specification(ID3Context D3Context,
+                            bool forceInnerJoin, bool forceLeftJoin) : base((D3BaseContext)D3Context)
+    {
+        EntityType = typeof(TEntity);
+        AddAggregates(forceInnerJoin, forceLeftJoin);
+    }
+
+    /// <summary>
+    /// Creates an empty specification of the same kind for <paramref name="EntityType"/>; used by
+    /// CreateDtoInstance before the state of the source specification is copied in.
+    /// </summary>
+    public  D3Specification(ID3Context D3Context, Type EntityType,
+                            bool forceInnerJoin, bool forceLeftJoin) : this(D3Context,
+                                   forceInnerJoin, forceLeftJoin)
+    {
+        this.EntityType = EntityType;
+    }
 
 
 
@@ -58,12 +83,12 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         CrossColumnMap         = D3CoreSpecification.CrossColumnMap;
         UsedAliases            = D3CoreSpecification.UsedAliases;
         TreeFilters            = D3CoreSpecification.TreeFilters;
-        AggregateFuncs         = D3CoreSpecification.AggregateFuncs;
+        CollectionProperty     = D3CoreSpecification.CollectionProperty;
         EntityType             = D3CoreSpecification.EntityType;
         HasCrossColumnOps      = D3CoreSpecification.HasCrossColumnOps;
         CountRowsOnly          = D3CoreSpecification.CountRowsOnly;
-        QueryFilters           = D3CoreSpecification.QueryFilters;
-        SQLQueryHints          = D3CoreSpecification.SQLQueryHints;
+        IdProperty             = D3CoreSpecification.IdProperty;
+        RelationPath           = D3CoreSpecification.RelationPath;
         PreBuilt2              = D3CoreSpecification.PreBuilt2;
         ThrowExceptionIfEmptyFilter   = D3CoreSpecification.ThrowExceptionIfEmptyFilter;
         IsNested               = D3CoreSpecification.IsNested;
@@ -104,7 +129,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     public ISpecification<TEntity> And(ISpecification specification)
     => ApplyJoin(this, 
                  specification, 
-                 Common.Models.Operator.UnsetToImplictDefaultAnd, 
+                 Common.Models.Operator.AND, 
                  0, null, null, false);
     
 
@@ -139,11 +164,11 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     public ISpecification<TEntity> Avg(int? propertySortOrder                             = default, 
                                        bool includeAllPropsByDefault                      = false, 
                                        params Expression<Func<TEntity, IComparable>>[] properties)
-    => Aggregate<TEntity>(this, 
+    => AddComputedSpecification<TEntity>(this, 
                  null, 
                  propertySortOrder, 
                  includeAllPropsByDefault, 
-                 properties, ComputeType.AVG);
+                 properties, ComputeType.Avg);
 
 
 
@@ -169,7 +194,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                       parentProp, 
                       propertySortOrder, 
                       includeAllPropsByDefault, 
-                      properties, ComputeType.AVG);
+                      properties, ComputeType.Avg);
 
 
 
@@ -195,7 +220,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                       parentProp, 
                       propertySortOrder, 
                       includeAllPropsByDefault, 
-                      properties, ComputeType.AVG);
+                      properties, ComputeType.Avg);
 
 
     /// <summary>
@@ -205,7 +230,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     public ISpecification<TEntity> Compare<TChild, TProp>(Expression<Func<TEntity, TChild>> directParentNavigationProp,
                                                           Expression<Func<TChild, TProp>>   prop,
                                                           ComparisonOp op,
-                                                          TProp value, LogicalOp appendWithOp         = LogicalOp.AndOp, int innerContextId = -1
+                                                          TProp value, LogicalOp appendWithOp         = LogicalOp.AND, int innerContextId = -1
                                                           ) where TChild : class
     => AddPropertySpecification(this, directParentNavigationProp, prop, op,                    value, appendWithOp, innerContextId, false);
 
@@ -216,7 +241,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     /// <returns></returns>
     public ISpecification<TEntity> Compare<TProp>(Expression<Func<TEntity, TProp>> prop,  
                                                    ComparisonOp op,
-                                                   TProp value, LogicalOp appendWithOp = LogicalOp.AndOp, int innerContextId = -1)
+                                                   TProp value, LogicalOp appendWithOp = LogicalOp.AND, int innerContextId = -1)
     => AddPropertySpecification(this, null, prop, op,                    value, appendWithOp, innerContextId, false);
 
 
@@ -230,7 +255,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                                                           Expression<Func<TChild, IComparable>> prop,
                                                           ComparisonOp op,
                                                           int placeholderIdx,
-                                                          LogicalOp appendWithOp = LogicalOp.AndOp) where TChild : class
+                                                          LogicalOp appendWithOp = LogicalOp.AND) where TChild : class
     {
         // The placeholder index goes through the value slot as an int, so the SQL format
         // placeholder is stored where a compared value would go. Format variants always pass -1 as
@@ -248,7 +273,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     public ISpecification<TEntity> CompareFormat(Expression<Func<TEntity, IComparable>> prop,
                                                         ComparisonOp op,
                                                         int placeholderIdx,
-                                                        LogicalOp appendWithOp = LogicalOp.AndOp) 
+                                                        LogicalOp appendWithOp = LogicalOp.AND) 
     => AddPropertySpecification(this, null, prop, op, placeholderIdx, appendWithOp, -1, false);
 
 
@@ -279,10 +304,10 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     public ISpecification<TEntity> Count(int? propertySortOrder                              = default, 
                                        bool includeAllPropsByDefault                         = false,
                                        params Expression<Func<TEntity, IComparable>>[] properties)
-    => Aggregate<TEntity>(this, null, 
+    => AddComputedSpecification<TEntity>(this, null, 
                           propertySortOrder, 
                           includeAllPropsByDefault, 
-                          properties, ComputeType.COUNT);
+                          properties, ComputeType.Count);
 
 
 
@@ -308,7 +333,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                       parentProp, 
                       propertySortOrder, 
                       includeAllPropsByDefault, 
-                      properties, ComputeType.COUNT);
+                      properties, ComputeType.Count);
 
 
 
@@ -334,7 +359,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                       parentProp, 
                       propertySortOrder, 
                       includeAllPropsByDefault, 
-                      properties, ComputeType.COUNT);
+                      properties, ComputeType.Count);
 
 
 
@@ -572,11 +597,11 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     /// <param name="appendWithOp"></param>
     public ISpecification<TEntity> In(Expression<Func<TEntity, IComparable>> leftSideFilterProp,
                                        ISpecification specification, 
-                                       LogicalOp appendWithOp = LogicalOp.AndOp, int innerContextId = -1)
+                                       LogicalOp appendWithOp = LogicalOp.AND, int innerContextId = -1)
     {
         // The left-side property becomes the column tested against the sub-specification's result.
         // The trailing false matches every other call in this class.
-        return ApplyJoin(this, specification, Common.Models.Operator.In, 
+        return ApplyJoin(this, specification, Common.Models.Operator.IN, 
                          innerContextId, appendWithOp, 
                          leftSideFilterProp, false);
     }
@@ -588,11 +613,11 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     /// <param name="specification"></param>
     /// <param name="appendWithOp"></param>
     public ISpecification<TEntity> In(ISpecification specification, 
-                                      LogicalOp appendWithOp = LogicalOp.AndOp, int innerContextId = -1)
+                                      LogicalOp appendWithOp = LogicalOp.AND, int innerContextId = -1)
     {
         // A null left side leaves the filtered column unnamed; what gets compared is left to
         // ApplyJoin.
-        return ApplyJoin(this, specification, Common.Models.Operator.In, 
+        return ApplyJoin(this, specification, Common.Models.Operator.IN, 
                          innerContextId, appendWithOp, 
                          null, false);
     }
@@ -605,12 +630,12 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     /// <param name="appendWithOp"></param>
     public ISpecification<TEntity> In<TChild, TProp>(Expression<Func<TEntity, TChild>> directParentNavigationProp,
                                                        Expression<Func<TChild, TProp>> prop, TProp[] array,
-                                                       LogicalOp appendWithOp = LogicalOp.AndOp) where TChild : class
+                                                       LogicalOp appendWithOp = LogicalOp.AND) where TChild : class
     {
-        // The array is passed as the compared value with ComparisonOp.In. The inner context id is
+        // The array is passed as the compared value with ComparisonOp.IN. The inner context id is
         // fixed at -1, so this overload takes no caller-supplied context.
         return AddPropertySpecification(this, directParentNavigationProp, prop,
-                                        ComparisonOp.In, array, appendWithOp, -1, false);
+                                        ComparisonOp.IN, array, appendWithOp, -1, false);
     }
 
 
@@ -621,12 +646,12 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     /// <param name="appendWithOp"></param>
     public ISpecification<TEntity> In<TProp>(Expression<Func<TEntity, TProp>> prop, 
                                              TProp[] array,
-                                             LogicalOp appendWithOp = LogicalOp.AndOp)
+                                             LogicalOp appendWithOp = LogicalOp.AND)
     {
         // This is the same as the navigation overload but with a null navigation property, so prop
         // is read directly from TEntity.
         return AddPropertySpecification(this, null, prop,
-                                        ComparisonOp.In, array, appendWithOp, -1, false);
+                                        ComparisonOp.IN, array, appendWithOp, -1, false);
     }
 
 
@@ -638,12 +663,12 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     /// <returns></returns>
     public ISpecification<TEntity> InFormat<TChild>(Expression<Func<TEntity, TChild>> directParentNavigationProp,
                                                     Expression<Func<TChild, IComparable>> prop, int placeholderIdx, 
-                                                    LogicalOp appendWithOp           = LogicalOp.AndOp) where TChild : class
+                                                    LogicalOp appendWithOp           = LogicalOp.AND) where TChild : class
     {
         // The placeholder index replaces the value list, so the IN list is supplied later through
         // the SQL format rather than stored as an array here.
         return AddPropertySpecification(this, directParentNavigationProp, prop,
-                                        ComparisonOp.In, placeholderIdx, appendWithOp, -1, false);
+                                        ComparisonOp.IN, placeholderIdx, appendWithOp, -1, false);
     }
 
     /// <summary>
@@ -653,12 +678,12 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     /// <param name="placeholderIdx"></param>
     /// <returns></returns>
     public ISpecification<TEntity> InFormat(Expression<Func<TEntity, IComparable>> prop, int placeholderIdx,
-                                            LogicalOp appendWithOp           = LogicalOp.AndOp)
+                                            LogicalOp appendWithOp           = LogicalOp.AND)
     {
         // This is the root-entity form of InFormat; the null navigation property means prop
         // belongs to TEntity.
         return AddPropertySpecification(this, null, prop,
-                                        ComparisonOp.In, placeholderIdx, appendWithOp, -1, false); 
+                                        ComparisonOp.IN, placeholderIdx, appendWithOp, -1, false); 
     }
     
 
@@ -679,11 +704,11 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     public ISpecification<TEntity> Min(int? propertySortOrder                              = default, 
                                        bool includeAllPropsByDefault                         = false,
                                        params Expression<Func<TEntity, IComparable>>[] properties)
-    => Aggregate<TEntity>(this, 
+    => AddComputedSpecification<TEntity>(this, 
                  null, 
                  propertySortOrder, 
                  includeAllPropsByDefault, 
-                 properties, ComputeType.MIN);
+                 properties, ComputeType.Min);
 
 
     /// <summary>
@@ -708,7 +733,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                       parentProp, 
                       propertySortOrder, 
                       includeAllPropsByDefault, 
-                      properties, ComputeType.MIN);
+                      properties, ComputeType.Min);
 
     /// <summary>
     /// Add custom mathematical computation
@@ -732,7 +757,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                       parentProp, 
                       propertySortOrder, 
                       includeAllPropsByDefault, 
-                      properties, ComputeType.MIN);
+                      properties, ComputeType.Min);
 
 
 
@@ -753,11 +778,11 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     public ISpecification<TEntity> Max(int? propertySortOrder                              = default, 
                                        bool includeAllPropsByDefault                         = false,
                                        params Expression<Func<TEntity, IComparable>>[] properties)
-    => Aggregate<TEntity>(this, 
+    => AddComputedSpecification<TEntity>(this, 
                  null, 
                  propertySortOrder, 
                  includeAllPropsByDefault, 
-                 properties, ComputeType.MAX);
+                 properties, ComputeType.Max);
 
 
 
@@ -783,6 +808,6 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                       parentProp, 
                       propertySortOrder, 
                       includeAllPropsByDefault, 
-                      properties, ComputeType.MAX);
+                      properties, ComputeType.Max);
     #endregion
 }

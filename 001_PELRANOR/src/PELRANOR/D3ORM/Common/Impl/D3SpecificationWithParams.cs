@@ -121,12 +121,12 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
         return InnerSpecification.AvgChild(parentProp, propertySortOrder, includeAllPropsByDefault, properties);
     }
 
-    public ISpecification<TEntity> Compare<TChild, TProp>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, TProp>> prop, ComparisonOp op, TProp value, LogicalOp appendWithOp = LogicalOp.NoAppend, int innerContextId = -1) where TChild : class
+    public ISpecification<TEntity> Compare<TChild, TProp>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, TProp>> prop, ComparisonOp op, TProp value, LogicalOp appendWithOp = LogicalOp.NONE, int innerContextId = -1) where TChild : class
     {
         return InnerSpecification.Compare(directParentNavigationProp, prop, op, value, appendWithOp, innerContextId);
     }
 
-    public ISpecification<TEntity> Compare<TProp>(Expression<Func<TEntity, TProp>> prop, ComparisonOp op, TProp value, LogicalOp appendWithOp = LogicalOp.NoAppend, int innerContextId = -1)
+    public ISpecification<TEntity> Compare<TProp>(Expression<Func<TEntity, TProp>> prop, ComparisonOp op, TProp value, LogicalOp appendWithOp = LogicalOp.NONE, int innerContextId = -1)
     {
         return InnerSpecification.Compare(prop, op, value, appendWithOp, innerContextId);
     }
@@ -135,7 +135,7 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// placeholderIdx refers to a slot that is filled at build time. BuildSQL fills it from
     /// Parameters, looked up by that int key.
     /// </summary>
-    public ISpecification<TEntity> CompareFormat<TChild>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, IComparable>> prop, ComparisonOp op, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NoAppend) where TChild : class
+    public ISpecification<TEntity> CompareFormat<TChild>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, IComparable>> prop, ComparisonOp op, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NONE) where TChild : class
     {
         return InnerSpecification.CompareFormat(directParentNavigationProp, prop, op, placeholderIdx, appendWithOp);
     }
@@ -144,7 +144,7 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// Same placeholder rule as the navigation overload above: the index must match a key in the
     /// dictionary used when building.
     /// </summary>
-    public ISpecification<TEntity> CompareFormat(Expression<Func<TEntity, IComparable>> prop, ComparisonOp op, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NoAppend)
+    public ISpecification<TEntity> CompareFormat(Expression<Func<TEntity, IComparable>> prop, ComparisonOp op, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NONE)
     {
         return InnerSpecification.CompareFormat(prop, op, placeholderIdx, appendWithOp);
     }
@@ -174,7 +174,7 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// here without also changing the call would silently pass values into the wrong slots, because
     /// many of them share the same type.
     /// </summary>
-    public ISpecification<TEntity> CustomAggFunc(string operationCustomName, ComputeType computedResultProjection, Expression<Func<TEntity, IComparable>> prop1, CrossColumnOp? op1 = null, Expression<Func<TEntity, IComparable>> prop2 = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ElseResult = null, CrossColumnOp op2 = CrossColumnOp.N, bool placeParentheses = false, Expression<Func<TEntity, IComparable>> prop3 = null, CrossColumnOp op3 = CrossColumnOp.N, Expression<Func<TEntity, IComparable>> prop4 = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ElseResult = null, CrossColumnOp constantOp = CrossColumnOp.N, IComparable constantOrPlaceholder = null, int? propertySortOrder = null, bool includeAllPropsByDefault = false)
+    public ISpecification<TEntity> CustomAggFunc(string operationCustomName, ComputeType computedResultProjection, Expression<Func<TEntity, IComparable>> prop1, CrossColumnOp? op1 = null, Expression<Func<TEntity, IComparable>> prop2 = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ElseResult = null, CrossColumnOp op2 = CrossColumnOp.DiffOrNone, bool placeParentheses = false, Expression<Func<TEntity, IComparable>> prop3 = null, CrossColumnOp op3 = CrossColumnOp.DiffOrNone, Expression<Func<TEntity, IComparable>> prop4 = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ElseResult = null, CrossColumnOp constantOp = CrossColumnOp.DiffOrNone, IComparable constantOrPlaceholder = null, int? propertySortOrder = null, bool includeAllPropsByDefault = false)
     {
         return InnerSpecification.CustomAggFunc(operationCustomName, computedResultProjection, prop1, op1, prop2, caseWhen1or2ThenResult, caseWhen1or2ElseResult, op2, placeParentheses, prop3, op3, prop4, caseWhen3or4ThenResult, caseWhen3or4ElseResult, constantOp, constantOrPlaceholder, propertySortOrder, includeAllPropsByDefault);
     }
@@ -183,7 +183,7 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// Forwarded argument by argument. Keep this list in the same order as the parameter list,
     /// since adjacent arguments share types and a swap still compiles.
     /// </summary>
-    public ISpecification<TEntity> CustomChildAggFunc<TParent, TChild>(Expression<Func<TParent, TChild>> parentProp, string operationCustomName, ComputeType computedResultProjection, Expression<Func<TEntity, IComparable>> prop1, CrossColumnOp? op1 = null, Expression<Func<TEntity, IComparable>> prop2 = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ElseResult = null, CrossColumnOp op2 = CrossColumnOp.N, bool placeParentheses = false, Expression<Func<TEntity, IComparable>> prop3 = null, CrossColumnOp op3 = CrossColumnOp.N, Expression<Func<TEntity, IComparable>> prop4 = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ElseResult = null, CrossColumnOp constantOp = CrossColumnOp.N, IComparable constantOrPlaceholder = null, int? propertySortOrder = null, bool includeAllPropsByDefault = false) where TParent : class where TChild : class
+    public ISpecification<TEntity> CustomChildAggFunc<TParent, TChild>(Expression<Func<TParent, TChild>> parentProp, string operationCustomName, ComputeType computedResultProjection, Expression<Func<TEntity, IComparable>> prop1, CrossColumnOp? op1 = null, Expression<Func<TEntity, IComparable>> prop2 = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ElseResult = null, CrossColumnOp op2 = CrossColumnOp.DiffOrNone, bool placeParentheses = false, Expression<Func<TEntity, IComparable>> prop3 = null, CrossColumnOp op3 = CrossColumnOp.DiffOrNone, Expression<Func<TEntity, IComparable>> prop4 = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ElseResult = null, CrossColumnOp constantOp = CrossColumnOp.DiffOrNone, IComparable constantOrPlaceholder = null, int? propertySortOrder = null, bool includeAllPropsByDefault = false) where TParent : class where TChild : class
     {
         return InnerSpecification.CustomChildAggFunc(parentProp, operationCustomName, computedResultProjection, prop1, op1, prop2, caseWhen1or2ThenResult, caseWhen1or2ElseResult, op2, placeParentheses, prop3, op3, prop4, caseWhen3or4ThenResult, caseWhen3or4ElseResult, constantOp, constantOrPlaceholder, propertySortOrder, includeAllPropsByDefault);
     }
@@ -191,7 +191,7 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// <summary>
     /// Same as the single-child overload, but parentProp points to a collection navigation.
     /// </summary>
-    public ISpecification<TEntity> CustomChildAggFunc<TParent, TChild>(Expression<Func<TParent, IEnumerable<TChild>>> parentProp, string operationCustomName, ComputeType computedResultProjection, Expression<Func<TEntity, IComparable>> prop1, CrossColumnOp? op1 = null, Expression<Func<TEntity, IComparable>> prop2 = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ElseResult = null, CrossColumnOp op2 = CrossColumnOp.N, bool placeParentheses = false, Expression<Func<TEntity, IComparable>> prop3 = null, CrossColumnOp op3 = CrossColumnOp.N, Expression<Func<TEntity, IComparable>> prop4 = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ElseResult = null, CrossColumnOp constantOp = CrossColumnOp.N, IComparable constantOrPlaceholder = null, int? propertySortOrder = null, bool includeAllPropsByDefault = false) where TParent : class where TChild : class
+    public ISpecification<TEntity> CustomChildAggFunc<TParent, TChild>(Expression<Func<TParent, IEnumerable<TChild>>> parentProp, string operationCustomName, ComputeType computedResultProjection, Expression<Func<TEntity, IComparable>> prop1, CrossColumnOp? op1 = null, Expression<Func<TEntity, IComparable>> prop2 = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen1or2ElseResult = null, CrossColumnOp op2 = CrossColumnOp.DiffOrNone, bool placeParentheses = false, Expression<Func<TEntity, IComparable>> prop3 = null, CrossColumnOp op3 = CrossColumnOp.DiffOrNone, Expression<Func<TEntity, IComparable>> prop4 = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ThenResult = null, Expression<Func<TEntity, IComparable>> caseWhen3or4ElseResult = null, CrossColumnOp constantOp = CrossColumnOp.DiffOrNone, IComparable constantOrPlaceholder = null, int? propertySortOrder = null, bool includeAllPropsByDefault = false) where TParent : class where TChild : class
     {
         return InnerSpecification.CustomChildAggFunc(parentProp, operationCustomName, computedResultProjection, prop1, op1, prop2, caseWhen1or2ThenResult, caseWhen1or2ElseResult, op2, placeParentheses, prop3, op3, prop4, caseWhen3or4ThenResult, caseWhen3or4ElseResult, constantOp, constantOrPlaceholder, propertySortOrder, includeAllPropsByDefault);
     }
@@ -201,17 +201,17 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
         return InnerSpecification.ExcludeSelectPropMasks(excludePropNamePatterns);
     }
 
-    public ISpecification<TEntity> In(Expression<Func<TEntity, IComparable>> directIdefProp, ISpecification specification, LogicalOp appendWithOp = LogicalOp.NoAppend, int innerContextId = -1)
+    public ISpecification<TEntity> In(Expression<Func<TEntity, IComparable>> directIdefProp, ISpecification specification, LogicalOp appendWithOp = LogicalOp.NONE, int innerContextId = -1)
     {
         return InnerSpecification.In(directIdefProp, specification, appendWithOp, innerContextId);
     }
 
-    public ISpecification<TEntity> In(ISpecification specification, LogicalOp appendWithOp = LogicalOp.NoAppend, int innerContextId = -1)
+    public ISpecification<TEntity> In(ISpecification specification, LogicalOp appendWithOp = LogicalOp.NONE, int innerContextId = -1)
     {
         return InnerSpecification.In(specification, appendWithOp, innerContextId);
     }
 
-    public ISpecification<TEntity> In<TChild, TProp>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, TProp>> prop, TProp[] array, LogicalOp appendWithOp = LogicalOp.NoAppend) where TChild : class
+    public ISpecification<TEntity> In<TChild, TProp>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, TProp>> prop, TProp[] array, LogicalOp appendWithOp = LogicalOp.NONE) where TChild : class
     {
         return InnerSpecification.In(directParentNavigationProp, prop, array, appendWithOp);
     }
@@ -234,7 +234,7 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// The array for this IN is taken from the parameter slot placeholderIdx when building, not at
     /// the time of this call.
     /// </summary>
-    public ISpecification<TEntity> InFormat<TChild>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, IComparable>> prop, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NoAppend) where TChild : class
+    public ISpecification<TEntity> InFormat<TChild>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, IComparable>> prop, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NONE) where TChild : class
     {
         return InnerSpecification.InFormat(directParentNavigationProp, prop, placeholderIdx, appendWithOp);
     }
@@ -243,7 +243,7 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// Same placeholder rule: placeholderIdx must be a key present in the parameters used at build
     /// time.
     /// </summary>
-    public ISpecification<TEntity> InFormat(Expression<Func<TEntity, IComparable>> prop, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NoAppend)
+    public ISpecification<TEntity> InFormat(Expression<Func<TEntity, IComparable>> prop, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NONE)
     {
         return InnerSpecification.InFormat(prop, placeholderIdx, appendWithOp);
     }
@@ -283,17 +283,17 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
         return InnerSpecification.Not();
     }
 
-    public ISpecification<TEntity> NotIn(Expression<Func<TEntity, IComparable>> directIdefProp, ISpecification specification, LogicalOp appendWithOp = LogicalOp.NoAppend, int innerContextId = -1)
+    public ISpecification<TEntity> NotIn(Expression<Func<TEntity, IComparable>> directIdefProp, ISpecification specification, LogicalOp appendWithOp = LogicalOp.NONE, int innerContextId = -1)
     {
         return InnerSpecification.NotIn(directIdefProp, specification, appendWithOp, innerContextId);
     }
 
-    public ISpecification<TEntity> NotIn(ISpecification specification, LogicalOp appendWithOp = LogicalOp.NoAppend, int innerContextId = -1)
+    public ISpecification<TEntity> NotIn(ISpecification specification, LogicalOp appendWithOp = LogicalOp.NONE, int innerContextId = -1)
     {
         return InnerSpecification.NotIn(specification, appendWithOp, innerContextId);
     }
 
-    public ISpecification<TEntity> NotIn<TChild, TProp>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, TProp>> prop, TProp[] array, LogicalOp appendWithOp = LogicalOp.NoAppend) where TChild : class
+    public ISpecification<TEntity> NotIn<TChild, TProp>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, TProp>> prop, TProp[] array, LogicalOp appendWithOp = LogicalOp.NONE) where TChild : class
     {
         return InnerSpecification.NotIn(directParentNavigationProp, prop, array, appendWithOp);
     }
@@ -309,12 +309,12 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// <summary>
     /// The excluded set is read from the parameter slot placeholderIdx at build time.
     /// </summary>
-    public ISpecification<TEntity> NotInFormat<TChild>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, IComparable>> prop, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NoAppend) where TChild : class
+    public ISpecification<TEntity> NotInFormat<TChild>(Expression<Func<TEntity, TChild>> directParentNavigationProp, Expression<Func<TChild, IComparable>> prop, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NONE) where TChild : class
     {
         return InnerSpecification.NotInFormat(directParentNavigationProp, prop, placeholderIdx, appendWithOp);
     }
 
-    public ISpecification<TEntity> NotInFormat(Expression<Func<TEntity, IComparable>> prop, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NoAppend)
+    public ISpecification<TEntity> NotInFormat(Expression<Func<TEntity, IComparable>> prop, int placeholderIdx, LogicalOp appendWithOp = LogicalOp.NONE)
     {
         return InnerSpecification.NotInFormat(prop, placeholderIdx, appendWithOp);
     }
@@ -405,7 +405,7 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// </summary>
     public string BuildSQL(bool useSkipAndTake, bool minimized)
     {
-        return InnerSpecification.BuildSQLAdapter(useSkipAndTake, minimized, Parameters).FullSQL;
+        return InnerSpecification.BuildSqlAdapter(useSkipAndTake, minimized, Parameters).FullSQL;
     }
 
     /// <summary>
@@ -413,9 +413,9 @@ public class D3SpecificationWithParams<TEntity> : D3SpecificationWithParams,
     /// used in its place entirely, so the two dictionaries are never merged. An empty but non-null
     /// dictionary therefore means no parameters, not the stored ones.
     /// </summary>
-    internal override D3SQLAdapter BuildSQLAdapter(bool useSkipAndTake, bool minimized, IDictionary<int, object> parameters)
+    internal override D3SQLAdapter BuildSqlAdapter(bool useSkipAndTake, bool minimized, IDictionary<int, object> parameters)
     {
-        return InnerSpecification.BuildSQLAdapter(useSkipAndTake, minimized, parameters ?? Parameters);
+        return InnerSpecification.BuildSqlAdapter(useSkipAndTake, minimized, parameters ?? Parameters);
     }
 
     /// <summary>

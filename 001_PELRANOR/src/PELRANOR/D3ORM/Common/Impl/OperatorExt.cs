@@ -1,3 +1,4 @@
+using PELRANOR.D3ORM.Common.Impl.Models;
 using PELRANOR.D3ORM.Common.Models;
 
 namespace PELRANOR.D3ORM.Common.Impl;
@@ -43,21 +44,37 @@ public static class OperatorExt
         }
     }
     /// <summary>
-    /// Depends on enum declaration order: every operator declared between TREE_START and TREE_END
-    /// counts, so reordering the enum changes the result.
+    /// Depends on the enum values: every operator from Bitwise_AND_INCLUDED to
+    /// Bitwise_AND_EXCLUDED_REVERSE counts, so renumbering the enum changes the result.
     /// </summary>
-    internal static bool IsRangeExcluded(this Operator op) => op >= Operator.TREE_START && op <= Operator.TREE_END;
+    internal static bool IsRangeExcluded(this Operator op) => op >= Operator.Bitwise_AND_INCLUDED && op <= Operator.Bitwise_AND_EXCLUDED_REVERSE;
     /// <summary>
-    /// Also depends on enum order, since only operators declared before RANGE_START can qualify.
+    /// Also depends on the enum values, since only operators below Bitwise_AND_INCLUDED_REVERSE can qualify.
     /// </summary>
-    internal static bool IsInclusive(this Operator op) => !op.IsRangeExcluded() && op < Operator.RANGE_START;
-    internal static bool IsNullTest(this Operator op) => op == Operator.CONTAINS || op == Operator.NOT_CONTAINS;
+    internal static bool IsInclusive(this Operator op) => !op.IsRangeExcluded() && op < Operator.Bitwise_AND_INCLUDED_REVERSE;
+    internal static bool IsNullTest(this Operator op) => op == Operator.Bitwise_AND_EXCLUDED || op == Operator.Bitwise_OR_INCLUDED;
     internal static bool IsNotNullTest(this Operator op) => op == Operator.AND || op == Operator.OR;
 
     internal static Operator GetOperatorFromNode(this AggregateDescriptor treeKeyInfo)
     {
-        // Yields the descriptor's operator only when its tree key starts with "TREE_END"; any
-        // other key gives NONE.
-        return treeKeyInfo.TreeKey.StartsWith(nameof(Operator.TREE_END)) ? treeKeyInfo.Op : Operator.NONE;
+        // Yields the descriptor's operator only when its tree key starts with
+        // "Bitwise_AND_EXCLUDED_REVERSE"; any other key gives NONE.
+        return treeKeyInfo.TreeKey.StartsWith(nameof(Operator.Bitwise_AND_EXCLUDED_REVERSE)) ? treeKeyInfo.Op : Operator.NONE;
     }
+}
+
+/// <summary>
+/// Escapes text written into SQL the way the builder escapes its paths: a single quote is doubled.
+/// </summary>
+internal static class Escaper
+{
+    internal static string Escape(string value) => value.Replace("'", "''");
+}
+
+/// <summary>
+/// Joins SQL parts into one text, in the given order.
+/// </summary>
+internal static class SqlFormatter
+{
+    internal static string Format(params string[] parts) => string.Concat(parts);
 }

@@ -77,6 +77,40 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
             }
             return null;
         }
+        /// <summary>
+        /// Deletes the rows the specification selects. Null when TEntity has no mapping.
+        /// </summary>
+        public static string GetBulkDeleteScript<TEntity>(this ID3Context d3Context, ISpecification<TEntity> spec) where TEntity : class, new()
+        {
+            if (d3Context.EntityMappings.TryGetValue(typeof(TEntity), out var entityMap))
+            {
+                StringBuilder sb = new StringBuilder();
+                sb.AppendFormat("DELETE {0}", entityMap.Table);
+                BuildFieldListPropertyMappingsFromEntityMapping(sb, spec, entityMap);
+                return sb.ToString();
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Sets the given property values on the rows the specification selects. Null when TEntity
+        /// has no mapping or no property produced an assignment.
+        /// </summary>
+        public static string GetBulkUpdateScript<TEntity>(this ID3Context d3Context, ISpecification<TEntity> spec, Tuple<System.Linq.Expressions.LambdaExpression, object>[] propValues) where TEntity : class, new()
+        {
+            if (d3Context.EntityMappings.TryGetValue(typeof(TEntity), out var entityMap))
+            {
+                StringBuilder sb = new StringBuilder();
+                sb.AppendLine($"UPDATE {entityMap.Table} SET");
+                // There is no entity: every value is given, and setValues false leaves none to set.
+                if (BuildFieldListPropertyMappingsWithValuesFromEntityMapping<TEntity>(sb, d3Context, null, entityMap, false, propValues))
+                {
+                    BuildFieldListPropertyMappingsFromEntityMapping(sb, spec, entityMap);
+                    return sb.ToString();
+                }
+            }
+            return null;
+        }
         #endregion
         public static string GetUpdateScript<TEntity>(this ID3Context d3Context, TEntity entity)
         {
@@ -208,12 +242,15 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
                     // Restricting the inner select to the primary key lets it serve as the list
                     // for the IN test below.
                     specCore.SelectIdPropOnly = eMap.Props.FirstOrDefault(x => x.Key == eMap.PrimaryKeyPropName).Value?.PropertyInfo;
-                    queryIsolated = string.Format("WHERE {0} IN {1}", selfIdQuoted, D3Specification.BuildSQL(specCore, false, true, parms).Body);
+                    queryIsolated = string.Format("WHERE {0} IN {1}", selfIdQuoted, D3Specification.BuildSQL(specCore, false, true, parms).FullSQL);
                 }
                 
             }
+            // The table follows FROM, as the filter text starts at its WHERE.
             sb
                 .Append(" FROM ")
+                .Append(eMap.Table)
+                .Append(' ')
                 .Append(queryIsolated)
                 ;
         }
@@ -277,11 +314,11 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
             }
 
             sb.Append(' ');
-            // The "asPk_" prefix is decided only from the position and mode, not from whether the
-            // property is the key.
+            // The separating comma is decided only from the position and mode, not from whether
+            // the property is the key, as in AppendParameterValues.
             if (IncludePKAlias(ithIndex, asFieldSetValue))
             {
-                sb.Append("asPk_");
+                sb.Append(", ");
             }
             if (tablePrefix != string.Empty)
             {

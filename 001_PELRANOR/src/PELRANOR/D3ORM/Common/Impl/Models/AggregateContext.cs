@@ -1,7 +1,6 @@
 #nullable enable
 using PELRANOR.D3ORM.Common.Extensions;
 using PELRANOR.D3ORM.Common.Models;
-using PELRANOR.D3ORM.Common.Services;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;

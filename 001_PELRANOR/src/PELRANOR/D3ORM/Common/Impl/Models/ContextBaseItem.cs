@@ -1,5 +1,6 @@
 #nullable enable
 
+using PELRANOR.D3ORM.Common.Extensions;
 using System;
 using System.Reflection;
 
@@ -34,7 +35,7 @@ public abstract class ContextBaseItem : BranchStructureItem
             // Resolved once on first read. Falls back to object when no property is set.
             if (_propertyType is null)
             {
-                _propertyType = Property?.GetReturnType() ?? typeof(object);
+                _propertyType = Property?.GetEntityType() ?? typeof(object);
             }
 
             return _propertyType;
