@@ -148,8 +148,8 @@ namespace PELRANOR.D3ORM.Common.Impl
                 {
                     // Bulk work runs on its own connection (a new session) of the same type, built
                     // from a cloned connection string, so it does not share the caller's
-                    // IDbConnection with other threads. The clone is disposed in the finally block even when the
-                    // statement throws.
+                    // IDbConnection with other threads. The clone is disposed in the finally block
+                    // even when the statement throws.
                     var cloned = D3Context.CreateAnonymousConnection(Connection.GetType(), Connection.ClonedConnectionString());
                     try
                     {
