@@ -282,9 +282,11 @@ namespace PELRANOR.D3ORM.Common.Impl
         /// <summary>
         /// Retrieves the number of rows that the entity has in database
         /// </summary>
-        public int CountRows(ISpecificationWithParams<TEntity> specification)
+        public int CountRows(ISpecificationWithParams<TEntity> specification) => CountRowsInternal(specification);
+
+        int CountRowsInternal<T>(ISpecificationWithParams<T> specification) where T : class
         {
-            var statement = (specification as ISpecification<TEntity>).CountRows();
+            var statement = (specification as ISpecification<T>).CountRows();
             var script = D3Specification.BuildSQL(statement, useSkipAndTakeFormat: true, debugMode: true, specification.Parameters);
 
             // Only the SkipTakeSql form of the built script is run. An empty string array is
@@ -369,12 +371,7 @@ namespace PELRANOR.D3ORM.Common.Impl
         public List<TResultDto> FindManyBy<TResultDto>(ISpecificationWithParams<TResultDto> specification, bool countAllItems, out int? allItemsCount, int? skip, int? take, int? commandTimeout = null) where TResultDto : class, new()
         {
             // The total is counted as CountRows does, over all matching rows, not only the page.
-            allItemsCount = null;
-            if (countAllItems)
-            {
-                var countScript = D3Specification.BuildSQL((specification as ISpecification<TResultDto>).CountRows(), useSkipAndTakeFormat: true, debugMode: true, specification.Parameters);
-                allItemsCount = EntityPersistence.ExecuteScalarInt(Connection, countScript.SkipTakeSql, Array.Empty<string>());
-            }
+            allItemsCount = countAllItems ? CountRowsInternal(specification) : null;
             // Only a paged query is built with its skip and take statement.
             var script = D3Specification.BuildSQL(specification, useSkipAndTakeFormat: skip.HasValue, debugMode: true, specification.Parameters);
             return Connection.AggSelect<TResultDto>(D3Context, script, skip, take, commandTimeout);
