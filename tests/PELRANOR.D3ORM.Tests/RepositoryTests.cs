@@ -162,6 +162,26 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
+    public void UpdateRootForSQLOnly_writes_the_root_and_with_subItemsChanged_its_child_records_too()
+    {
+        Execute("CREATE TABLE [Customers] ([CustomerId] INTEGER PRIMARY KEY AUTOINCREMENT, [Name] TEXT, [AddressId] INTEGER);");
+        var customer = new Customer { Name = "C" };
+        var repo = Repo<Customer>();
+        repo.AddRoot(customer);
+        Repo<Address>().AddAsChild(customer, c => c.Address, new Address { City = "Hue" });
+        Repo<Order>().AddAsChild(customer, c => c.Orders, new Order { Name = "A" });
+        Repo<Order>().AddAsChild(customer, c => c.Orders, new Order { Name = "B" });
+        (customer.Name, customer.Address.City, customer.Orders[0].Name, customer.Orders[1].Name) = ("C2", "Hanoi", "A2", "B2");
+        string Tables() => Rows("SELECT * FROM [Customers]") + "|" + Rows("SELECT * FROM [Addresses]") + "|" + Rows("SELECT [OrderId], [Name] FROM [Orders]");
+
+        repo.UpdateRootForSQLOnly(customer, false);
+        Assert.Equal("1,C2,1|1,Hue|1,A;2,B", Tables());
+
+        repo.UpdateRootForSQLOnly(customer, true);
+        Assert.Equal("1,C2,1|1,Hanoi|1,A2;2,B2", Tables());
+    }
+
+    [Fact]
     public void ParameterizedInsert_prepares_the_command_once_and_writes_each_new_id_back()
     {
         using var command = connection.CreateCommand();

@@ -1,5 +1,8 @@
 using PELRANOR.D3ORM.Common.Abstract;
+using PELRANOR.D3ORM.Common.Extensions;
+using System.Collections;
 using System.Data;
+using System.Reflection;
 
 namespace PELRANOR.D3ORM.Common.Impl;
 
@@ -23,6 +26,23 @@ public class D3AggRootRepository<TEntity> : D3CommonRepository<TEntity>, IAggRoo
 
     public void UpdateRootForSQLOnly(TEntity entity, bool subItemsChanged)
     {
-
+        UpdateEntity(entity);
+        if (!subItemsChanged)
+            return;
+        // The child records are the objects of the navigations whose type, or item type, is a
+        // mapped entity; each is written under its own runtime type. Arrays, such as byte[]
+        // columns, are no navigations.
+        var updateRecord = typeof(D3CommonRepository<TEntity>).GetMethod(nameof(UpdateRecord), BindingFlags.NonPublic | BindingFlags.Instance)!;
+        foreach (var prop in typeof(TEntity).GetProperties())
+        {
+            if (prop.PropertyType.IsArray)
+                continue;
+            var childType = prop.PropertyType.GetEntityUnderlyingType(out var isCollection);
+            if (childType is null || !D3Context.EntityMappings.ContainsKey(childType) || prop.GetValue(entity) is not object value)
+                continue;
+            foreach (var child in isCollection ? (IEnumerable)value : new[] { value })
+                if (child is not null)
+                    updateRecord.MakeGenericMethod(child.GetType()).Invoke(this, BindingFlags.DoNotWrapExceptions, null, new[] { child }, null);
+        }
     }
 }

@@ -383,11 +383,17 @@ namespace PELRANOR.D3ORM.Common.Impl
         public List<TEntity> FindManyBy(ISpecificationWithParams<TEntity> specification, bool countAllItems, out int? allItemsCount, int? skip, int? take, int? commandTimeout = null)
             => FindManyBy<TEntity>(specification, countAllItems, out allItemsCount, skip, take, commandTimeout);
 
-        public void UpdateEntity(TEntity entity)
+        public void UpdateEntity(TEntity entity) => UpdateRecord(entity);
+
+        /// <summary>
+        /// Writes the whole row of an entity of any mapped type; an aggregate root's child records
+        /// are written through here too.
+        /// </summary>
+        protected void UpdateRecord<T>(T entity)
         {
             var updateSql = D3Context.GetUpdateScript(entity);
             if (updateSql != null)
-                EntityPersistence.ExecuteNonQuery(Connection, updateSql, typeof(TEntity).Name, null);
+                EntityPersistence.ExecuteNonQuery(Connection, updateSql, typeof(T).Name, null);
         }
 
         public void UpdateProperties<TProperty>(TEntity entity, Expression<Func<TEntity, TProperty>> prop, TProperty value)
