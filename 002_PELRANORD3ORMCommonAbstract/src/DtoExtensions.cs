@@ -15,17 +15,18 @@ public static class DtoExtensions
 
     private static object? ToDTO(this object objEntity, Type entityType, Stack<HashSet<string>> navigationPropStack)
     {
-        // Collections are rebuilt as List of the first generic argument; non-generic ones or types
-        // without Add map to null.
+        // Collections are rebuilt as the target collection type, or as List of the first generic
+        // argument when that type is an interface; non-generic ones or types without Add map to
+        // null. Value and string items are copied as they are.
         if (typeof(IEnumerable).IsAssignableFrom(entityType))
         {
             if (objEntity is IEnumerable enumerable
                 && entityType.GetGenericArguments().FirstOrDefault() is Type itemType
                 && entityType.GetMethod("Add") is MethodInfo methodInfo)
             {
-                var list = Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType));
+                var list = Activator.CreateInstance(entityType.IsInterface ? typeof(List<>).MakeGenericType(itemType) : entityType);
                 foreach (var item in enumerable)
-                    methodInfo.Invoke(list, new[] { item!.ToDTO(itemType, navigationPropStack) });
+                    methodInfo.Invoke(list, new[] { itemType.IsValueType || itemType == typeof(string) ? item : item!.ToDTO(itemType, navigationPropStack) });
 
                 return list;
             }
@@ -85,8 +86,9 @@ public static class DtoExtensions
 
     private static void SetValue(object obj, PropertyInfo prop, object? value, Stack<HashSet<string>> navigationPropStack, HashSet<string> parentKnownPropertyNames)
     {
-        // Reference types other than string are navigations and are mapped recursively.
-        if (!prop.PropertyType.IsValueType && prop.PropertyType != typeof(string))
+        // Reference types other than string and byte array are navigations and are mapped
+        // recursively.
+        if (!prop.PropertyType.IsValueType && prop.PropertyType != typeof(string) && prop.PropertyType != typeof(byte[]))
         {
             // A navigation name already on the path is skipped and left unset, which stops cycles
             // such as Parent to Child to Parent.
@@ -105,10 +107,10 @@ public static class DtoExtensions
             if (Nullable.GetUnderlyingType(propType) is Type underlyingType)
                 propType = underlyingType;
 
-            // Converts only when types differ, e.g. a long 5 into an int property, or an int into
-            // a nullable int via its underlying type.
+            // Converts only when types differ, e.g. a long 5 into an int property, an int into a
+            // nullable int via its underlying type, or an int into an enum.
             if (value is IComparable comparable && comparable.GetType() != propType)
-                value = Convert.ChangeType(value, propType);
+                value = propType.IsEnum ? Enum.ToObject(propType, value) : Convert.ChangeType(value, propType);
 
             prop.SetValue(obj, value);
         }

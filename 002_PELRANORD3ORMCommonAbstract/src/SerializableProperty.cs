@@ -47,10 +47,9 @@ public class SerializableProperty
                DeclaringType == prop.DeclaringType;
 
     /// <summary>
-    /// Uses reference hashing, so two equal instances can hash differently in sets and dictionary
-    /// keys.
+    /// Hashes the same three values that Equals compares, so equal instances hash alike.
     /// </summary>
-    public override int GetHashCode() => base.GetHashCode();
+    public override int GetHashCode() => HashCode.Combine(Name, PropertyType, DeclaringType);
 
     /// <summary>
     /// Two nulls are equal; one null and one instance are not.

@@ -6,11 +6,15 @@ namespace PELRANOR.D3ORM.Tests;
 public class AbstractTests
 {
     public class Customer { public int CustomerId { get; set; } public string Name { get; set; } }
+    public enum Status { New, Paid }
     public class Order
     {
         public long OrderId { get; set; }
         public Customer Customer { get; set; }
         public List<OrderLine> Lines { get; set; } = new();
+        public List<string> Tags { get; set; } = new();
+        public byte[] Version { get; set; }
+        public int Status { get; set; }
     }
     public class OrderLine { public int Qty { get; set; } }
     public class CustomerDTO { public int CustomerDTOId { get; set; } public string Name { get; set; } }
@@ -19,12 +23,15 @@ public class AbstractTests
         public int OrderDTOId { get; set; }
         public CustomerDTO Customer { get; set; }
         public List<OrderLine> Lines { get; set; }
+        public HashSet<string> Tags { get; set; }
+        public byte[] Version { get; set; }
+        public Status Status { get; set; }
     }
 
     [Fact]
     public void ToDTO_maps_values_navigation_and_collection()
     {
-        var order = new Order { OrderId = 5, Customer = new Customer { CustomerId = 2, Name = "Ann" }, Lines = { new OrderLine { Qty = 3 } } };
+        var order = new Order { OrderId = 5, Customer = new Customer { CustomerId = 2, Name = "Ann" }, Lines = { new OrderLine { Qty = 3 } }, Tags = { "a", "b" }, Version = new byte[] { 1, 2 }, Status = 1 };
 
         var dto = order.ToDTO<OrderDTO>();
 
@@ -32,6 +39,9 @@ public class AbstractTests
         Assert.Equal("Ann", dto.Customer.Name);
         Assert.Equal(2, dto.Customer.CustomerDTOId);
         Assert.Equal(3, Assert.Single(dto.Lines).Qty);
+        Assert.Equal(new[] { "a", "b" }, dto.Tags);
+        Assert.Equal(new byte[] { 1, 2 }, dto.Version);
+        Assert.Equal(Status.Paid, dto.Status);
     }
 
     [Fact]
@@ -41,6 +51,7 @@ public class AbstractTests
         var fromSetters = new SerializableProperty { Name = "Name", PropertyType = typeof(string), DeclaringType = typeof(Customer) };
 
         Assert.True(fromInfo == fromSetters);
+        Assert.Single(new HashSet<SerializableProperty> { fromInfo, fromSetters });
         fromSetters.DeclaringType = typeof(CustomerDTO);
         Assert.True(fromInfo != fromSetters);
         Assert.True((SerializableProperty?)null == null);
