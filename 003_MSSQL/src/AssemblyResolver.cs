@@ -123,14 +123,15 @@ internal class AssemblyResolver
             resNames[i] = new string(names);
         }
 
-        // Set before the assembly bytes are read, so a failure after this point still leaves the
-        // names list filled.
-        resourceNames = resNames;
-
         length = br.ReadInt32() ^ 990237666;
         assByte = new byte[length];
         br.Read(assByte, 0, length);
-        return Assembly.Load(assByte);
+        loadedAssembly = Assembly.Load(assByte);
+
+        // Set only once the assembly is loaded, so no thread matches a name before it is there,
+        // and a failed read or load leaves the names unset and is retried.
+        resourceNames = resNames;
+        return loadedAssembly;
     }
 
     private delegate string NameResolver(int key);
