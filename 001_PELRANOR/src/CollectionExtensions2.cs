@@ -193,17 +193,20 @@ internal static class CollectionExtensions2
                     new T2() { value });
                 return true;
             }
-            // Duplicates are appended only when the collection already contains the value; with a
-            // HashSet as T2 the add is then a no-op.
-            if (allowDuplicates && startingFromKey0[key1] != null && startingFromKey0[key1].Contains(value))
+            // A value not yet held is appended; one already held is appended again only when
+            // duplicates are allowed (with a HashSet as T2 the add is then a no-op).
+            if (startingFromKey0[key1] != null && (allowDuplicates || !startingFromKey0[key1].Contains(value)))
             {
                 startingFromKey0[key1].Add(value);
                 return true;
             }
-            // Reinitializing replaces the whole inner collection with one holding just the value,
-            // dropping earlier members, yet still returns false.
-            if (allowReinitKey1)
+            // Reinitializing gives a key whose inner collection is missing a new one holding just
+            // the value.
+            if (allowReinitKey1 && startingFromKey0[key1] == null)
+            {
                 startingFromKey0[key1] = new T2() { value };
+                return true;
+            }
         }
         else
         {

@@ -124,13 +124,13 @@ internal struct CrossColumnSpec : IComparable
     }
 
     /// <summary>
-    /// The argument must convert to Int32, because Convert.ToInt32 throws for types it cannot
-    /// convert.
+    /// Another spec is compared by its hash; any other argument must convert to Int32, because
+    /// Convert.ToInt32 throws for types it cannot convert.
     /// </summary>
     public int CompareTo(object? obj)
     {
         var hashCode = GetHashCode();
-        int? other = obj == null ? null : Convert.ToInt32(obj);
+        int? other = obj == null ? null : obj is CrossColumnSpec spec ? spec.GetHashCode() : Convert.ToInt32(obj);
         // Int32.CompareTo with a boxed null returns 1, so any spec sorts after null.
         return hashCode.CompareTo(other);
     }

@@ -164,7 +164,7 @@ internal static class ExceptionFactory
     {
         get
         {
-            return new ArgumentNullException(Messages.MessageTwentyTwo, StringResources.GetString(14748));
+            return new ArgumentNullException(StringResources.GetString(14748), Messages.MessageTwentyTwo);
         }
     }
 
@@ -190,7 +190,7 @@ internal static class ExceptionFactory
     {
         get
         {
-            return new ArgumentNullException(Messages.MessageTwentySix, StringResources.GetString(14776));
+            return new ArgumentNullException(StringResources.GetString(14776), Messages.MessageTwentySix);
         }
     }
 

@@ -1,3 +1,4 @@
+using PELRANOR.D3ORM.Common.Extensions;
 using PELRANOR.D3ORM.Common.Models;
 
 namespace PELRANOR.D3ORM.Tests;
@@ -40,6 +41,15 @@ public class ContextTests
         var context = new TestContext(Mappings, dtoPatternFormat: format);
 
         Assert.Equal("Order", context.GetEntityNameFromDTO(dtoName));
+    }
+
+    [Theory]
+    [InlineData("Class", "Order_Classes")]
+    [InlineData("City", "Order_Cities")]
+    [InlineData("Item", "Order_Items")]
+    public void Navigation_names_are_pluralized_after_the_parent_entity(string navigation, string plural)
+    {
+        Assert.Equal(plural, D3CommonHelpers.GetPluralEntityNamePattern("Order", navigation));
     }
 
     [Fact]

@@ -206,6 +206,13 @@ public sealed class RepositoryTests : IDisposable
         }
 
         Assert.Equal("1,it's,2.5,", Rows("SELECT * FROM [Orders]"));
+
+        // A decimal is written with a point whatever the current culture.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Repo<Order>().ExecuteNonQueryCommand("INSERT INTO [Orders] ([Name], [Total]) VALUES ({0}, {1})", "B", 1.25m); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.Equal("1,it's,2.5,;2,B,1.25,", Rows("SELECT * FROM [Orders]"));
     }
 
     [Fact]

@@ -37,13 +37,12 @@ namespace PELRANOR.D3ORM.Common
             
             set
             {
-                _dtoPatternFormat = value;
-                // The value is stored before this check. When the check throws, the regexes keep
-                // what the previous value built.
+                // When this check throws, the format and the regexes keep the previous value's.
                 if (!value.Contains(EntityPlaceholder))
                 {
                     throw ExceptionFactory.CreateSimpleException;
                 }
+                _dtoPatternFormat = value;
 
                 // The value is used as a regex, so "{0}DTO" becomes "(?<entityName>.*)DTO".
                 // Regex metacharacters in the format keep their regex meaning.

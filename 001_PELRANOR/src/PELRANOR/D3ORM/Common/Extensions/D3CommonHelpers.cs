@@ -59,10 +59,10 @@ public static class D3CommonHelpers
             lastChar.LastOrDefault() == 'y' ? "ies" :
             lastChar.LastOrDefault() == 'f' ? "ves" : "s";
 
-        // One-character suffixes keep the whole name. Longer suffixes drop the last character, and
-        // for "ss", "ch" and "sh" endings that removes a letter. Parent "Order" with "Box" gives
-        // "Order_Boxs", and with "City" gives "Order_Cities".
-        var patternIndex = navigationPropertyName.Length - (pattern.Length == 1 ? 1 : 2);
+        // "s" and "es" follow the whole name; "ies" and "ves" take the place of the last
+        // character. Parent "Order" with "Box" gives "Order_Boxs", with "Class" gives
+        // "Order_Classes", and with "City" gives "Order_Cities".
+        var patternIndex = navigationPropertyName.Length - (pattern.Length == 3 ? 1 : 0);
 
         return $"{parentEntityName}_{navigationPropertyName.Substring(0, patternIndex)}{pattern}";
     }
@@ -289,8 +289,7 @@ public static class D3CommonHelpers
             }
 
             // Invariant culture keeps the decimal point a dot whatever the current culture is.
-            // Float and decimal do not take this branch and fall through to the quoted ToString
-            // form below.
+            // Float and decimal do not take this branch and fall through to the quoted form below.
             if (typeof(double) == type)
             {
                 var doubleValue = (double)value;
@@ -298,7 +297,8 @@ public static class D3CommonHelpers
             }
         }
 
-        var svalue = value.ToString();
+        // Float and decimal are written with the invariant culture's decimal point too.
+        var svalue = value is float or decimal ? ((IFormattable)value).ToString(null, CultureInfo.InvariantCulture) : value.ToString();
 
         if (type == typeof(string))
         {

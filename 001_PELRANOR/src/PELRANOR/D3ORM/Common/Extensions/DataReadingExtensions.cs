@@ -473,6 +473,8 @@ public static partial class DataReadingExtensions
                         }
                         FinalizeAggComputeResult(d3Context, results, cmdItemCount, rootObjectIds, commandBatch);
                     }
+                    // The parameters are released, so the batch's next command can take them.
+                    command.Parameters.Clear();
                 }
             }
             catch (DbException dbException)

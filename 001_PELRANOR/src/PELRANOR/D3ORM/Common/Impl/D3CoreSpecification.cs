@@ -689,9 +689,9 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
         var compactPaging = UsesCompactPaging(isRoot, false, false);
         if (AllChildSpecs.Count > 0)
         {
-            // With child specifications, ordering groups are merged into a copy so OrderedGroups
-            // itself stays unchanged.
-            SortedGroups = new SortedList<uint, List<ComputedItem>>(OrderedGroups);
+            // With child specifications, ordering groups are merged into a copy, lists included, so
+            // OrderedGroups itself stays unchanged.
+            SortedGroups = new SortedList<uint, List<ComputedItem>>(OrderedGroups.ToDictionary(x => x.Key, x => new List<ComputedItem>(x.Value)));
             for (var i = 0; i < AllChildSpecs.Count; i++)
                 MergeAggregateLists(SortedGroups, AllChildSpecs[i].OrderedGroups);
         }

@@ -290,7 +290,6 @@ namespace PELRANOR.D3ORM.Common.Impl
                 // restarts at max(3, 6) = 6.
                 nextIndex = Math.Max(nextIndex + pushDown, storedIndex + Math.Max(1, pushDown));
                 position = 0;
-                bool mayStop = true;
                 for (; position < usedIndexes.Count; position += 1)
                 {
                     var usedIndex = usedIndexes.ElementAt(position);
@@ -300,18 +299,17 @@ namespace PELRANOR.D3ORM.Common.Impl
                     {
                         continue;
                     }
-                    // Used indexes below the candidate do not end the scan; only a used index
-                    // above the candidate, seen after no smaller one was skipped, proves the
-                    // candidate is free.
+                    // Used indexes below the candidate are passed over, one equal to it moves it
+                    // on, and the first used index above it proves the candidate free.
                     if (nextIndex > usedIndex)
                     {
-                        mayStop = false;
+                        continue;
                     }
                     else if (nextIndex == usedIndex)
                     {
                         nextIndex += 1;
                     }
-                    else if (mayStop)
+                    else
                     {
                         break;
                     }

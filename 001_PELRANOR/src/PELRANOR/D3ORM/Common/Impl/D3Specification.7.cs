@@ -190,11 +190,13 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				{
 					innerSpecification.Add(rootKey);
 				}
-				else if (D3Specification<TEntity>.CloneTreeNode(rootKey) is OperatorCondition related)
+				else
 				{
+					// Each matching context gets its own copy of the condition.
 					foreach (KeyValuePair<string, AggregateContext> k in item.AggregateContexts)
 					{
-						if (D3Specification<TEntity>.HasMatchingType(k.Value, rootKey))
+						if (D3Specification<TEntity>.HasMatchingType(k.Value, rootKey)
+							&& D3Specification<TEntity>.CloneTreeNode(rootKey) is OperatorCondition related)
 						{
 							related.RelatedAggTreeKey = k.Value.TreeKey;
 							innerSpecification.Add(related);

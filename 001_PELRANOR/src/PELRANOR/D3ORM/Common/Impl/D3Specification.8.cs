@@ -155,7 +155,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         {
             // The parent navigation property must have a mapping in the new type, or creation
             // fails; the child navigation property is replaced only when a mapping exists.
-            if (newBuilder.PropertyMap.TryGetValue(newBuilder.CollectionProperty, out var mappedParent))
+            if (newBuilder.PropertyMap.TryGetValue(newBuilder.CollectionProperty, out var mappedParent) && mappedParent != null)
                 newBuilder.CollectionProperty = mappedParent;
             else
                 throw ExceptionFactory.CreateFourTypeException(newBuilder.CollectionProperty.Name,

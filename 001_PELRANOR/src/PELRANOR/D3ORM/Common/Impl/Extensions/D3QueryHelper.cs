@@ -288,10 +288,10 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
                 // ToSqlValueString.
                 if (AppendPropertyValue(d3Context, sb, entity, prop, 0, BuildFieldListFlags.Assignment, true, item.Item2 == null ? "NULL" : D3CommonHelpers.ToSqlValueString(d3Context, item.Item2)))
                 {
-                    if (i > 0)
+                    if (rv)
                     {
-                        // The comma goes in only after i > 0. If entry 0 was skipped, the first
-                        // written assignment would still get a leading comma.
+                        // The comma goes in only after an assignment was written, so a skipped
+                        // first entry leaves no leading comma.
                         sb.Insert(length, ", ");
                     }
                     if (propValues.Length > 1)

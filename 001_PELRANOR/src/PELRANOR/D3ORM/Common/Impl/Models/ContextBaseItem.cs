@@ -22,8 +22,10 @@ public abstract class ContextBaseItem : BranchStructureItem
         set
         {
             _property = value;
-            // The temporary column name belongs to the previous property, so it is cleared.
+            // The temporary column name and the resolved type belong to the previous property, so
+            // they are cleared.
             FinalDbColumnNameTemp = null;
+            _propertyType = null;
         }
     }
 
@@ -32,7 +34,8 @@ public abstract class ContextBaseItem : BranchStructureItem
     {
         get
         {
-            // Resolved once on first read. Falls back to object when no property is set.
+            // Resolved on the first read after Property is set. Falls back to object when no
+            // property is set.
             if (_propertyType is null)
             {
                 _propertyType = Property?.GetEntityType() ?? typeof(object);
