@@ -1,11 +1,5 @@
-using PELRANOR.D3ORM.Common.Abstract;
-
 namespace PELRANOR.D3ORM.Common.Impl
 {
-    public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecification<TEntity> where TEntity : class
-    {
-    }
-
     /// <summary>
     /// Base for specifications that pass numbered parameter values alongside the query.
     /// </summary>
