@@ -62,8 +62,8 @@ internal static class CollectionExtensions2
     /// <returns>Exposed <see cref="PropertyInfo"/>, if expression's <see cref="Expression.Body"/> is <see cref="MemberExpression"/>, otherwise - null.</returns>
     public static PropertyInfo? GetPropertyFromLambda(this LambdaExpression exp)
     {
-        if (exp.Body is MemberExpression exthProp)
-            return exthProp.Member as PropertyInfo;
+        if (exp.Body is MemberExpression memberExp)
+            return memberExp.Member as PropertyInfo;
 
         // Covers bodies wrapped in a conversion, as when a value-type property is boxed to object,
         // e.g. x => (object)x.Id.
@@ -76,7 +76,7 @@ internal static class CollectionExtensions2
     /// <summary>
     /// Null input gives null; a value without ":compute" gives an empty string, not null.
     /// </summary>
-    internal static string? GetSuffixAfterDot(string? value)
+    internal static string? GetComputeSuffix(string? value)
     {
         if (value is not null)
         {

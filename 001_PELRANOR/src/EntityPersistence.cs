@@ -31,7 +31,7 @@ internal static class EntityPersistence
         bool checkId = true)
         where T : class
     {
-        object? constainer = default;
+        object? insertedId = default;
 
         var name = typeof(T).GetTableName()!;
         // With checkId, an item that already has an id is not inserted and null is returned.
@@ -56,12 +56,12 @@ internal static class EntityPersistence
                     // return another row's key.
                     cmd.CommandText =
                         context.GetLastInsertedRowIdCommandText(name);
-                    constainer = cmd.ExecuteScalar();
+                    insertedId = cmd.ExecuteScalar();
 
                     // The generated key is converted to the id property's type and written back
                     // onto the item.
-                    if (idProp != null && constainer != null)
-                        idProp.SetSqlValue(item, context.ConvertsDbValue(constainer, idProp.PropertyType));
+                    if (idProp != null && insertedId != null)
+                        idProp.SetSqlValue(item, context.ConvertsDbValue(insertedId, idProp.PropertyType));
                 }
             }
             catch (Exception)
@@ -74,7 +74,7 @@ internal static class EntityPersistence
             }
 
             // Null when the scalar was null or not comparable.
-            return (constainer as System.IComparable);
+            return insertedId as System.IComparable;
         }
 
         // Reached only when no insert script could be built for T.
@@ -96,15 +96,15 @@ internal static class EntityPersistence
 
     internal static void ExecuteNonQuery(
         this IDbConnection connection,
-        string deletion,
+        string commandText,
         string? table,
         int? commandTimeout = null)
     {
         // An empty command text is rejected before anything is sent to the database.
-        if (deletion.IsEmpty())
+        if (commandText.IsEmpty())
             throw ExceptionFactory.CreateEmptyException;
 
-        connection.ExecuteCommand(deletion, commandTimeout);
+        connection.ExecuteCommand(commandText, commandTimeout);
     }
 
     internal static int ExecuteScalarInt(

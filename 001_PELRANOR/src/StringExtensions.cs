@@ -6,9 +6,9 @@ using PELRANOR.D3ORM.Common.Impl.Extensions;
 internal static class StringExtensions
 {
     public static string PrefixColumns(this string current, ID3Context context)
-        => current.GoSky((c) => $"{(context as D3BaseContext)!.JoinPrefix}{c}");
+        => current.TransformFirstNameChar((c) => $"{(context as D3BaseContext)!.JoinPrefix}{c}");
 
-    static string GoSky(
+    static string TransformFirstNameChar(
         this string current,
         Func<char, string> firstCharTransform)
     {
