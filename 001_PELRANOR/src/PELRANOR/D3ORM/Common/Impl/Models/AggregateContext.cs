@@ -12,7 +12,7 @@ public class AggregateContext : ITreeKeyItem
     /// Empty until assigned, so the derived values below start from an empty key.
     /// </summary>
     private string _treeKey = string.Empty;
-    private int _dbColumnNameDigitsLength;
+    private int _treeKeyLength;
 
     /// <summary>
     /// Contexts items tree / mapping.Path.Join("_").
@@ -26,7 +26,7 @@ public class AggregateContext : ITreeKeyItem
             // from this key on next read.
             _treeKey = value;
             _parentTreeKey = null;
-            _dbColumnNameDigitsLength = default;
+            _treeKeyLength = default;
         }
     }
     internal int TreeKeyLength
@@ -35,12 +35,12 @@ public class AggregateContext : ITreeKeyItem
         {
             // Zero means "not yet counted". A key with no '_' is recounted on each read. For
             // example, "a_b_c" gives 2.
-            if (_dbColumnNameDigitsLength == default)
+            if (_treeKeyLength == default)
             {
-                _dbColumnNameDigitsLength = TreeKey.Count(x => x == '_');
+                _treeKeyLength = TreeKey.Count(x => x == '_');
             }
 
-            return _dbColumnNameDigitsLength;
+            return _treeKeyLength;
         }
     }
     public int ChildrenCount { get; set; }
@@ -88,8 +88,7 @@ public class AggregateContext : ITreeKeyItem
         {
             // A value set through SetOneToManyOverride takes precedence. Otherwise the result is
             // derived from the property type on each read, and is false when there is no type.
-            bool? skey = _oneToMany;
-            if (skey == null)
+            if (_oneToMany == null)
             {
                 Type? type = Property!.PropertyType;
                 if (type == null)
@@ -97,10 +96,10 @@ public class AggregateContext : ITreeKeyItem
                     return false;
                 }
 
-                return type!.IsEnumerable();
+                return type.IsEnumerable();
             }
 
-            return (bool)skey!;
+            return _oneToMany.Value;
         }
     }
 
