@@ -106,13 +106,7 @@ internal static class ExceptionFactory
     /// </summary>
     public static Exception CreateFourTypeException(string name, Type first, Type second, Type third)
     {
-        string format = Messages.MessageFifteen;
-        object[] args = new object[4];
-        args[0] = name;
-        args[1] = first.Name;
-        args[2] = second.Name;
-        args[3] = third.Name;
-        return new Exception(string.Format(format, args));
+        return new Exception(string.Format(Messages.MessageFifteen, new object[] { name, first.Name, second.Name, third.Name }));
     }
 
     public static Exception CreateTypeNameException(Type type, string name)
@@ -137,9 +131,8 @@ internal static class ExceptionFactory
     /// </summary>
     public static Exception CreateObjectException(object value)
     {
-        string format = Messages.MessageNineteen;
         D3CoreSpecification specification = value as D3CoreSpecification;
-        return new Exception(string.Format(format, specification != null
+        return new Exception(string.Format(Messages.MessageNineteen, specification != null
             ? specification.BuildSqlAdapter(false, true, new Dictionary<int, object>()).MainSql
             : value.ToString()));
     }
@@ -267,8 +260,6 @@ internal static class ExceptionFactory
     /// </summary>
     public static ArgumentException CreateContextArgumentException(AggregateContext context)
     {
-        string format = Messages.MessageThirtySix;
-        string description = context?.ToString() ?? StringResources.GetString(14411);
-        return new ArgumentException(string.Format(format, description));
+        return new ArgumentException(string.Format(Messages.MessageThirtySix, context?.ToString() ?? StringResources.GetString(14411)));
     }
 }
