@@ -46,7 +46,7 @@ namespace PELRANOR.D3ORM.Common
         /// <summary>
         /// InitSpecHelper uses this builder only as its lock object.
         /// </summary>
-        static readonly StringBuilder initBuilder = new();
+        static readonly StringBuilder initLock = new();
         #endregion
 
         #endregion

@@ -12,7 +12,7 @@ namespace PELRANOR.D3ORM.Common
         {
             // This unlocked check is a fast path. The flags are checked again under the lock.
             if (isInited) { return; }
-            lock (initBuilder)
+            lock (initLock)
             {
                 // Locks are reentrant, so isIniting stops a call on the same thread, such as one
                 // from the context created below, from starting a second setup.

@@ -60,11 +60,11 @@ namespace PELRANOR.D3ORM.Common
             }
         }
 
-        private Regex _dtoPatternRgx;
+        private Regex _dtoPatternRegex;
         /// <summary>
         /// Biểu thức lấy tên entity từ tên instance
         /// </summary>
-        public Regex DtoPatternRegex { get => _dtoPatternRgx; protected set => _dtoPatternRgx = value; }
+        public Regex DtoPatternRegex { get => _dtoPatternRegex; protected set => _dtoPatternRegex = value; }
 
         private Regex _dtoPatternPrefixRegex;
         /// <summary>

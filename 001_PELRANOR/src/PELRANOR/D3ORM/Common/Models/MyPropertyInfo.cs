@@ -9,7 +9,7 @@ namespace PELRANOR.D3ORM.Common.Models
         public MyPropertyInfo() { }        
         public string Name { get; set; }
         public Type PropertyType { get; set; }
-        Type TypeUnderlyingType { get; set; }
+        Type UnderlyingTypeOverride { get; set; }
         /// <summary>
         /// A type set through SetUnderlyingType wins; otherwise it comes from PropertyType, and
         /// from DeclaringType only when PropertyType is null. The derived value is not cached, so
@@ -19,11 +19,11 @@ namespace PELRANOR.D3ORM.Common.Models
         {
             get
             {
-                return TypeUnderlyingType == null
+                return UnderlyingTypeOverride == null
                     ? PropertyType != null
                 ? D3CommonHelpers.GetEntityUnderlyingType(PropertyType, out _)
                 : D3CommonHelpers.GetEntityUnderlyingType(DeclaringType, out _)
-                    : TypeUnderlyingType;
+                    : UnderlyingTypeOverride;
             }
         }
         /// <summary>
@@ -31,7 +31,7 @@ namespace PELRANOR.D3ORM.Common.Models
         /// </summary>
         internal void SetUnderlyingType(Type type)
         {
-            TypeUnderlyingType = type;
+            UnderlyingTypeOverride = type;
         }
         public Type DeclaringType { get; set; }
         public PropertyInfo Property { get; set; }
