@@ -39,13 +39,12 @@ namespace PELRANOR.D3ORM.Common
             this.InnerJoinPrefix = $"{JoinPrefixChar}{JoinPrefixChar}{JoinPrefixChar}{IdefEnd}";
             // The entities namespace comes from the first mapping key. An empty EntityMappings
             // gives a null key and throws.
-            var entityKvp = EntityMappings.FirstOrDefault();
-            var dtoType = entityKvp.Key;
-            if (dtoType?.Namespace is null)
+            var entityType = EntityMappings.FirstOrDefault().Key;
+            if (entityType?.Namespace is null)
             {
                 throw ExceptionFactory.NullKeyException;
             }
-            _entitiesNameSpace = dtoType.Namespace;
+            _entitiesNameSpace = entityType.Namespace;
             _useEntityIdProperty = this.EntityIdPropFormat.StartsWith(EntityPlaceholder) || this.EntityIdPropFormat.EndsWith(EntityPlaceholder);
             _innerJoinTableIdefStart = IdefStart + InnerJoinPrefix + ".";
             // This is assigned last because the DtoPatternFormat setter builds the name regexes
