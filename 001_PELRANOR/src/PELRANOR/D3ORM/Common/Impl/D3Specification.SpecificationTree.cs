@@ -15,7 +15,6 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 	where TEntity : class
 		{
 
-		#region __I__
 		/// <summary>
 		/// 生成SpecificationItem
 		/// 查询相关属性
@@ -98,9 +97,6 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			return specificationItem;
 		}
 
-		#endregion
-
-		#region __D__
 		/// <summary>
 		/// Only pairs where both items are LogicalNode are pushed; other items leave the stack as
 		/// it was.
@@ -112,9 +108,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				stack.Push((keyBy, keySpecificationItem));
 			}
 		}
-		#endregion
 
-		#region __H__
 		internal static D3Specification<TEntity> AddComparisonSpecification(D3Specification<TEntity> sorthing,
 														LambdaExpression reference,
 														PropertyInfo? property,
@@ -159,7 +153,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			// A zero (unset) operator defaults to And before it is normalized.
 			switch (op)
 			{
-				case 0:
+				case LogicalOp.NONE:
 					op = LogicalOp.AND;
 					break;
 			}
@@ -175,7 +169,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				// that slot is taken.
 				List<AggregateDescriptor> innerSpecification = new();
 
-				OperatorCondition rootKey = new OperatorCondition { Position = Math.Max(0, aggIdx) };//start
+				OperatorCondition rootKey = new OperatorCondition { Position = Math.Max(0, aggIdx) };
 
 				rootKey.Index = f ? (int?)value : null;
 				rootKey.Op = (Operator)comparisonOp;
@@ -328,10 +322,6 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
 		}
 
-		#endregion
-
-		#region __J__
-
 		private ISpecification<TEntity> AddAggregateSpecification(D3Specification<TEntity> sorthing, LambdaExpression reference, LambdaExpression others,
 												   bool f = false,
 												   uint g = 0,
@@ -416,8 +406,6 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			if (!found)
 				AddRelated(joinCondition, null);
 		}
-
-		#endregion
 
 		/// <summary>
 		/// Matches an aggregate context by property name and declaring type. The property is
