@@ -131,9 +131,8 @@ public partial class D3Specification<TEntity>
         /// </summary>
         internal CrossColumnSpec ApplyComputeFlagCopy(CrossColumnSpec spec)
         {
-            var copy = spec;
-            copy.IsAscending = computeFlag;
-            return copy;
+            spec.IsAscending = computeFlag;
+            return spec;
         }
     }
 

@@ -28,8 +28,8 @@ namespace PELRANOR.D3ORM.Common.Impl
                 // not apply it a second time.
                 if ((int)_this.QueryPart != ConstantData.GetInt(0))
                 {
-                    _this.ReapplyQueryPart((PELRANOR.D3ORM.Common.Models.QueryPart)ConstantData.GetInt(11), ConstantData.GetInt(1) != 0);
-                    _this.QueryPart = (PELRANOR.D3ORM.Common.Models.QueryPart)ConstantData.GetInt(0);
+                    _this.ReapplyQueryPart((QueryPart)ConstantData.GetInt(11), ConstantData.GetInt(1) != 0);
+                    _this.QueryPart = (QueryPart)ConstantData.GetInt(0);
                 }
                 _this.PrepareSelect();
                 _this._ExpandTables();
@@ -93,7 +93,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             else if (_this.SelectIdPropOnly != null)
             {
                 _this.ParentAlias = _this.D3Context.GetDbNameQuoted(_this.SelectIdPropOnly.Name);
-                _this.RegisterAggregate(_this.ChildAliasInfo, _this.GetAliasedColumn(((D3CoreSpecification)_this).RootAggregate, _this.SelectIdPropOnly.Name), null, null, null, null);
+                _this.RegisterAggregate(_this.ChildAliasInfo, _this.GetAliasedColumn(_this.RootAggregate, _this.SelectIdPropOnly.Name), null, null, null, null);
             }
             else
             {
