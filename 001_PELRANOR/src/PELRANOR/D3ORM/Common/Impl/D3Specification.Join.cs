@@ -407,7 +407,7 @@ partial class D3Specification<TEntity>
         {
             Operation = NegateLogicalOp((LogicalOp)op),
             Level = 1,
-            TreeKey = FormatTreeKeySuffix(FilterEntries.Count(IsWildcardMiddle), null)
+            TreeKey = FormatTreeKeySuffix(FilterEntries.Count(IsRootEntry), null)
         };
         FilterEntries.Add(group.TreeKey, group);
 

@@ -45,7 +45,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				if (customStack.Count > 0)
 					customStack.Pop();
 
-				bool sign = false;
+				bool found = false;
 
 				while (0 < customStack.Count)
 				{
@@ -59,7 +59,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
 						PushTreeEntry(customStack, prtItem, specificationItem);
 
-						sign = true;
+						found = true;
 						break;
 					}
 
@@ -68,7 +68,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
 				// No ancestor matched: the item goes under lastKey if there is one, otherwise it
 				// takes the next root key and rootKey moves forward by one.
-				if (sign is false)
+				if (found is false)
 				{
 					AggregateDescriptor prtItem = specificationItem;
 
@@ -109,38 +109,38 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			}
 		}
 
-		internal static D3Specification<TEntity> AddComparisonSpecification(D3Specification<TEntity> sorthing,
+		internal static D3Specification<TEntity> AddComparisonSpecification(D3Specification<TEntity> specification,
 														LambdaExpression reference,
 														PropertyInfo? property,
 														ComparisonOp comparisonOp,
 														object? value,
 														LogicalOp op,
 														int aggIdx,
-														bool f,
+														bool valueIsIndex,
 														AggregateContext? aggCtx = null,
-														PropertyInfo? obj0 = null)
+														PropertyInfo? referenceProperty = null)
 		{
-			switch (obj0)
+			switch (referenceProperty)
 			{
 				case null:
-					obj0 = sorthing.ResolveAggregateContext(reference, out aggCtx);
+					referenceProperty = specification.ResolveAggregateContext(reference, out aggCtx);
 					break;
 			}
 
-			switch (f)
+			switch (valueIsIndex)
 			{
 				case false:
 				{
 					string? s = value?.ToString();
 					switch (s)
 					{
-						// A value written as "-N." (e.g. "-3.") is read as an index: f becomes
+						// A value written as "-N." (e.g. "-3.") is read as an index: valueIsIndex becomes
 						// true and value becomes the int 3. Other values are left as given.
 						case not null when s.StartsWith('-') && s.EndsWith('.'):
 						{
 							if (int.TryParse(s.Trim('-', '.'), out int number))
 							{
-								f = true;
+								valueIsIndex = true;
 								value = number;
 							}
 							break;
@@ -160,10 +160,10 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
 			op = D3Specification<TEntity>.NormalizeFlag(op);
 
-			foreach (D3CoreSpecification item in D3Specification<TEntity>.CollectSpecifications(sorthing, aggIdx))
+			foreach (D3CoreSpecification item in D3Specification<TEntity>.CollectSpecifications(specification, aggIdx))
 			{
 
-				int cnt = item.FilterEntries.Count(IsWildcardMiddle);
+				int cnt = item.FilterEntries.Count(IsRootEntry);
 				// Counted before this filter is added, so it becomes the next free root slot;
 				// TryAdd ignores a key that is already present, so the new entry is dropped if
 				// that slot is taken.
@@ -171,16 +171,16 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
 				OperatorCondition rootKey = new OperatorCondition { Position = Math.Max(0, aggIdx) };
 
-				rootKey.Index = f ? (int?)value : null;
+				rootKey.Index = valueIsIndex ? (int?)value : null;
 				rootKey.Op = (Operator)comparisonOp;
 				rootKey.RelatedAggTreeKey = aggCtx?.TreeKey ?? String.Empty;
 				rootKey.Property = property;
-				// When f is true the value is wrapped in single quotes and also stored as Index;
+				// When valueIsIndex is true the value is wrapped in single quotes and also stored as Index;
 				// this cast needs value to be an int or null by this point.
-				rootKey.Value = f ? $"'{value}'" : value;
+				rootKey.Value = valueIsIndex ? $"'{value}'" : value;
 				rootKey.Logic = op;
 
-				if (obj0 is not null)
+				if (referenceProperty is not null)
 				{
 					innerSpecification.Add(rootKey);
 				}
@@ -246,34 +246,34 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
 			}
 
-			return sorthing;
+			return specification;
 		}
-		internal static D3Specification<TEntity> AddPropertySpecification(D3Specification<TEntity> sorthing,
+		internal static D3Specification<TEntity> AddPropertySpecification(D3Specification<TEntity> specification,
 														LambdaExpression reference,
 														LambdaExpression others,
 														ComparisonOp comparisonOp,
 														object? value,
 														LogicalOp op,
 														int aggIdx,
-														bool f)
+														bool valueIsIndex)
 		{
 			PropertyInfo? others0 = CollectionExtensions2.GetPropertyFromLambda(others);
 
 			if (others0 is null)
 				throw ExceptionFactory.CreateExpressionException(others, "");
 
-			PropertyInfo? property = sorthing.ResolveAggregateContext(reference, out AggregateContext? aggCtx);
-			sorthing = D3Specification<TEntity>.WithAggregateSpecification(sorthing, aggCtx);
-			return D3Specification<TEntity>.AddComparisonSpecification(sorthing: sorthing,
+			PropertyInfo? property = specification.ResolveAggregateContext(reference, out AggregateContext? aggCtx);
+			specification = D3Specification<TEntity>.WithAggregateSpecification(specification, aggCtx);
+			return D3Specification<TEntity>.AddComparisonSpecification(specification: specification,
 										reference: reference,
 										property: others0,
 										comparisonOp: comparisonOp,
 										value: value,
 										op: op,
 										aggIdx: aggIdx,
-										f: f,
+										valueIsIndex: valueIsIndex,
 										aggCtx: aggCtx,
-										obj0: property
+										referenceProperty: property
 			);
 		}
 
@@ -322,10 +322,10 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
 		}
 
-		private ISpecification<TEntity> AddAggregateSpecification(D3Specification<TEntity> sorthing, LambdaExpression reference, LambdaExpression others,
-												   bool f = false,
-												   uint g = 0,
-												   bool e = true
+		private ISpecification<TEntity> AddAggregateSpecification(D3Specification<TEntity> specification, LambdaExpression reference, LambdaExpression others,
+												   bool desc = false,
+												   uint sortOrder = 0,
+												   bool replaceOldSortOrder = true
 												   )
 		{
 			PropertyInfo? others0 = CollectionExtensions2.GetPropertyFromLambda(others);
@@ -333,45 +333,45 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			if (others0 is null)
 				throw ExceptionFactory.CreateExpressionException(others!, @"");
 
-			PropertyInfo? property = sorthing.ResolveAggregateContext(reference, out AggregateContext? aggCtx);
+			PropertyInfo? property = specification.ResolveAggregateContext(reference, out AggregateContext? aggCtx);
 
 			// Ordinal 0 means "append": the item gets one more than the current number of groups,
 			// e.g. 3 groups gives 4.
 			ComputedItem joinCondition = new()
 			{
-				IsRequired = f,
+				IsRequired = desc,
 				Property = others0,
-				Ordinal = g is 0 ? (uint)(sorthing.OrderedGroups.Count + 1) : g,
+				Ordinal = sortOrder is 0 ? (uint)(specification.OrderedGroups.Count + 1) : sortOrder,
 				RelatedAggTreeKey = aggCtx?.TreeKey ?? String.Empty
 			};
-			sorthing = D3Specification<TEntity>.WithAggregate(sorthing, aggCtx);
+			specification = D3Specification<TEntity>.WithAggregate(specification, aggCtx);
 
 			// A property that resolved directly is added once. Otherwise one clone is linked for
 			// each matching aggregate context.
 			if (property is not null)
 			{
-				sorthing.AddRelated(joinCondition, null);
-				return sorthing;
+				specification.AddRelated(joinCondition, null);
+				return specification;
 			}
-			foreach (var k in sorthing.AggregateContexts)
+			foreach (var k in specification.AggregateContexts)
 			{
 				switch (D3Specification<TEntity>.HasMatchingType(k.Value, joinCondition))
 				{ case true:
 						joinCondition = D3Specification<TEntity>.CloneAggregateNode(joinCondition);
 						joinCondition.RelatedAggTreeKey = k.Value.TreeKey;
-						sorthing.ApplyAggregateLinks(joinCondition, e);
+						specification.ApplyAggregateLinks(joinCondition, replaceOldSortOrder);
 						break;
 				}
 			}
-			return sorthing;
+			return specification;
 		}
 
 		/// <summary>
-		/// An existing item with the same type, context key and property name is replaced when e is
+		/// An existing item with the same type, context key and property name is replaced when replace is
 		/// true, when it has a higher ordinal, or when it has the same ordinal but a different
 		/// IsRequired flag. Otherwise the existing item is kept. An item with no match is added.
 		/// </summary>
-		private void ApplyAggregateLinks(ComputedItem joinCondition, bool e)
+		private void ApplyAggregateLinks(ComputedItem joinCondition, bool replace)
 		{
 			bool found = false;
 
@@ -387,7 +387,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 						&& existing.RelatedAggTreeKey == joinCondition.RelatedAggTreeKey
 						&& existing.Property.Name == joinCondition.Property.Name)
 					{
-						if (e
+						if (replace
 							|| existing.Ordinal > joinCondition.Ordinal
 							|| existing.Ordinal == joinCondition.Ordinal && existing.IsRequired != joinCondition.IsRequired)
 						{
@@ -458,7 +458,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 		/// <summary>
 		/// True for an entry at the root of the filter tree, one with no parent key.
 		/// </summary>
-		private static bool IsWildcardMiddle(KeyValuePair<string, AggregateDescriptor> entry)
+		private static bool IsRootEntry(KeyValuePair<string, AggregateDescriptor> entry)
 		{
 			return string.IsNullOrWhiteSpace(entry.Value.ParentTreeKey);
 		}
