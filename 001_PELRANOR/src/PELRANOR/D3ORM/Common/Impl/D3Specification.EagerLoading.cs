@@ -23,7 +23,7 @@ public partial class D3Specification<TEntity>
   private void ProcessAggregateRows()
   {
     // Wrapped labels and hiding only apply when the cross column map has at least one entry.
-    var hasMultipleTilAlias = this.CrossColumnMap.Count() > 0;
+    var hasCrossColumns = this.CrossColumnMap.Count() > 0;
 
     for (var alg_i = 0; alg_i < this.OrderedGroups.Count; alg_i++)
     {
@@ -53,7 +53,7 @@ public partial class D3Specification<TEntity>
           // Without a shortcut, or with an empty cross column map, the bare column reference is
           // the label; otherwise it is wrapped in the category's function, and with no category
           // the wrapper name is empty, giving "(col)".
-          if (prevFi.ShortcutText == null || !hasMultipleTilAlias)
+          if (prevFi.ShortcutText == null || !hasCrossColumns)
           {
             label = columnRef;
           }
@@ -73,7 +73,7 @@ public partial class D3Specification<TEntity>
           #endregion // ...Table Alias Of The New Aggregates
         }
 
-        if (hasMultipleTilAlias && this.TreeFilters != null)
+        if (hasCrossColumns && this.TreeFilters != null)
         {
           var command = new QueryCommand();
           // The probe key is the item's label wrapped in two fixed resource strings; the item is
@@ -97,13 +97,13 @@ public partial class D3Specification<TEntity>
   /// <summary>
   /// Assigns the index registered for the given alias to the item.
   /// </summary>
-  /// <param name="fiAggMember"></param>
-  private void ResolveAggTreeIndex(ComputedItem fiAggMember, string parentAgg)
+  /// <param name="item"></param>
+  private void ResolveAggTreeIndex(ComputedItem item, string alias)
   {
     int index;
-    if (this.AliasToId.TryGetValue(parentAgg, out index))
+    if (this.AliasToId.TryGetValue(alias, out index))
     {
-      fiAggMember.Rank = index;
+      item.Rank = index;
     }
   }
 
@@ -160,17 +160,17 @@ public partial class D3Specification<TEntity>
 
       foreach (var d3VirtualLambdaExpression in propertyPaths)
       {
-        Type singleParameterizedTypeFirstInheritedLambda = null;
+        Type expandedType = null;
         PropertyInfo selectedPropertyExpression = null;
 
         // Attempt to set the type based on the lambda parameter when the body is the marker constant.
         if (d3VirtualLambdaExpression.Body is ConstantExpression constExp
             && constExp.Value?.ToString() == StringResources.GetString(12635))
         {
-          singleParameterizedTypeFirstInheritedLambda = d3VirtualLambdaExpression.Parameters.FirstOrDefault()?.Type;
+          expandedType = d3VirtualLambdaExpression.Parameters.FirstOrDefault()?.Type;
         }
 
-        if (singleParameterizedTypeFirstInheritedLambda == null)
+        if (expandedType == null)
         {
           var propertyInfo = CollectionExtensions2.GetPropertyInfo<T0, object>(d3VirtualLambdaExpression);
 
@@ -183,16 +183,16 @@ public partial class D3Specification<TEntity>
             if (!D3CommonHelpers.CanBeDatabaseCellType(selectedPropertyExpression.PropertyType))
             {
               if (D3CommonHelpers.IsEnumerable(selectedPropertyExpression.PropertyType))
-                singleParameterizedTypeFirstInheritedLambda = selectedPropertyExpression.PropertyType.GetGenericArguments().FirstOrDefault();
+                expandedType = selectedPropertyExpression.PropertyType.GetGenericArguments().FirstOrDefault();
               else
-                singleParameterizedTypeFirstInheritedLambda = selectedPropertyExpression.PropertyType;
+                expandedType = selectedPropertyExpression.PropertyType;
             }
           }
         }
 
-        if (singleParameterizedTypeFirstInheritedLambda != null)
+        if (expandedType != null)
         {
-          var propsToAdd = singleParameterizedTypeFirstInheritedLambda.GetProperties(BindingFlags.Instance | BindingFlags.Public);
+          var propsToAdd = expandedType.GetProperties(BindingFlags.Instance | BindingFlags.Public);
 
           foreach (var propInfo in propsToAdd)
           {
@@ -213,14 +213,14 @@ public partial class D3Specification<TEntity>
       // result; entries that are null or of another type are left as they are.
       for (var i = 0; i < d3Spec.AllChildSpecs.Count; i++)
       {
-        var dire = d3Spec.AllChildSpecs[i]?.GetSelf() as D3Specification<TEntity>;
+        var childSpec = d3Spec.AllChildSpecs[i]?.GetSelf() as D3Specification<TEntity>;
 
-        if (dire != null)
+        if (childSpec != null)
         {
-          var in2DeRe = D3Specification<TEntity>.WithIncludeProperties<T0>(dire, propertyPaths) as D3CoreSpecification;
+          var childResult = D3Specification<TEntity>.WithIncludeProperties<T0>(childSpec, propertyPaths) as D3CoreSpecification;
 
-          if (in2DeRe != null)
-            d3Spec.AllChildSpecs[i] = in2DeRe;
+          if (childResult != null)
+            d3Spec.AllChildSpecs[i] = childResult;
         }
       }
 
@@ -232,11 +232,11 @@ public partial class D3Specification<TEntity>
 
   #endregion
 
-  internal void AddAggregates(bool firstOption = false, bool secondOption = false)
+  internal void AddAggregates(bool forceInnerJoin = false, bool forceLeftJoin = false)
   {
     // Add throws if the root key is already registered, so this must run once per specification.
     this.AggregateContexts.Add(StringResources.GetString(12627),
-      this.CreateAggregate<TEntity>(null, StringResources.GetString(12627), firstOption, secondOption)
+      this.CreateAggregate<TEntity>(null, StringResources.GetString(12627), forceInnerJoin, forceLeftJoin)
       );
   }
 
