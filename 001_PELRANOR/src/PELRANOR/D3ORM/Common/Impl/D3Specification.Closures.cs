@@ -152,7 +152,7 @@ public partial class D3Specification<TEntity>
             => group.Value.Any(item => item.Property == property);
     }
 
-    private sealed class QueryCommand
+    private sealed class AliasProbe
     {
         internal string TreeKey;
 

@@ -75,7 +75,7 @@ public partial class D3Specification<TEntity>
 
         if (hasCrossColumns && this.TreeFilters != null)
         {
-          var command = new QueryCommand();
+          var command = new AliasProbe();
           // The probe key is the item's label wrapped in two fixed resource strings; the item is
           // hidden when any registered alias matches it, or when its tree key is not among the
           // tree filters.

@@ -101,11 +101,11 @@ partial class D3Specification<TEntity>
                 }
                 else
                 {
-                    foreach (var keyValuePair in self.AggregateContexts.Values)
+                    foreach (var aggregate in self.AggregateContexts.Values)
                     {
-                        foreach (var fKeyValuePair in keyValuePair.EntityMapping.ForeignKeys.Where(x => x.Value == selfNullable.EntityType.Name).ToList())
+                        foreach (var foreignKey in aggregate.EntityMapping.ForeignKeys.Where(x => x.Value == selfNullable.EntityType.Name).ToList())
                         {
-                            if (keyValuePair.EntityMapping.Props.TryGetValue(fKeyValuePair.Key, out var foreignKeyProp) && foreignKeyProp.PropertyInfo != null)
+                            if (aggregate.EntityMapping.Props.TryGetValue(foreignKey.Key, out var foreignKeyProp) && foreignKeyProp.PropertyInfo != null)
                             {
                                 singlePropertyIsValidForComparing.Add(foreignKeyProp.PropertyInfo);
                             }
@@ -245,7 +245,7 @@ partial class D3Specification<TEntity>
                         UpdateExprByNameAdvanced(self, selfNullable, anotherContextSelf.TreeKey, StringResources.GetString(12623));
                     }
 
-                    AddNewEntityFKTreeKeys(self, selfNullable.PropertyMap);
+                    AddMissingPropertyMappings(self, selfNullable.PropertyMap);
                 }
                 else
                 {
@@ -369,7 +369,7 @@ partial class D3Specification<TEntity>
                 tryAgain = true;
             }
 
-            AddNewEntityFKTreeKeys(self, selfNullable.PropertyMap);
+            AddMissingPropertyMappings(self, selfNullable.PropertyMap);
         }
 
         // Child specifications of the joined specification become inner specifications of the
@@ -480,7 +480,7 @@ partial class D3Specification<TEntity>
     /// Adds the property mappings of the joined specification that self does not have yet; a
     /// mapping self already has is kept.
     /// </summary>
-    private static void AddNewEntityFKTreeKeys(D3Specification<TEntity> self, Dictionary<PropertyInfo, PropertyInfo> propertyMap)
+    private static void AddMissingPropertyMappings(D3Specification<TEntity> self, Dictionary<PropertyInfo, PropertyInfo> propertyMap)
     {
         foreach (var mapping in propertyMap)
         {
