@@ -16,16 +16,16 @@ namespace PELRANOR.D3ORM.Common.Impl
         {
             if (that is D3BaseSpecification dBase && dBase.GetSelf() is D3Specification<T> d3Spec)
             {
-                var sort_prop = CollectionExtensions2.GetPropertyInfo<THolder, IComparable>(sortProp);
+                var sortProperty = CollectionExtensions2.GetPropertyInfo<THolder, IComparable>(sortProp);
                 // An expression that does not resolve to a property leaves the specification
                 // unchanged.
-                if (sort_prop == null)
+                if (sortProperty == null)
                     return that;
 
-                d3Spec.ResolveAggregateContext(sortProp, out AggregateContext root_ctx);
+                d3Spec.ResolveAggregateContext(sortProp, out AggregateContext rootContext);
                 // Removal happens on the specification returned by WithAggregate, so callers must
                 // use the return value.
-                d3Spec = D3Specification<T>.WithAggregate(d3Spec, root_ctx);
+                d3Spec = D3Specification<T>.WithAggregate(d3Spec, rootContext);
 
                 foreach (var kvp in d3Spec.OrderedGroups)
                 {
@@ -37,7 +37,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                             continue;
                         // Matches by declaring type and name, so every entry for that property is
                         // removed, not only one identical PropertyInfo instance.
-                        if (item.Property.DeclaringType == sort_prop.DeclaringType && item.Property.Name == sort_prop.Name)
+                        if (item.Property.DeclaringType == sortProperty.DeclaringType && item.Property.Name == sortProperty.Name)
                         {
                             kvp.Value.RemoveAt(i);
                             // Step back after RemoveAt so the entry that shifted into slot i is
