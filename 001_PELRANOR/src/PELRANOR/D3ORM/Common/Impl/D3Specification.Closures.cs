@@ -82,7 +82,7 @@ public partial class D3Specification<TEntity>
         internal static int Count(SortedDictionary<string, ColumnDescriptor> entries) => entries.Count;
     }
 
-    private static class StringComparer
+    private static class OrdinalText
     {
         internal static bool IsMatch(string value, string other) => string.Equals(value, other, StringComparison.Ordinal);
     }

@@ -182,7 +182,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
             // The requested parts are kept when the context's tree key does not match the resource
             // string, or when the key is used as an alias, appears among the filter entries, or
             // matches a child alias clause.
-            if (!StringComparer.IsMatch(state.Aggregate.TreeKey, StringResources.GetString(14342))
+            if (!OrdinalText.IsMatch(state.Aggregate.TreeKey, StringResources.GetString(14342))
                 || UsedAliasLookup.Contains(spec.UsedAliases, state.Aggregate.TreeKey)
                 || FilterEntryLookup.Contains(spec.FilterEntries, state.Aggregate.TreeKey)
                 || spec.ChildAliasInfo.Records.Values.Any(state.MatchesTreeKey))
