@@ -3,13 +3,13 @@ namespace PELRANOR.D3ORM.Common.Impl;
 public abstract partial class D3CoreSpecification
 {
     /// <summary>
-    /// A filter entry of a specification, with its text.
+    /// A filter entry of a specification for one aggregate context, found again by its tree key.
     /// </summary>
-    internal class ValueMixer
+    internal class AliasFilter
     {
         public bool HasPrimaryFilter { get; set; }
         public bool HasSecondaryFilter { get; set; }
-        public string FilterText { get; set; }
+        public string TreeKey { get; set; }
     }
 
     /// <summary>

@@ -161,8 +161,8 @@ public partial class D3Specification<TEntity>
 
     private sealed class KeyFilter
     {
-        internal D3CoreSpecification.ValueMixer Context;
+        internal D3CoreSpecification.AliasFilter Context;
 
-        internal bool MatchesKey(PatternClause clause) => clause.JoinContext.TreeKey == Context.FilterText;
+        internal bool MatchesKey(PatternClause clause) => clause.JoinContext.TreeKey == Context.TreeKey;
     }
 }

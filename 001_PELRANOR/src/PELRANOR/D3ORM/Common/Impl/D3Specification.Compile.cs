@@ -234,7 +234,7 @@ namespace PELRANOR.D3ORM.Common.Impl
 
             // One entry is created per aggregate context. Only the root selection is written with
             // them; the child selection is written without entries.
-            var entries = new List<D3CoreSpecification.ValueMixer>();
+            var entries = new List<D3CoreSpecification.AliasFilter>();
             foreach (var context in _this.AggregateContexts.Values)
                 entries.Add(_this._CreateAliasFilter(_this.RootAliasInfo, context, null));
 

@@ -115,16 +115,16 @@ namespace PELRANOR.D3ORM.Common.Impl
         {
             AggregateContext rootAggCtx;
             string rootAggName;
-            List<D3CoreSpecification.ValueMixer> references2, references1;
-            D3CoreSpecification.ValueMixer firstRef, secondRef;
+            List<D3CoreSpecification.AliasFilter> references2, references1;
+            D3CoreSpecification.AliasFilter firstRef, secondRef;
             PatternClause parentClause = null;
 
             ResetCachesA();
             rootAggCtx = AggregateContexts[StringResources.GetString(16197)];
             rootAggName = GetAliasName(rootAggCtx);
             _SetAliasLabels(rootAggCtx, rootAggName);
-            references2 = new List<D3CoreSpecification.ValueMixer>();
-            references1 = new List<D3CoreSpecification.ValueMixer>();
+            references2 = new List<D3CoreSpecification.AliasFilter>();
+            references1 = new List<D3CoreSpecification.AliasFilter>();
             foreach (var aggCtx in AggregateContexts.Values)
             {
                 firstRef = _CreateAliasFilter(RootAliasInfo, aggCtx, null);
@@ -170,12 +170,12 @@ namespace PELRANOR.D3ORM.Common.Impl
             _BuildJoinClauses(RootAliasInfo, references2);
         }
 
-        private D3CoreSpecification.ValueMixer _CreateAliasFilter(SessionState state, AggregateContext aggCtx, D3CoreSpecification.ValueMixer rootFilter)
+        private D3CoreSpecification.AliasFilter _CreateAliasFilter(SessionState state, AggregateContext aggCtx, D3CoreSpecification.AliasFilter rootFilter)
         {
-            var filter = new D3CoreSpecification.ValueMixer();
+            var filter = new D3CoreSpecification.AliasFilter();
             // The filter is found again by the context's TreeKey, which is also the pattern the
             // context's join clause is registered under.
-            filter.FilterText = aggCtx.TreeKey;
+            filter.TreeKey = aggCtx.TreeKey;
             // Primary: the state selects at least one column of this context.
             filter.HasPrimaryFilter = state.Entries.Values.Any(column => column.DisplayName == aggCtx.TreeKey);
             // Secondary: a filter condition or an ordering item reads this context.
@@ -359,7 +359,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             _AddColumnAlias(keyAliases, clause, column, columnName, visitedPaths, foreignDbAggCtx, segmentIndex);
         }
 
-        internal void _BuildJoinClauses(SessionState state, List<D3CoreSpecification.ValueMixer> filters)
+        internal void _BuildJoinClauses(SessionState state, List<D3CoreSpecification.AliasFilter> filters)
         {
             var builder = new StringBuilder();
             builder.Append(state.Label);
@@ -375,11 +375,11 @@ namespace PELRANOR.D3ORM.Common.Impl
                 {
                     var keyFilter = new KeyFilter();
                     keyFilter.Context = filter;
-                    // A filter without a secondary filter is kept only when its FilterText equals
+                    // A filter without a secondary filter is kept only when its TreeKey equals
                     // one specific resource string.
                     if (!keyFilter.Context.HasSecondaryFilter)
                     {
-                        if (keyFilter.Context.FilterText != StringResources.GetString(16134))
+                        if (keyFilter.Context.TreeKey != StringResources.GetString(16134))
                         {
                             continue;
                         }
