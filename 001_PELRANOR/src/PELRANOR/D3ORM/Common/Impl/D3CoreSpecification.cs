@@ -1426,14 +1426,14 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
         return new Regex($"{StringResources.GetString(12758)}{pattern}{StringResources.GetString(12752)}");
     }
 
-    internal void ApplyAllChanges()
+    internal void ResetAllCaches()
     {
         // Order matters: context-bound state is cleared first, then entries, then primary and
         // secondary detail caches.
         ResetCachesByContexts();
-        ResetCachesA();
-        ResetCachesB();
-        ResetCachesC();
+        ReleaseStateEntries();
+        ResetStateDetails();
+        ResetSecondaryStateDetails();
     }
 
     internal void ResetCachesByContexts()
@@ -1442,19 +1442,19 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
         ChildAliasInfo.ClearState(AggregateContexts);
     }
 
-    internal void ResetCachesA()
+    internal void ReleaseStateEntries()
     {
         RootAliasInfo.ReleaseEntries();
         ChildAliasInfo.ReleaseEntries();
     }
 
-    internal void ResetCachesB()
+    internal void ResetStateDetails()
     {
         RootAliasInfo.ResetDetailFields();
         ChildAliasInfo.ResetDetailFields();
     }
 
-    internal void ResetCachesC()
+    internal void ResetSecondaryStateDetails()
     {
         RootAliasInfo.ResetSecondaryDetails();
         ChildAliasInfo.ResetSecondaryDetails();

@@ -43,7 +43,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             var collector = new ComputeCollector();
             // Pending changes must be applied before the alias maps are cleared. Otherwise aliases
             // registered by those changes would survive into the new numbering.
-            _this.ApplyAllChanges();
+            _this.ResetAllCaches();
             _this.AliasToId.Clear();
             _this.IdToAlias.Clear();
             // Works on a copy of the cross-column map, so the specification's own map is not

@@ -285,7 +285,7 @@ public partial class D3Specification<TEntity>
 
     // Pending changes are applied only for inner pre-built specifications.
     if (spec.PreBuiltInner)
-      spec.ApplyAllChanges();
+      spec.ResetAllCaches();
 
     return spec;
   }

@@ -34,7 +34,7 @@ partial class D3Specification<TEntity>
 
             if (self.PreBuiltInner)
             {
-                self.ResetCachesB();
+                self.ResetStateDetails();
             }
 
             if (!self.D3Context.EntityMappings.TryGetValue(by.EntityType, out var entityMapping))

@@ -119,7 +119,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             D3CoreSpecification.AliasFilter firstRef, secondRef;
             PatternClause parentClause = null;
 
-            ResetCachesA();
+            ReleaseStateEntries();
             rootAggCtx = AggregateContexts[StringResources.GetString(16197)];
             rootAggName = GetAliasName(rootAggCtx);
             _SetAliasLabels(rootAggCtx, rootAggName);

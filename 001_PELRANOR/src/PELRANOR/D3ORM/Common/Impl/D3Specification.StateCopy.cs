@@ -152,10 +152,10 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         // Each reset runs only when every bit of its mask is present in queryParts, not when just
         // some of them are.
         if (((int)queryParts & ConstantData.GetInt(30)) == ConstantData.GetInt(30))
-            spec.ResetCachesB();
+            spec.ResetStateDetails();
 
         if (((int)queryParts & ConstantData.GetInt(17)) == ConstantData.GetInt(17))
-            spec.ResetCachesC();
+            spec.ResetSecondaryStateDetails();
 
         // The requested parts are cleared after the caches are reset, so the spec no longer
         // carries the flags it was just given.
