@@ -733,7 +733,7 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
         state.Details.Owner = ownerClause.ToString();
     }
 
-    internal void RegisterAggregate(SessionState state, string expression, string suffix, AggregateContext aggregate,
+    internal void AddColumnEntry(SessionState state, string expression, string suffix, AggregateContext aggregate,
         PropertyInfo property = null, CrossColumnSpec? crossColumn = default)
     {
         // Property remapping applies only to aggregates whose declaring type matches; it rewrites
@@ -1045,18 +1045,18 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
 
                 if (foundKey == -1)
                 {
-                    AddRelated(copy, target);
+                    AddOrderingItem(copy, target);
                 }
                 else if (pair.Key < (uint)ConstantData.GetInt(36) && foundKey > pair.Key)
                 {
                     target[(uint)foundKey].RemoveAt(foundIndex);
-                    AddRelated(copy, target);
+                    AddOrderingItem(copy, target);
                 }
             }
         }
     }
 
-    internal void AddRelated(ComputedItem item, SortedList<uint, List<ComputedItem>> target = null)
+    internal void AddOrderingItem(ComputedItem item, SortedList<uint, List<ComputedItem>> target = null)
     {
         var list = target ?? OrderedGroups;
         CollectionExtensions2.AddToListDictionary(list, item.Ordinal, item, false);
@@ -1460,7 +1460,7 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
         ChildAliasInfo.ResetSecondaryDetails();
     }
 
-    internal object CreateDtoInstance()
+    internal object CreateEmptySpecification()
     {
         return Activator.CreateInstance(GetType(), D3Context, EntityType, RootAggregate.SQLForceInnerJoin,
             RootAggregate.SQLForceLeftJoin);

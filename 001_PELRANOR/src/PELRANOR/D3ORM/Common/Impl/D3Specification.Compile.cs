@@ -88,12 +88,12 @@ namespace PELRANOR.D3ORM.Common.Impl
                 var rootContext = _this.AggregateContexts[StringResources.GetString(14554)];
                 var primaryKey = _this.D3Context.GetDbNameQuoted(rootContext.EntityMapping.PrimaryKeyPropName);
                 _this.ParentAlias = StringResources.GetString(15322);
-                _this.RegisterAggregate(_this.ChildAliasInfo, _this.GetAliasName(rootContext) + (char)ConstantData.GetInt(33) + primaryKey, StringResources.GetString(15322), null, null, null);
+                _this.AddColumnEntry(_this.ChildAliasInfo, _this.GetAliasName(rootContext) + (char)ConstantData.GetInt(33) + primaryKey, StringResources.GetString(15322), null, null, null);
             }
             else if (_this.SelectIdPropOnly != null)
             {
                 _this.ParentAlias = _this.D3Context.GetDbNameQuoted(_this.SelectIdPropOnly.Name);
-                _this.RegisterAggregate(_this.ChildAliasInfo, _this.GetAliasedColumn(_this.RootAggregate, _this.SelectIdPropOnly.Name), null, null, null, null);
+                _this.AddColumnEntry(_this.ChildAliasInfo, _this.GetAliasedColumn(_this.RootAggregate, _this.SelectIdPropOnly.Name), null, null, null, null);
             }
             else
             {
@@ -269,14 +269,14 @@ namespace PELRANOR.D3ORM.Common.Impl
             {
                 var primaryKey = D3Context.GetDbNameQuoted(rootContext.EntityMapping.PrimaryKeyPropName);
                 ParentAlias = StringResources.GetString(16205);
-                RegisterAggregate(ChildAliasInfo, GetAliasName(rootContext) + (char)ConstantData.GetInt(33) + primaryKey, StringResources.GetString(16205), null, null, null);
+                AddColumnEntry(ChildAliasInfo, GetAliasName(rootContext) + (char)ConstantData.GetInt(33) + primaryKey, StringResources.GetString(16205), null, null, null);
                 return;
             }
 
             if (SelectIdPropOnly != null)
             {
                 ParentAlias = D3Context.GetDbNameQuoted(SelectIdPropOnly.Name);
-                RegisterAggregate(ChildAliasInfo, GetAliasedColumn(base.RootAggregate, SelectIdPropOnly.Name), null, null, null, null);
+                AddColumnEntry(ChildAliasInfo, GetAliasedColumn(base.RootAggregate, SelectIdPropOnly.Name), null, null, null, null);
                 return;
             }
 
@@ -344,8 +344,8 @@ namespace PELRANOR.D3ORM.Common.Impl
         private void AddRootKey(AggregateContext context, string aliasName)
         {
             var primaryKey = D3Context.GetDbNameQuoted(context.EntityMapping.PrimaryKeyPropName);
-            RegisterAggregate(RootAliasInfo, aliasName + (char)ConstantData.GetInt(33) + primaryKey, null, context, null, null);
-            RegisterAggregate(ChildAliasInfo, aliasName + (char)ConstantData.GetInt(33) + primaryKey, null, context, null, null);
+            AddColumnEntry(RootAliasInfo, aliasName + (char)ConstantData.GetInt(33) + primaryKey, null, context, null, null);
+            AddColumnEntry(ChildAliasInfo, aliasName + (char)ConstantData.GetInt(33) + primaryKey, null, context, null, null);
         }
         #endregion
 

@@ -414,7 +414,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 }
             }
 
-            _this.RegisterAggregate(state, alias, name, tableMapping, propertyState.property, spec);
+            _this.AddColumnEntry(state, alias, name, tableMapping, propertyState.property, spec);
             if (setAlias != 0)
             {
                 _this.SetTableAlias(alias);

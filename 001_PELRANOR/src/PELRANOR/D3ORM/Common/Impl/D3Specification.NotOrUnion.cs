@@ -334,7 +334,7 @@ namespace PELRANOR.D3ORM.Common.Impl
         internal override D3CoreSpecification WithQueryPart(QueryPart removePartFilter)
         {
 
-            if (CreateDtoInstance() is D3CoreSpecification specif)
+            if (CreateEmptySpecification() is D3CoreSpecification specif)
             {
 
                 CopyStateTo(specif, removePartFilter, 1);
@@ -383,17 +383,17 @@ namespace PELRANOR.D3ORM.Common.Impl
         #region CloneTo
 
         /// <summary>
-        /// Builds a new specification of spec's runtime type through CreateDtoInstance, then copies
+        /// Builds a new specification of spec's runtime type through CreateEmptySpecification, then copies
         /// state with the chosen query parts deep-copied. kind is passed through to CopyStateTo to
         /// select which alias states are cloned.
         /// </summary>
         internal static D3CoreSpecification ApplyQueryPart(D3CoreSpecification spec
             , QueryPart removePartFilter, int kind)
         {
-            // The `as` cast gives null if CreateDtoInstance does not return a D3CoreSpecification,
+            // The `as` cast gives null if CreateEmptySpecification does not return a D3CoreSpecification,
             // and the next line would then fail. The override of WithQueryPart checks this case
             // and throws a not-supported exception instead.
-            var specif = spec.CreateDtoInstance() as D3CoreSpecification;
+            var specif = spec.CreateEmptySpecification() as D3CoreSpecification;
 
             spec.CopyStateTo(specif, removePartFilter, kind);
             CopySpecificationState(spec, specif, removePartFilter);

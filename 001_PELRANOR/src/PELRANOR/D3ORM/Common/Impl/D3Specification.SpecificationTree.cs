@@ -350,7 +350,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			// each matching aggregate context.
 			if (property is not null)
 			{
-				specification.AddRelated(joinCondition, null);
+				specification.AddOrderingItem(joinCondition, null);
 				return specification;
 			}
 			foreach (var k in specification.AggregateContexts)
@@ -394,7 +394,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 							// The item is removed from the group named by its own ordinal, which
 							// assumes it was stored under that key.
 							OrderedGroups[existing.Ordinal].RemoveAt(j);
-							AddRelated(joinCondition, null);
+							AddOrderingItem(joinCondition, null);
 						}
 
 						found = true;
@@ -404,7 +404,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			}
 
 			if (!found)
-				AddRelated(joinCondition, null);
+				AddOrderingItem(joinCondition, null);
 		}
 
 		/// <summary>

@@ -44,7 +44,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
     /// <summary>
     /// Creates an empty specification of the same kind for <paramref name="EntityType"/>; used by
-    /// CreateDtoInstance before the state of the source specification is copied in.
+    /// CreateEmptySpecification before the state of the source specification is copied in.
     /// </summary>
     public  D3Specification(ID3Context D3Context, Type EntityType,
                             bool forceInnerJoin, bool forceLeftJoin) : this(D3Context,
