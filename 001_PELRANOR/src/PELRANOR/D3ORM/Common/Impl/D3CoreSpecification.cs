@@ -137,7 +137,7 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
     /// In single-value mode the declaring type is preferred and cross columns fall back to object;
     /// otherwise the collection's element type is preferred.
     /// </summary>
-    internal Type ResolveType(bool svMode) => !svMode
+    internal Type ResolveType(bool singleValue) => !singleValue
         ? (CollectionProperty is null
               ? null
               : D3CommonHelpers.GetEntityType(CollectionProperty)) ?? DtoType ?? EntityType
@@ -145,7 +145,7 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
             ? typeof(object)
             : EntityType);
 
-    internal override D3SQLAdapter BuildSqlAdapter(bool cleanAfterBuild, bool forCount,
+    internal override D3SQLAdapter BuildSqlAdapter(bool useSkipAndTakeFormat, bool forCount,
         IDictionary<int, object> parameters)
     {
         PreBuild();
@@ -158,7 +158,7 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
             RootBatch = RootAliasInfo.Details.Context,
             DirectBatch = ChildAliasInfo.Details.Context
         };
-        BuildAdapterSql(cleanAfterBuild, forCount, sqlQuery, 0);
+        BuildAdapterSql(useSkipAndTakeFormat, forCount, sqlQuery, 0);
         return sqlQuery;
     }
 
@@ -312,8 +312,7 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
 
         for (var i = 0; i < FilterEntries.Count; i++)
         {
-            var entry = FilterEntries.ElementAt(i);
-            var item = entry.Value;
+            var item = FilterEntries.ElementAt(i).Value;
             CloseLogicalNodes(where, nodes, item, pending, ref previous);
 
             if (item is LogicalNode node)
