@@ -14,8 +14,8 @@ namespace PELRANOR.D3ORM.Common.Impl;
 
 public abstract partial class D3CoreSpecification : D3BaseSpecification
 {
-    private static readonly Regex _filterEntityRegex = new(StringResources.GetString(12744));
-    private static readonly string _countTemplate = StringResources.GetString(12785);
+    private static readonly Regex FilterEntityRegex = new(StringResources.GetString(12744));
+    private static readonly string CountTemplate = StringResources.GetString(12785);
 
     private Type _dtoType;
     private AggregateContext _rootAggregate;
@@ -58,16 +58,12 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
     protected bool PreBuiltInner => ChildAliasInfo.HasMultipleEntries;
     public bool PreBuilt => PreBuiltInner && PreBuilt2;
 
-    private static Regex FilterEntityRegex => _filterEntityRegex;
-
     internal AggregateContext RootAggregate =>
         _rootAggregate ??= AggregateContexts[StringResources.GetString(14829)];
 
     internal bool PreBuilt2 { get; set; }
 
     public int SQLCommandsCount { get; set; } = 1;
-
-    private static string CountTemplate => _countTemplate;
 
     internal bool HasAggregates => AggregateContexts.Count > 1;
 

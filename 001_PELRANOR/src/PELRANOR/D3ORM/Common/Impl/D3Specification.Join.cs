@@ -149,7 +149,7 @@ partial class D3Specification<TEntity>
                 // the same id, which also stays positive for later iterations.
                 if (id <= 0)
                 {
-                    id = ConstantData.GetInt(42) - self.RandomSource.Next(1, ConstantData.GetInt(43));
+                    id = ConstantData.GetInt(42) - self.random.Next(1, ConstantData.GetInt(43));
                 }
 
                 foreach (var item3 in anotherSpecificationAsSelf.FilterEntries)

@@ -13,8 +13,6 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
     #region Properties, constructors, low-level utilities
     private readonly Random random = new();
 
-    private Random RandomSource => random;
-
     /// <summary>
     /// Default Seek Criteria Op.
     /// </summary>
