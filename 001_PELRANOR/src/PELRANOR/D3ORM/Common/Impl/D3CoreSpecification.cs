@@ -56,12 +56,12 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
     }
 
     protected bool PreBuiltInner => ChildAliasInfo.HasMultipleEntries;
-    public bool PreBuilt => PreBuiltInner && PreBuilt2;
+    public bool PreBuilt => PreBuiltInner && MarkedPreBuilt;
 
     internal AggregateContext RootAggregate =>
         _rootAggregate ??= AggregateContexts[StringResources.GetString(14829)];
 
-    internal bool PreBuilt2 { get; set; }
+    internal bool MarkedPreBuilt { get; set; }
 
     public int SQLCommandsCount { get; set; } = 1;
 
@@ -688,7 +688,7 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
             // OrderedGroups itself stays unchanged.
             SortedGroups = new SortedList<uint, List<ComputedItem>>(OrderedGroups.ToDictionary(x => x.Key, x => new List<ComputedItem>(x.Value)));
             for (var i = 0; i < AllChildSpecs.Count; i++)
-                MergeAggregateLists(SortedGroups, AllChildSpecs[i].OrderedGroups);
+                MergeOrderingGroups(SortedGroups, AllChildSpecs[i].OrderedGroups);
         }
 
         var columns = BuildOrderByColumns(state, compactPaging);
@@ -1003,7 +1003,7 @@ public abstract partial class D3CoreSpecification : D3BaseSpecification
         }
     }
 
-    internal void MergeAggregateLists(SortedList<uint, List<ComputedItem>> target,
+    internal void MergeOrderingGroups(SortedList<uint, List<ComputedItem>> target,
         SortedList<uint, List<ComputedItem>> source)
     {
         foreach (var pair in source)

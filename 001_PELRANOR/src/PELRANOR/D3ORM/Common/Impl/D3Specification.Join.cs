@@ -472,7 +472,7 @@ partial class D3Specification<TEntity>
 
         if (ordered.Count > 0)
         {
-            self.MergeAggregateLists(self.OrderedGroups, ordered);
+            self.MergeOrderingGroups(self.OrderedGroups, ordered);
         }
     }
 

@@ -76,7 +76,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         // Merging happens only when at least one ordered item was built, so an empty statement
         // list leaves the ordered groups untouched.
         if (localOrdered.Count > 0)
-            newBuilder.MergeAggregateLists(newBuilder.OrderedGroups, localOrdered);
+            newBuilder.MergeOrderingGroups(newBuilder.OrderedGroups, localOrdered);
 
         return newBuilder;
     }

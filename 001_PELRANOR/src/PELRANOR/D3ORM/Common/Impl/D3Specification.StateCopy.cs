@@ -8,7 +8,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 {
     private static void CopySpecificationState(D3CoreSpecification spec, D3CoreSpecification quickRead, QueryPart queryParts)
     {
-        quickRead.PreBuilt2 = spec.PreBuilt2;
+        quickRead.MarkedPreBuilt = spec.MarkedPreBuilt;
         quickRead.QueryPart = spec.QueryPart;
         quickRead.CollectionProperty = spec.CollectionProperty;
         quickRead.DtoType = spec.DtoType;
@@ -193,7 +193,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
         // Every other path, including a null context, marks the spec as pre-built and returns the
         // default parts instead of the requested ones.
-        spec.PreBuilt2 = ConstantData.GetInt(1) != 0;
+        spec.MarkedPreBuilt = ConstantData.GetInt(1) != 0;
         return (QueryPart)ConstantData.GetInt(39);
     }
 
@@ -206,7 +206,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         {
             Compile(this);
         }
-        else if (!PreBuilt2)
+        else if (!MarkedPreBuilt)
         {
             // Joins are collected only when none exist yet, so a second run does not add the same
             // joins again.
@@ -223,6 +223,6 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         }
 
         // The pre-built flag is cleared on every path, so the shortcut applies to only one run.
-        PreBuilt2 = ConstantData.GetInt(0) != 0;
+        MarkedPreBuilt = ConstantData.GetInt(0) != 0;
     }
 }

@@ -87,7 +87,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         CountRowsOnly          = D3CoreSpecification.CountRowsOnly;
         IdProperty             = D3CoreSpecification.IdProperty;
         RelationPath           = D3CoreSpecification.RelationPath;
-        PreBuilt2              = D3CoreSpecification.PreBuilt2;
+        MarkedPreBuilt         = D3CoreSpecification.MarkedPreBuilt;
         ThrowExceptionIfEmptyFilter   = D3CoreSpecification.ThrowExceptionIfEmptyFilter;
         IsNested               = D3CoreSpecification.IsNested;
         PropertyMap            = D3CoreSpecification.PropertyMap;
