@@ -262,7 +262,7 @@ namespace PELRANOR.D3ORM.Common
             // The key is taken from the root aggregate before the TResult aggregate is added, and
             // the same key is then stored as RelationPath.
             string childKey = result
-                .NextChildKeyFor(((D3CoreSpecification)result).RootAggregate, false);
+                .NextChildKeyFor(result.RootAggregate, false);
 
             // IdProperty takes precedence over CollectionProperty as the joining property.
             AggregateContext resultContext = result
