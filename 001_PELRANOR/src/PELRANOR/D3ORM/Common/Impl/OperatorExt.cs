@@ -26,7 +26,7 @@ public static class OperatorExt
                     {
                         notEqual = "<>";
                     }
-                    return SqlFormatter.Format(" ", notEqual, " ");
+                    return string.Concat(" ", notEqual, " ");
                 }
             case Operator.GREATER_THAN: return " > ";
             case Operator.GREATER_THAN_OR_EQUAL: return " >= ";
@@ -69,12 +69,4 @@ public static class OperatorExt
 internal static class Escaper
 {
     internal static string Escape(string value) => value.Replace("'", "''");
-}
-
-/// <summary>
-/// Joins SQL parts into one text, in the given order.
-/// </summary>
-internal static class SqlFormatter
-{
-    internal static string Format(params string[] parts) => string.Concat(parts);
 }
