@@ -15,7 +15,7 @@ namespace PELRANOR.D3ORM.Common.Impl
         /// Negates the filter in place by flipping the logical and comparison operators of entries
         /// below the computed parent key, then returns the same instance.
         /// </summary>
-        private static ISpecification<TEntity> NormalizeSpecification(D3Specification<TEntity> specification)
+        private static ISpecification<TEntity> NegateSpecification(D3Specification<TEntity> specification)
         {
             specification = WithAggregateSpecification(specification, null);
             var parentTreeKey = string.Empty;

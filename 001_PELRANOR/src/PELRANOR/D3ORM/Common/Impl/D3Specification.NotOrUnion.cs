@@ -47,8 +47,8 @@ namespace PELRANOR.D3ORM.Common.Impl
         /// <returns>Same query (<see cref="D3Specification{TEntity}"/> with WHERE NOT (...) applied</returns>
         public ISpecification<TEntity> Not()
         {
-            // Negation is delegated to NormalizeSpecification applied to this instance.
-            return NormalizeSpecification(this);
+            // Negation is delegated to NegateSpecification applied to this instance.
+            return NegateSpecification(this);
         }
 
         /// <summary>
