@@ -260,7 +260,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             return false;
         }
 
-        private bool ContainsFlag(LogicalOp logicalOp)
+        private bool HasOnlyDefaultFlags(LogicalOp logicalOp)
         {
             // True when every bit of logicalOp is already set in DefaultLogicalOp, meaning
             // logicalOp is a subset of the default flags.
@@ -272,7 +272,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             return false;
         }
 
-        private static LogicalOp RemoveFlag(LogicalOp logicalOp)
+        private static LogicalOp RemoveDefaultFlags(LogicalOp logicalOp)
         {
             // Clears the DefaultLogicalOp bits from logicalOp. ORing first and then XORing removes
             // exactly those bits and leaves every other bit as it was.
@@ -288,7 +288,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 : LogicalOp.AND);
         }
 
-        private LogicalOp NegateLogicalOp(LogicalOp? logicalOp)
+        private LogicalOp ReduceToAndOr(LogicalOp? logicalOp)
         {
             // Null and the zero value both give AND. Otherwise the result is OR only when all
             // OR bits are present.
@@ -297,8 +297,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 return LogicalOp.AND;
             }
 
-            var temp = logicalOp & LogicalOp.OR;
-            return temp != LogicalOp.OR
+            return (logicalOp & LogicalOp.OR) != LogicalOp.OR
                 ? LogicalOp.AND
                 : LogicalOp.OR;
         }
@@ -313,7 +312,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             List<OperatorCondition> conditions, LogicalOp? parentLogicalOp, LogicalOp logicalOp, bool merge)
         {
             var nodeLogicalOp = conditions.First().Logic;
-            if (ContainsFlag(nodeLogicalOp))
+            if (HasOnlyDefaultFlags(nodeLogicalOp))
             {
                 // A first condition that carries only default flags takes its operator from the
                 // parent instead, falling back to OR.
@@ -326,7 +325,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             // logicalOp. Otherwise a group node is created to keep the operator precedence.
             var isMerged = merge
                            && parent != null
-                           && RemoveFlag(nodeLogicalOp) == logicalOp
+                           && RemoveDefaultFlags(nodeLogicalOp) == logicalOp
                            && (!latestNode.HasValue || current == null || latestNode.Value.Item2.ChildrenCount == 1)
                            && entries.Count(entry => entry.Value.LogicalOp == logicalOp) == entries.Count;
 

@@ -405,7 +405,7 @@ partial class D3Specification<TEntity>
 
         var group = new LogicalNode
         {
-            Operation = NegateLogicalOp((LogicalOp)op),
+            Operation = ReduceToAndOr((LogicalOp)op),
             Level = 1,
             TreeKey = FormatTreeKeySuffix(FilterEntries.Count(IsRootEntry), null)
         };
