@@ -115,24 +115,24 @@ namespace PELRANOR.D3ORM.Common.Impl
         {
             AggregateContext rootAggCtx;
             string rootAggName;
-            List<D3CoreSpecification.AliasFilter> references2, references1;
-            D3CoreSpecification.AliasFilter firstRef, secondRef;
+            List<D3CoreSpecification.AliasFilter> rootFilters, childFilters;
+            D3CoreSpecification.AliasFilter rootFilter, childFilter;
             PatternClause parentClause = null;
 
             ReleaseStateEntries();
             rootAggCtx = AggregateContexts[StringResources.GetString(16197)];
             rootAggName = GetAliasName(rootAggCtx);
             _SetAliasLabels(rootAggCtx, rootAggName);
-            references2 = new List<D3CoreSpecification.AliasFilter>();
-            references1 = new List<D3CoreSpecification.AliasFilter>();
+            rootFilters = new List<D3CoreSpecification.AliasFilter>();
+            childFilters = new List<D3CoreSpecification.AliasFilter>();
             foreach (var aggCtx in AggregateContexts.Values)
             {
-                firstRef = _CreateAliasFilter(RootAliasInfo, aggCtx, null);
+                rootFilter = _CreateAliasFilter(RootAliasInfo, aggCtx, null);
                 // The child filter is built from the root filter of the same context, so both
                 // lists stay index-aligned with AggregateContexts.
-                secondRef = _CreateAliasFilter(ChildAliasInfo, aggCtx, firstRef);
-                references2.Add(firstRef);
-                references1.Add(secondRef);
+                childFilter = _CreateAliasFilter(ChildAliasInfo, aggCtx, rootFilter);
+                rootFilters.Add(rootFilter);
+                childFilters.Add(childFilter);
             }
 
             var clauses = new Stack<PatternClause>();
@@ -153,21 +153,21 @@ namespace PELRANOR.D3ORM.Common.Impl
                 }
 
                 clauses.TryPeek(out parentClause);
-                var reference = references1[index];
+                var filter = childFilters[index];
                 // Contexts with neither filter get no clause and are not pushed. Their descendants
                 // then attach to the closest ancestor that was pushed.
-                if (!reference.HasPrimaryFilter && !reference.HasSecondaryFilter)
+                if (!filter.HasPrimaryFilter && !filter.HasSecondaryFilter)
                 {
                     continue;
                 }
 
-                clauses.Push(_AddJoinClause(ChildAliasInfo, parentClause, aggCtx, out string joinAlias, false));
+                clauses.Push(_AddJoinClause(ChildAliasInfo, parentClause, aggCtx, out _, false));
             }
 
             // The child buffer must be built first. The root pass below copies ChildAliasInfo's
             // weights, groups and records.
             _BuildJoinClauses(ChildAliasInfo, null);
-            _BuildJoinClauses(RootAliasInfo, references2);
+            _BuildJoinClauses(RootAliasInfo, rootFilters);
         }
 
         private D3CoreSpecification.AliasFilter _CreateAliasFilter(SessionState state, AggregateContext aggCtx, D3CoreSpecification.AliasFilter rootFilter)
