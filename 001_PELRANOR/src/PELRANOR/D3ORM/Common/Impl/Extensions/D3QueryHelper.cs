@@ -86,7 +86,7 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
             {
                 StringBuilder sb = new StringBuilder();
                 sb.AppendFormat("DELETE {0}", entityMap.Table);
-                BuildFieldListPropertyMappingsFromEntityMapping(sb, spec, entityMap);
+                AppendFromAndWhereClause(sb, spec, entityMap);
                 return sb.ToString();
             }
             return null;
@@ -105,7 +105,7 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
                 // There is no entity: every value is given, and setValues false leaves none to set.
                 if (BuildFieldListPropertyMappingsWithValuesFromEntityMapping<TEntity>(sb, d3Context, null, entityMap, false, propValues))
                 {
-                    BuildFieldListPropertyMappingsFromEntityMapping(sb, spec, entityMap);
+                    AppendFromAndWhereClause(sb, spec, entityMap);
                     return sb.ToString();
                 }
             }
@@ -202,7 +202,7 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
         #region Helper fx's
 
 
-        private static void BuildFieldListPropertyMappingsFromEntityMapping<TEntity>(StringBuilder sb, ISpecification<TEntity> spec, EntityMapping eMap)
+        private static void AppendFromAndWhereClause<TEntity>(StringBuilder sb, ISpecification<TEntity> spec, EntityMapping eMap)
             where TEntity : class, new()
         {
             // A specification without parameters gets an empty dictionary, so BuildWhereClause
@@ -216,7 +216,7 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
 
             var specBase = spec as D3BaseSpecification;
             var specCore = specBase is not null ? specBase.GetSelf() : null;
-            string queryIsolated;
+            string whereClause;
             if (specCore is null)
             {
                 throw ExceptionFactory.CreateNotSupportedException(spec.GetType());
@@ -227,7 +227,7 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
                 {
                     // Without aggregates the where clause is reused as is, with the root alias
                     // prefix (alias plus '.') removed so the columns bind to the bare table.
-                    queryIsolated = specCore.BuildWhereClause(parms).Replace(specCore.GetAliasName(specCore.RootAggregate) + '.', string.Empty);
+                    whereClause = specCore.BuildWhereClause(parms).Replace(specCore.GetAliasName(specCore.RootAggregate) + '.', string.Empty);
                 }
                 else
                 {
@@ -242,7 +242,7 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
                     // Restricting the inner select to the primary key lets it serve as the list
                     // for the IN test below.
                     specCore.SelectIdPropOnly = eMap.Props.FirstOrDefault(x => x.Key == eMap.PrimaryKeyPropName).Value?.PropertyInfo;
-                    queryIsolated = string.Format("WHERE {0} IN {1}", selfIdQuoted, D3Specification.BuildSQL(specCore, false, true, parms).FullSQL);
+                    whereClause = string.Format("WHERE {0} IN {1}", selfIdQuoted, D3Specification.BuildSQL(specCore, false, true, parms).FullSQL);
                 }
                 
             }
@@ -251,7 +251,7 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
                 .Append(" FROM ")
                 .Append(eMap.Table)
                 .Append(' ')
-                .Append(queryIsolated)
+                .Append(whereClause)
                 ;
         }
 
@@ -316,7 +316,7 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
             sb.Append(' ');
             // The separating comma is decided only from the position and mode, not from whether
             // the property is the key, as in AppendParameterValues.
-            if (IncludePKAlias(ithIndex, asFieldSetValue))
+            if (NeedsSeparator(ithIndex, asFieldSetValue))
             {
                 sb.Append(", ");
             }
@@ -331,7 +331,7 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
             return true;
         }
 
-        private static bool IncludePKAlias(int ithIndex, bool asFieldSetValue)
+        private static bool NeedsSeparator(int ithIndex, bool asFieldSetValue)
         {
             // In list mode every index above 0 gets the marker. In set-value mode only index 2 and
             // up do, because index 0 is taken to be the key that is skipped. For example, index 1
@@ -417,10 +417,10 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
                 if (member is null) { continue; }
 
                 sb.Append(' ');
-                // IncludePKAlias is reused here to decide on the separator. With excludePrimaryKey
+                // NeedsSeparator is reused here to decide on the separator. With excludePrimaryKey
                 // true, no comma comes before index 1, on the assumption that index 0 is the
                 // skipped key.
-                if (IncludePKAlias(i, excludePrimaryKey))
+                if (NeedsSeparator(i, excludePrimaryKey))
                 {
                     sb.Append(", ");
                 }
