@@ -115,16 +115,13 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
         public static string GetUpdateScript<TEntity>(this ID3Context d3Context, TEntity entity)
         {
             EntityMapping entityMap;
-            Type entityType = typeof(TEntity);
-            StringBuilder sb;
             string idFieldDb;
-            if (d3Context.EntityMappings.TryGetValue(entityType, out entityMap))
+            if (d3Context.EntityMappings.TryGetValue(typeof(TEntity), out entityMap))
             {
                 StringBuilder script = new StringBuilder();
                 var entityIdName = string.Format(d3Context.EntityIdPropFormat, entityMap.Entity);
                 idFieldDb = d3Context.GetDbNameQuoted(entityIdName);
-                sb = script;
-                sb.Append($"UPDATE {entityMap.Table} SET ");
+                script.Append($"UPDATE {entityMap.Table} SET ");
                 // The id is read by reflection under the formatted name. A missing property or a
                 // null value both give null, so no unbounded UPDATE is produced.
                 var idFieldVal = typeof(TEntity).GetProperty(entityIdName)?.GetValue(entity);
@@ -150,10 +147,9 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
         public static string GetUpdateScript<TEntity>(this ID3Context d3Context, TEntity entity, bool setValues, Tuple<System.Linq.Expressions.LambdaExpression, object>[] propValues)
         {
             EntityMapping entityMap;
-            Type entityType = typeof(TEntity);
             StringBuilder sb;
             string idFieldDb;
-            if (d3Context.EntityMappings.TryGetValue(entityType, out entityMap))
+            if (d3Context.EntityMappings.TryGetValue(typeof(TEntity), out entityMap))
             {
                 idFieldDb = d3Context.GetDbNameQuoted(entityMap.PrimaryKeyPropName);
                 var idFieldVal = typeof(TEntity).GetProperty(entityMap.PrimaryKeyPropName)?.GetValue(entity);
@@ -207,15 +203,13 @@ namespace PELRANOR.D3ORM.Common.Impl.Extensions
         {
             // A specification without parameters gets an empty dictionary, so BuildWhereClause
             // always receives a non-null map.
-            var specParms = spec as D3SpecificationWithParams;
-            var parms = specParms is not null ? specParms.Parameters : null;
+            var parms = (spec as D3SpecificationWithParams)?.Parameters;
             if (parms is null)
             {
                 parms = new Dictionary<int, object>();
             }
 
-            var specBase = spec as D3BaseSpecification;
-            var specCore = specBase is not null ? specBase.GetSelf() : null;
+            var specCore = (spec as D3BaseSpecification)?.GetSelf();
             string whereClause;
             if (specCore is null)
             {
