@@ -47,8 +47,7 @@ public static partial class DataReadingExtensions
             where TEntityOrDTO : class
             where TResult : class
     {
-        List<TResult> r = AggComputeCore<TResult>(connection, d3Context, typeof(TResult), (inverseRootCollection is not null) ? CollectionExtensions2.GetPropertyInfo<TResult, IEnumerable<TEntityOrDTO>>(inverseRootCollection) : null, (inverseRootDirectProperty is not null) ? CollectionExtensions2.GetPropertyInfo<TEntityOrDTO, TResult>(inverseRootDirectProperty) : null, cmdBatch, null, null, skip, take, commandType, spParameters, columnAsIdentifiers, commandTimeout);
-        return r;
+        return AggComputeCore<TResult>(connection, d3Context, typeof(TResult), (inverseRootCollection is not null) ? CollectionExtensions2.GetPropertyInfo<TResult, IEnumerable<TEntityOrDTO>>(inverseRootCollection) : null, (inverseRootDirectProperty is not null) ? CollectionExtensions2.GetPropertyInfo<TEntityOrDTO, TResult>(inverseRootDirectProperty) : null, cmdBatch, null, null, skip, take, commandType, spParameters, columnAsIdentifiers, commandTimeout);
     }
 
     /// <summary>
@@ -70,9 +69,8 @@ public static partial class DataReadingExtensions
         int? commandTimeout = null)
         where TResult : class
     {
-        ResolveAdapter(sqlAdapter, out List<Metadata.SqlFragment> r, out List<Metadata.ParameterBatch> cmdd);
-        List<TResult> t = AggComputeCore<TResult>(connection, d3Context, sqlAdapter.EntityType, sqlAdapter.InverseRootCollectionProperty, sqlAdapter.InverseRootDirectProperty, null, r, cmdd, skip, take, CommandType.Text, null, null, commandTimeout);
-        return t;
+        ResolveAdapter(sqlAdapter, out List<Metadata.SqlFragment> commandBatch, out List<Metadata.ParameterBatch> batchIdentifiers);
+        return AggComputeCore<TResult>(connection, d3Context, sqlAdapter.EntityType, sqlAdapter.InverseRootCollectionProperty, sqlAdapter.InverseRootDirectProperty, null, commandBatch, batchIdentifiers, skip, take, CommandType.Text, null, null, commandTimeout);
     }
 
     private static List<T0> AggComputeCore<T0>(this IDbConnection connection, ID3Context d3Context, Type resultType
@@ -151,7 +149,7 @@ public static partial class DataReadingExtensions
                     command.CommandType = commandType;
                     if (commandTimeout is not null)
                         command.CommandTimeout = (int)commandTimeout;
-                    (connection).AttachTransaction(command);
+                    connection.AttachTransaction(command);
                     if (commandType == CommandType.StoredProcedure)
                         if (spParameters != null)
                             foreach (var parameter in spParameters)
@@ -404,7 +402,7 @@ public static partial class DataReadingExtensions
                     command.CommandType = commandType;
                     if (commandTimeout is not null)
                         command.CommandTimeout = (int)commandTimeout;
-                    (connection).AttachTransaction(command);
+                    connection.AttachTransaction(command);
                     // Here parameters are added for every command type. AggComputeCore adds them
                     // only for stored procedures.
                     if (spParameters is not null && spParameters.Count() > 0)
@@ -764,9 +762,7 @@ public static partial class DataReadingExtensions
     /// </summary>
     private static int ObjectReferenceTail(Metadata.ParameterBatch sessionColumnAsIdentifiers, Metadata.TypeDescriptor property)
     {
-        var objectRefEndAtInclusive = property.Precision ?? sessionColumnAsIdentifiers.Arguments.Count;
-
-        return objectRefEndAtInclusive;
+        return property.Precision ?? sessionColumnAsIdentifiers.Arguments.Count;
     }
 
     /// <summary>
@@ -796,7 +792,7 @@ public static partial class DataReadingExtensions
             {
                 // When paged, the root identifier is stored rather than the raw key, so later
                 // comparisons use the same value.
-                rootStore.Id = lastRootObjectId.HasValue ? (IComparable)lastRootObjectId.GetValueOrDefault() : keyValue;
+                rootStore.Id = lastRootObjectId.HasValue ? lastRootObjectId.GetValueOrDefault() : keyValue;
                 rootStore.Items.Clear();
             }
         }
@@ -824,7 +820,7 @@ public static partial class DataReadingExtensions
 
         // A null key means no related object in this row, so all its columns up to Length are
         // skipped.
-        if (resultCurrentValue == null || (object)resultCurrentValue == Convert.DBNull)
+        if (resultCurrentValue == null || resultCurrentValue == Convert.DBNull)
         {
             fieldIndex = (objectReferenceSession.Length ?? identifierColumns.Arguments.Count) - 1;
             return null;
@@ -865,7 +861,7 @@ public static partial class DataReadingExtensions
         // When paged, the root column is grouped by the root identifier rather than its own value.
         // This keeps roots of different pages distinct.
         IComparable groupKey = pushRoot && identifierColumns.IsPaged && fieldIndex <= 1
-            ? (IComparable)lastRootObjectId.GetValueOrDefault()
+            ? lastRootObjectId.GetValueOrDefault()
             : resultCurrentValue;
 
         if (!distinctRootDictionary.Groups.TryGetValue(fieldIndex, out var currentObjectProps))
@@ -922,7 +918,7 @@ public static partial class DataReadingExtensions
             var rootObject = new Metadata.Criterion()
             {
                 Index = identifierColumns.IsPaged ? lastRootObjectId : null,
-                Key = dataReader.GetValue(rootIndex) as IComparable ?? (IComparable)0,
+                Key = dataReader.GetValue(rootIndex) as IComparable ?? 0,
                 Fallback = pushRoot ? CreateFallback(lastRootObjectId.GetValueOrDefault(), identifierColumns.IsPaged) : null,
                 Value = rootObjectOfReferenceType == typeof(object) ? null : Activator.CreateInstance(rootObjectOfReferenceType),
                 Column = rootSession,
