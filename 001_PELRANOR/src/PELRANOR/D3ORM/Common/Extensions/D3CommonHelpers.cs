@@ -217,7 +217,7 @@ public static class D3CommonHelpers
         // Null, DBNull and the exact string "NULL" all produce the bare SQL keyword NULL, so a
         // string whose text is "NULL" is never emitted as a quoted literal.
         if (value == null 
-            || value == System.DBNull.Value
+            || value == DBNull.Value
             || Equals(value, "NULL")) return "NULL";
 
         var type = value.GetType();
@@ -292,8 +292,7 @@ public static class D3CommonHelpers
             // Float and decimal do not take this branch and fall through to the quoted form below.
             if (typeof(double) == type)
             {
-                var doubleValue = (double)value;
-                return doubleValue.ToString(CultureInfo.InvariantCulture);
+                return ((double)value).ToString(CultureInfo.InvariantCulture);
             }
         }
 

@@ -107,8 +107,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             where T0 : class, new()
             where T1 : class, new()
         {
-            var exvoOnly = specification as D3BaseSpecification;
-            var self = exvoOnly?.GetSelf();
+            var self = (specification as D3BaseSpecification)?.GetSelf();
             // When a DTO type other than the entity's own resolved type is requested, the
             // specification is re-projected onto that DTO. When T1 is object, the entity's own
             // specification is used as is.
@@ -120,7 +119,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             // query.
             if (statement != null && statement.StatementType != SQL.D3SQLStatementType.NoStatement)
             {
-                var script = PELRANOR.D3ORM.Common.D3Specification.BuildSQL(self, useSkipAndTakeFormat: true, debugMode: true, specification.Parameters);
+                var script = D3Specification.BuildSQL(self, useSkipAndTakeFormat: true, debugMode: true, specification.Parameters);
                 return Connection.AggCompute<T1>(D3Context, script, commandTimeout: commandTimeout);
             }
             return new List<T1>();
