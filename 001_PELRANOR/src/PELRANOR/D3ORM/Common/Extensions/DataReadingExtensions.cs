@@ -177,9 +177,9 @@ public static partial class DataReadingExtensions
                             if (cmdItemCount == commandBatch.Count - 1)
                             {
                                 int rootFieldIndex = 0;
-                                // BuildDStore may advance rootFieldIndex past the paging column,
+                                // UpdateRootStore may advance rootFieldIndex past the paging column,
                                 // so the column loop below starts after it.
-                                BuildDStore(reader, rootStore, sessionColumnAsIdentifiers, ref rootFieldIndex, ref lastRootObjectId);
+                                UpdateRootStore(reader, rootStore, sessionColumnAsIdentifiers, ref rootFieldIndex, ref lastRootObjectId);
                                 for (; rootFieldIndex < sessionColumnAsIdentifiers.Arguments.Count; rootFieldIndex++)
                                 {
                                     var session = sessionColumnAsIdentifiers.Arguments[rootFieldIndex];
@@ -298,10 +298,10 @@ public static partial class DataReadingExtensions
         where TEntityOrDTO : class, new()
         where TResult : class, new()
     {
-        List<TResult>? r = AggSelectCore(connection, d3Context, typeof(TResult), (inverseRootCollection is not null) ? CollectionExtensions2.GetPropertyInfo<TResult, IEnumerable<TEntityOrDTO>>(inverseRootCollection) : null, (inverseRootDirectProperty is not null) ? CollectionExtensions2.GetPropertyInfo<TEntityOrDTO, TResult>(inverseRootDirectProperty) : null, cmdBatch, null, null, skip, take, commandType, spParameters, columnAsIdentifiers, commandTimeout) as List<TResult>;
-        r ??= new List<TResult>();
+        List<TResult>? results = AggSelectCore(connection, d3Context, typeof(TResult), (inverseRootCollection is not null) ? CollectionExtensions2.GetPropertyInfo<TResult, IEnumerable<TEntityOrDTO>>(inverseRootCollection) : null, (inverseRootDirectProperty is not null) ? CollectionExtensions2.GetPropertyInfo<TEntityOrDTO, TResult>(inverseRootDirectProperty) : null, cmdBatch, null, null, skip, take, commandType, spParameters, columnAsIdentifiers, commandTimeout) as List<TResult>;
+        results ??= new List<TResult>();
 
-        return r;
+        return results;
     }
 
     /// <summary>
@@ -323,11 +323,11 @@ public static partial class DataReadingExtensions
         int? commandTimeout = null)
         where TResult : class, new()
     {
-        ResolveAdapter(sqlAdapter, out List<Metadata.SqlFragment> r, out List<Metadata.ParameterBatch> cmdd);
-        List<TResult>? t = AggSelectCore(connection, d3Context, typeof(TResult), sqlAdapter.InverseRootCollectionProperty, sqlAdapter.InverseRootDirectProperty, null, r, cmdd, skip, take, CommandType.Text, null, null, commandTimeout) as List<TResult>;
-        t ??= new List<TResult>();
+        ResolveAdapter(sqlAdapter, out List<Metadata.SqlFragment> commandBatch, out List<Metadata.ParameterBatch> batchIdentifiers);
+        List<TResult>? results = AggSelectCore(connection, d3Context, typeof(TResult), sqlAdapter.InverseRootCollectionProperty, sqlAdapter.InverseRootDirectProperty, null, commandBatch, batchIdentifiers, skip, take, CommandType.Text, null, null, commandTimeout) as List<TResult>;
+        results ??= new List<TResult>();
 
-        return t;
+        return results;
     }
 
     private static IList AggSelectCore(this IDbConnection connection, ID3Context d3Context, Type resultType
@@ -424,7 +424,7 @@ public static partial class DataReadingExtensions
                             if (cmdItemCount == commandBatch.Count - 1)
                             {
                                 int rootFieldIndex = 0;
-                                BuildDStore(reader, rootStore, sessionColumnAsIdentifiers, ref rootFieldIndex, ref lastRootObjectId);
+                                UpdateRootStore(reader, rootStore, sessionColumnAsIdentifiers, ref rootFieldIndex, ref lastRootObjectId);
                                 for (; rootFieldIndex < sessionColumnAsIdentifiers.Arguments.Count; rootFieldIndex++)
                                 {
                                     // Only columns that start an object reference are handled.
@@ -510,14 +510,14 @@ public static partial class DataReadingExtensions
         StringBuilder sb = new StringBuilder();
         // The batch text is split on a separator token, and each piece is either a statement
         // boundary or a column/clause segment.
-        string[] q = cmdBatch.Split(StringResources.GetString(15925), StringSplitOptions.None);
+        string[] pieces = cmdBatch.Split(StringResources.GetString(15925), StringSplitOptions.None);
         string? lastPart = null;
         bool skipColumns = false;
         List<string> columns = new List<string>();
 
-        for (var i = 0; i < q.Length; i++)
+        for (var i = 0; i < pieces.Length; i++)
         {
-            var s = q[i];
+            var s = pieces[i];
             var trimmed = s.Trim();
 
             // A new statement starts when the boundary token is first, or follows the statement
@@ -577,7 +577,7 @@ public static partial class DataReadingExtensions
 
     private static Metadata.ParameterBatch BuildColumnsAsIdentifiers(ID3Context context
                     , IDataReader dataReader
-                    , Type rootTypeOfObjecteferece
+                    , Type rootTypeOfObjectReference
                     , Type resultType
                     , bool isChildObject
                     , List<string>? columnAsIdentifier
@@ -587,7 +587,7 @@ public static partial class DataReadingExtensions
         return CreateReaderContext(context, dataReader.FieldCount
                             , (int i) => dataReader.GetName(i)
                             , (int i) => dataReader.GetFieldType(i)
-                            , rootTypeOfObjecteferece, resultType
+                            , rootTypeOfObjectReference, resultType
                             , isChildObject, columnAsIdentifier
                             , inverseRootCollectionProperty, inverseRootDirectProperty);
     }
@@ -603,7 +603,7 @@ public static partial class DataReadingExtensions
     internal static Metadata.ParameterBatch CreateReaderContext(ID3Context context, int fieldCount
                     , Func<int, string> getName
                     , Func<int, Type> getType
-                    , Type rootTypeOfObjecteferece
+                    , Type rootTypeOfObjectReference
                     , Type resultType
                     , bool isChildObject
                     , List<string>? columnAsIdentifier
@@ -639,13 +639,13 @@ public static partial class DataReadingExtensions
             if (owner is not null)
             {
                 // The column that refers back to the inverse navigation holds the queried objects.
-                property = ResolvePropertyFormColumnName(inverseRootCollectionProperty, inverseRootDirectProperty, owner.ClrType, name.Substring(0, index + 2))
+                property = IsInverseRootColumn(inverseRootCollectionProperty, inverseRootDirectProperty, owner.ClrType, name.Substring(0, index + 2))
                     ? inverseRootCollectionProperty
                     : owner.ClrType.GetProperty(argument.Expression);
                 if (property is null)
                     continue;
                 clrType = property == inverseRootCollectionProperty
-                    ? rootTypeOfObjecteferece
+                    ? rootTypeOfObjectReference
                     : D3CommonHelpers.GetEntityUnderlyingType(property.PropertyType, out isCollection);
                 isCollection |= property == inverseRootCollectionProperty;
             }
@@ -697,7 +697,7 @@ public static partial class DataReadingExtensions
     /// form the name carries a one-character suffix. For the direct form it must equal the property
     /// name exactly.
     /// </summary>
-    private static bool ResolvePropertyFormColumnName(PropertyInfo? inverseRootCollectionProperty, PropertyInfo? inverseRootDirectProperty
+    private static bool IsInverseRootColumn(PropertyInfo? inverseRootCollectionProperty, PropertyInfo? inverseRootDirectProperty
                     , Type currentObjectType, string columnName)
     {
         if (inverseRootCollectionProperty != null)
@@ -769,7 +769,7 @@ public static partial class DataReadingExtensions
     /// Tracks which root record the current row belongs to. A change of root key clears the
     /// per-root items, so deduplication restarts for the new root.
     /// </summary>
-    private static void BuildDStore(IDataReader dataReader, Metadata.QueryNode rootStore, Metadata.ParameterBatch sessionColumnAsIdentifiers, ref int dbColumnIndex, ref int? lastRootObjectId)
+    private static void UpdateRootStore(IDataReader dataReader, Metadata.QueryNode rootStore, Metadata.ParameterBatch sessionColumnAsIdentifiers, ref int dbColumnIndex, ref int? lastRootObjectId)
     {
         IComparable? keyValue = null;
         // Paged rows carry the root identifier as an Int32 in column 0. That column is consumed
@@ -812,7 +812,7 @@ public static partial class DataReadingExtensions
                     , Metadata.ParameterBatch identifierColumns
                     , bool pushRoot
                     , Metadata.QueryNode distinctRootDictionary
-                    , Func<Metadata.Criterion, IComparable, Metadata.Criterion?, PropertyInfo?, bool> customTerminator
+                    , Func<Metadata.Criterion, IComparable, Metadata.Criterion?, PropertyInfo?, bool> attachToParent
                     , int nextIndex)
     {
         Metadata.TypeDescriptor objectReferenceSession = identifierColumns.Lookup[fieldIndex];
@@ -839,7 +839,7 @@ public static partial class DataReadingExtensions
                         if (!currentProp.ValueSets.ContainsKey(fieldIndex))
                         {
                             distinctRootDictionary.Items.TryGetValue(objectReferenceSession.Order, out var parentProp);
-                            customTerminator(currentProp, resultCurrentValue, parentProp, inverseRootCollectionProperty);
+                            attachToParent(currentProp, resultCurrentValue, parentProp, inverseRootCollectionProperty);
                         }
                     }
                     // Already-filled objects are skipped up to Scale. Only a placeholder root
@@ -889,7 +889,7 @@ public static partial class DataReadingExtensions
             // skipped to Scale if the attach succeeded, or to Length otherwise.
             if (!pushRoot || !lastRootObjectId.HasValue || D3CommonHelpers.IsSameValue(lastRootObjectId.Value, currentProp.Index))
             {
-                exists &= customTerminator(currentProp, resultCurrentValue, dParentProp, inverseRootCollectionProperty);
+                exists &= attachToParent(currentProp, resultCurrentValue, dParentProp, inverseRootCollectionProperty);
                 int? tail = exists ? objectReferenceSession.Scale.GetValueOrDefault(nextIndex) : objectReferenceSession.Length;
                 fieldIndex = (tail ?? identifierColumns.Arguments.Count) - 1;
                 return null;
@@ -930,13 +930,13 @@ public static partial class DataReadingExtensions
                 distinctRootDictionary.Items.Add(currentProp.Column.Order, rootObject);
             result.Add(rootObject.Value ?? rootObject.Fallback);
 
-            if (customTerminator(currentProp, resultCurrentValue, rootObject, inverseRootCollectionProperty))
+            if (attachToParent(currentProp, resultCurrentValue, rootObject, inverseRootCollectionProperty))
                 return currentProp;
             fieldIndex = nextIndex - 1;
             return null;
         }
 
-        if (customTerminator(currentProp, resultCurrentValue, dParentProp, inverseRootCollectionProperty))
+        if (attachToParent(currentProp, resultCurrentValue, dParentProp, inverseRootCollectionProperty))
             return currentProp;
         fieldIndex = nextIndex - 1;
         return null;
