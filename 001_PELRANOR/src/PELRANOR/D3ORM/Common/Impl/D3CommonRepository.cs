@@ -47,7 +47,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             // The Add method is looked up by name on the property's declared type. If that type
             // has no public Add, or the collection is null, the method returns without inserting
             // anything.
-            var methodAdd = propOnParent.PropertyType.GetMethod(nameof(ICollection<IDbConnection>.Add));
+            var methodAdd = propOnParent.PropertyType.GetMethod(nameof(ICollection<TEntity>.Add));
             if (methodAdd is null)
                 return;
             var toAddOn = propOnParent.GetValue(parent) as IEnumerable<TEntity>;
@@ -103,16 +103,16 @@ namespace PELRANOR.D3ORM.Common.Impl
         public List<TResultDto> CountAvgMinMaxSum<TResultDto>(ISpecificationWithParams<TResultDto> specification, int? commandTimeout = null) where TResultDto : class, new()
             => AvgMinMaxSumInternal<TResultDto, TResultDto>(specification, commandTimeout);
 
-        List<T1> AvgMinMaxSumInternal<T0, T1>(ISpecificationWithParams<T0> specification, int? commandTimeout = null)
-            where T0 : class, new()
-            where T1 : class, new()
+        List<TResult> AvgMinMaxSumInternal<TEntityOrDTO, TResult>(ISpecificationWithParams<TEntityOrDTO> specification, int? commandTimeout = null)
+            where TEntityOrDTO : class, new()
+            where TResult : class, new()
         {
             var self = (specification as D3BaseSpecification)?.GetSelf();
             // When a DTO type other than the entity's own resolved type is requested, the
-            // specification is re-projected onto that DTO. When T1 is object, the entity's own
+            // specification is re-projected onto that DTO. When TResult is object, the entity's own
             // specification is used as is.
-            if (typeof(T1) != typeof(object) && typeof(T1) != self.ResolveType(true))
-                self = specification.AsDTO<T1>() as D3CoreSpecification;
+            if (typeof(TResult) != typeof(object) && typeof(TResult) != self.ResolveType(true))
+                self = specification.AsDTO<TResult>() as D3CoreSpecification;
             var statement = self?.GetSelf();
 
             // A missing specification or one with NoStatement gives an empty list instead of a
@@ -120,9 +120,9 @@ namespace PELRANOR.D3ORM.Common.Impl
             if (statement != null && statement.StatementType != SQL.D3SQLStatementType.NoStatement)
             {
                 var script = D3Specification.BuildSQL(self, useSkipAndTakeFormat: true, debugMode: true, specification.Parameters);
-                return Connection.AggCompute<T1>(D3Context, script, commandTimeout: commandTimeout);
+                return Connection.AggCompute<TResult>(D3Context, script, commandTimeout: commandTimeout);
             }
-            return new List<T1>();
+            return new List<TResult>();
         }
 
         public void BulkDelete(ISpecification<TEntity> specification, int delayAfterTaskStart = 300, int? commandTimeout = null)
@@ -309,7 +309,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 // Removing from the collection is best effort: a missing property, a missing
                 // Remove method or a null collection is skipped. The database delete below still
                 // runs in every case.
-                var methodRemove = propOnParent.PropertyType.GetMethod(nameof(ICollection<IDbConnection>.Remove));
+                var methodRemove = propOnParent.PropertyType.GetMethod(nameof(ICollection<TEntity>.Remove));
                 if (methodRemove != null)
                 {
                     var toRemoveOn = propOnParent.GetValue(parent);
@@ -475,10 +475,10 @@ namespace PELRANOR.D3ORM.Common.Impl
                 EntityPersistence.ExecuteNonQuery(Connection, updateSql, typeof(TEntity).Name, null);
         }
 
-        static IComparable? LastRowIdCommandInternal(ID3Context extension, IDbConnection connection, string entityType)
+        static IComparable? LastRowIdCommandInternal(ID3Context d3Context, IDbConnection connection, string entityName)
         {
             using var command = connection.CreateCommand();
-            command.CommandText = extension.GetLastInsertedRowIdCommandText(entityType);
+            command.CommandText = d3Context.GetLastInsertedRowIdCommandText(entityName);
             // Any scalar that is not IComparable, including DBNull, becomes null, so no id is
             // assigned.
             return command.ExecuteScalar() as IComparable;
