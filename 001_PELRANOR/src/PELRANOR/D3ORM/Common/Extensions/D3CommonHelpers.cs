@@ -52,12 +52,12 @@ public static class D3CommonHelpers
 
         // Holds the last two characters, so the "ss", "ch" and "sh" checks work; a single "s"
         // ending still takes the plain "s" suffix.
-        var lastChar = navigationPropertyName.Substring(navigationPropertyName.Length - 2);
-        var pattern = lastChar.EndsWith("ss") ? "es" :
-            lastChar.EndsWith("ch") ? "es" :
-            lastChar.EndsWith("sh") ? "es" :
-            lastChar.LastOrDefault() == 'y' ? "ies" :
-            lastChar.LastOrDefault() == 'f' ? "ves" : "s";
+        var lastTwoChars = navigationPropertyName.Substring(navigationPropertyName.Length - 2);
+        var pattern = lastTwoChars.EndsWith("ss") ? "es" :
+            lastTwoChars.EndsWith("ch") ? "es" :
+            lastTwoChars.EndsWith("sh") ? "es" :
+            lastTwoChars.LastOrDefault() == 'y' ? "ies" :
+            lastTwoChars.LastOrDefault() == 'f' ? "ves" : "s";
 
         // "s" and "es" follow the whole name; "ies" and "ves" take the place of the last
         // character. Parent "Order" with "Box" gives "Order_Boxs", with "Class" gives

@@ -73,7 +73,7 @@ public static partial class DataReadingExtensions
         return AggComputeCore<TResult>(connection, d3Context, sqlAdapter.EntityType, sqlAdapter.InverseRootCollectionProperty, sqlAdapter.InverseRootDirectProperty, null, commandBatch, batchIdentifiers, skip, take, CommandType.Text, null, null, commandTimeout);
     }
 
-    private static List<T0> AggComputeCore<T0>(this IDbConnection connection, ID3Context d3Context, Type resultType
+    private static List<TItem> AggComputeCore<TItem>(this IDbConnection connection, ID3Context d3Context, Type resultType
             , PropertyInfo? inverseRootCollectionProperty
             , PropertyInfo? inverseRootDirectProperty
             , string? cmd
@@ -83,10 +83,10 @@ public static partial class DataReadingExtensions
             , CommandType commandType = CommandType.Text
             , IEnumerable<DbParameter>? spParameters = null
             , List<string>? columnAsIdentifiers = default
-            , int? commandTimeout = default) where T0 : class
+            , int? commandTimeout = default) where TItem : class
     {
-        List<T0> results = new List<T0>();
-        Type itemType = typeof(T0);
+        List<TItem> results = new List<TItem>();
+        Type itemType = typeof(TItem);
         var collectRootObjectIds = false;
         var lastRootObjectId = default(int?);
         HashSet<IComparable> rootObjectIds = new();
@@ -213,7 +213,7 @@ public static partial class DataReadingExtensions
                                                 if (insertValue != null)
                                                 {
                                                     if (itemType == typeof(object) || insertValue.GetType() == itemType)
-                                                        results.Add((insertValue as T0)!);
+                                                        results.Add((insertValue as TItem)!);
                                                 }
                                             }
                                         }
