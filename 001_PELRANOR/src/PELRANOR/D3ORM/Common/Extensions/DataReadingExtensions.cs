@@ -856,7 +856,7 @@ public static partial class DataReadingExtensions
             }
         }
 
-        distinctRootDictionary.Items.TryGetValue(objectReferenceSession.Order, out var dParentProp);
+        distinctRootDictionary.Items.TryGetValue(objectReferenceSession.Order, out var ownerProp);
         bool exists = currentProp != null;
         // When paged, the root column is grouped by the root identifier rather than its own value.
         // This keeps roots of different pages distinct.
@@ -889,7 +889,7 @@ public static partial class DataReadingExtensions
             // skipped to Scale if the attach succeeded, or to Length otherwise.
             if (!pushRoot || !lastRootObjectId.HasValue || D3CommonHelpers.IsSameValue(lastRootObjectId.Value, currentProp.Index))
             {
-                exists &= attachToParent(currentProp, resultCurrentValue, dParentProp, inverseRootCollectionProperty);
+                exists &= attachToParent(currentProp, resultCurrentValue, ownerProp, inverseRootCollectionProperty);
                 int? tail = exists ? objectReferenceSession.Scale.GetValueOrDefault(nextIndex) : objectReferenceSession.Length;
                 fieldIndex = (tail ?? identifierColumns.Arguments.Count) - 1;
                 return null;
@@ -936,7 +936,7 @@ public static partial class DataReadingExtensions
             return null;
         }
 
-        if (attachToParent(currentProp, resultCurrentValue, dParentProp, inverseRootCollectionProperty))
+        if (attachToParent(currentProp, resultCurrentValue, ownerProp, inverseRootCollectionProperty))
             return currentProp;
         fieldIndex = nextIndex - 1;
         return null;
