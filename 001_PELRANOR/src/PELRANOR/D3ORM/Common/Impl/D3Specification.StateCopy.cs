@@ -14,7 +14,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         quickRead.DtoType = spec.DtoType;
         quickRead.CountRowsOnly = spec.CountRowsOnly;
         quickRead.InnerContextId = spec.InnerContextId;
-        quickRead.ChildSpecs = ChildSpecCopier.Copy(spec.ChildSpecs);
+        quickRead.ChildSpecs = new(spec.ChildSpecs);
         quickRead.SQLCommandsCount = spec.SQLCommandsCount;
         quickRead.SelectIdPropOnly = spec.SelectIdPropOnly;
         quickRead.IdProperty = spec.IdProperty;
@@ -32,14 +32,14 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
         quickRead.IsNested = spec.IsNested;
         quickRead.ThrowExceptionIfEmptyFilter = spec.ThrowExceptionIfEmptyFilter;
-        quickRead.AliasByName = AliasMapCopier.Copy(spec.AliasByName);
-        quickRead.AllChildSpecs = ChildSpecCopier.Copy(spec.AllChildSpecs);
+        quickRead.AliasByName = new(spec.AliasByName);
+        quickRead.AllChildSpecs = new(spec.AllChildSpecs);
         // This runs after QueryPart has been copied from the source, so the requested flags are
         // cleared from the copied value.
         ClearQueryPartFlag(quickRead, queryParts);
         quickRead.HasCrossColumnOps = spec.HasCrossColumnOps;
-        quickRead.PropertyMap = PropertyMapCopier.Copy(spec.PropertyMap);
-        quickRead.ColumnNames = ColumnNameCopier.Copy(spec.ColumnNames);
+        quickRead.PropertyMap = new(spec.PropertyMap);
+        quickRead.ColumnNames = new(spec.ColumnNames);
     }
 
     private static AggregateDescriptor CloneTreeNode(AggregateDescriptor node)
@@ -182,9 +182,9 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
             // The requested parts are kept when the context's tree key does not match the resource
             // string, or when the key is used as an alias, appears among the filter entries, or
             // matches a child alias clause.
-            if (!OrdinalText.IsMatch(state.Aggregate.TreeKey, StringResources.GetString(14342))
-                || UsedAliasLookup.Contains(spec.UsedAliases, state.Aggregate.TreeKey)
-                || FilterEntryLookup.Contains(spec.FilterEntries, state.Aggregate.TreeKey)
+            if (state.Aggregate.TreeKey != StringResources.GetString(14342)
+                || spec.UsedAliases.Contains(state.Aggregate.TreeKey)
+                || spec.FilterEntries.ContainsKey(state.Aggregate.TreeKey)
                 || spec.ChildAliasInfo.Records.Values.Any(state.MatchesTreeKey))
             {
                 return queryParts;
@@ -202,7 +202,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         // A full compile runs when the spec is not pre-built, or when it has more than one
         // cross-column entry and no root joins. Because && binds tighter than ||, those last two
         // tests form one group.
-        if (!PreBuiltInner || Counter.Count(CrossColumnMap) > ConstantData.GetInt(1) && EntryCounter.Count(RootAliasInfo.Entries) == 0)
+        if (!PreBuiltInner || CrossColumnMap.Count > ConstantData.GetInt(1) && RootAliasInfo.Entries.Count == 0)
         {
             Compile(this);
         }
@@ -210,7 +210,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         {
             // Joins are collected only when none exist yet, so a second run does not add the same
             // joins again.
-            if (EntryCounter.Count(RootAliasInfo.Entries) == 0)
+            if (RootAliasInfo.Entries.Count == 0)
                 CollectJoins(RootAggregate, RootAliasInfo, null);
 
             _ExpandTables();
