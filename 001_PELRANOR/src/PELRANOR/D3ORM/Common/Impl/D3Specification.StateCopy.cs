@@ -6,40 +6,40 @@ namespace PELRANOR.D3ORM.Common.Impl;
 
 public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecification<TEntity>, ISpecification where TEntity : class
 {
-    private static void CopySpecificationState(D3CoreSpecification spec, D3CoreSpecification quickRead, QueryPart queryParts)
+    private static void CopySpecificationState(D3CoreSpecification spec, D3CoreSpecification target, QueryPart queryParts)
     {
-        quickRead.MarkedPreBuilt = spec.MarkedPreBuilt;
-        quickRead.QueryPart = spec.QueryPart;
-        quickRead.CollectionProperty = spec.CollectionProperty;
-        quickRead.DtoType = spec.DtoType;
-        quickRead.CountRowsOnly = spec.CountRowsOnly;
-        quickRead.InnerContextId = spec.InnerContextId;
-        quickRead.ChildSpecs = new(spec.ChildSpecs);
-        quickRead.SQLCommandsCount = spec.SQLCommandsCount;
-        quickRead.SelectIdPropOnly = spec.SelectIdPropOnly;
-        quickRead.IdProperty = spec.IdProperty;
-        quickRead.ParentPropToIncludeOnly = spec.ParentPropToIncludeOnly;
+        target.MarkedPreBuilt = spec.MarkedPreBuilt;
+        target.QueryPart = spec.QueryPart;
+        target.CollectionProperty = spec.CollectionProperty;
+        target.DtoType = spec.DtoType;
+        target.CountRowsOnly = spec.CountRowsOnly;
+        target.InnerContextId = spec.InnerContextId;
+        target.ChildSpecs = new(spec.ChildSpecs);
+        target.SQLCommandsCount = spec.SQLCommandsCount;
+        target.SelectIdPropOnly = spec.SelectIdPropOnly;
+        target.IdProperty = spec.IdProperty;
+        target.ParentPropToIncludeOnly = spec.ParentPropToIncludeOnly;
         // A new dictionary is built so that adding or removing keys on the copy leaves the source
         // alone; the lists inside are still shared with the source.
-        quickRead.DepthIndexes = new Dictionary<int, List<int>>(spec.DepthIndexes);
-        quickRead.EntityType = spec.EntityType;
-        quickRead.RelationPath = spec.RelationPath;
+        target.DepthIndexes = new Dictionary<int, List<int>>(spec.DepthIndexes);
+        target.EntityType = spec.EntityType;
+        target.RelationPath = spec.RelationPath;
         // Each entry is rekeyed and its value rebuilt, so the copy gets a new outer map instead of
         // sharing the source's one.
-        quickRead.CrossColumnMap = spec.CrossColumnMap
+        target.CrossColumnMap = spec.CrossColumnMap
             .Select(DelegateCache.Instance.RekeyByProperty)
             .ToDictionary(DelegateCache.Instance.GetKeyName, DelegateCache.Instance.GetValueDictionary);
 
-        quickRead.IsNested = spec.IsNested;
-        quickRead.ThrowExceptionIfEmptyFilter = spec.ThrowExceptionIfEmptyFilter;
-        quickRead.AliasByName = new(spec.AliasByName);
-        quickRead.AllChildSpecs = new(spec.AllChildSpecs);
+        target.IsNested = spec.IsNested;
+        target.ThrowExceptionIfEmptyFilter = spec.ThrowExceptionIfEmptyFilter;
+        target.AliasByName = new(spec.AliasByName);
+        target.AllChildSpecs = new(spec.AllChildSpecs);
         // This runs after QueryPart has been copied from the source, so the requested flags are
         // cleared from the copied value.
-        ClearQueryPartFlag(quickRead, queryParts);
-        quickRead.HasCrossColumnOps = spec.HasCrossColumnOps;
-        quickRead.PropertyMap = new(spec.PropertyMap);
-        quickRead.ColumnNames = new(spec.ColumnNames);
+        ClearQueryPartFlag(target, queryParts);
+        target.HasCrossColumnOps = spec.HasCrossColumnOps;
+        target.PropertyMap = new(spec.PropertyMap);
+        target.ColumnNames = new(spec.ColumnNames);
     }
 
     private static AggregateDescriptor CloneTreeNode(AggregateDescriptor node)
@@ -164,12 +164,12 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
         return spec;
     }
 
-    internal static void ClearQueryPartFlag(D3CoreSpecification quickRead, QueryPart queryParts)
+    internal static void ClearQueryPartFlag(D3CoreSpecification target, QueryPart queryParts)
     {
         // Setting every bit of queryParts with OR and then toggling them with XOR leaves them
         // cleared and keeps all other bits; for example 0b1011 with parts 0b0010 gives 0b1001, and
         // bits already clear stay clear.
-        quickRead.QueryPart = (quickRead.QueryPart | queryParts) ^ queryParts;
+        target.QueryPart = (target.QueryPart | queryParts) ^ queryParts;
     }
 
     internal static QueryPart ResolveQueryPart(D3CoreSpecification spec, AggregateContext? context, QueryPart queryParts)
