@@ -44,11 +44,11 @@ namespace PELRANOR.D3ORM.Common.Impl
                 ChildAliasInfo.Groups.Add(tableMapping.TreeKey, dbNames);
             }
             // aliasIndex is at least 1 here, so the suffix is always the incremented number.
-            var value2 = D3Context.ConcatDbName(dbName, aliasIndex != 0 ? aliasIndex.ToString() : string.Empty, false);
+            var alias = D3Context.ConcatDbName(dbName, aliasIndex != 0 ? aliasIndex.ToString() : string.Empty, false);
             // Records the latest alias for this name under the table's tree key; a later request
             // for the same name replaces the earlier entry.
-            CollectionExtensions2.AddOrUpdate(dbNames, dbName, value2, true);
-            return value2;
+            CollectionExtensions2.AddOrUpdate(dbNames, dbName, alias, true);
+            return alias;
         }
 
         /// <summary>
@@ -106,20 +106,20 @@ namespace PELRANOR.D3ORM.Common.Impl
         }
 
         /// <summary>
-        /// Builds the condition text for one dependency. result stays unchanged when operatorString
+        /// Builds the condition text for one dependency. result stays unchanged when tableAlias
         /// or the resolved column is null. When there is no LeftOp or JoinProperty, result is only
         /// "alias.column".
         /// </summary>
-        private static void BuildWhereClause(D3Specification<TEntity> _this, ref string result, AggregateContext tableMapping, CrossColumnSpec dependency, string operatorString)
+        private static void BuildWhereClause(D3Specification<TEntity> _this, ref string result, AggregateContext tableMapping, CrossColumnSpec dependency, string tableAlias)
         {
-            var tableNameQuoted = _this.D3Context.GetDbNameQuoted(dependency.Property.Name);
-            string dbNameQuotedVar1 = _this.ResolveDbColumn(tableMapping.TreeKey, null, false, tableNameQuoted, true);
-            if (operatorString == null || dbNameQuotedVar1 == null)
+            var columnNameQuoted = _this.D3Context.GetDbNameQuoted(dependency.Property.Name);
+            string dbNameQuoted = _this.ResolveDbColumn(tableMapping.TreeKey, null, false, columnNameQuoted, true);
+            if (tableAlias == null || dbNameQuoted == null)
             {
                 return;
             }
 
-            var previousValue = operatorString + '.' + dbNameQuotedVar1;
+            var previousValue = tableAlias + '.' + dbNameQuoted;
             if (!dependency.LeftOp.HasValue || dependency.JoinProperty == null)
             {
                 result = previousValue;
@@ -134,7 +134,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             var lengthIndex = 0;
             var isOuter = dependency.IsOuter;
 
-            AppendCondition(_this, tableMapping, operatorString, sbDependOn, dependency.LeftOp, dependency.JoinProperty, false,
+            AppendCondition(_this, tableMapping, tableAlias, sbDependOn, dependency.LeftOp, dependency.JoinProperty, false,
                 ref pendingPrefix, ref previousValue, ref lengthIndex, dependency.RightProperty, dependency.ParentProperty, null);
 
             // For outer dependencies that are not a range, the first condition is wrapped on both
@@ -154,9 +154,9 @@ namespace PELRANOR.D3ORM.Common.Impl
 
             // The secondary conditions are wrapped only for non-outer dependencies. For outer ones
             // the flag set above handles the closing text instead.
-            AppendCondition(_this, tableMapping, operatorString, sbDependOn, dependency.RightOp, dependency.SecondaryProperty, !dependency.IsOuter,
+            AppendCondition(_this, tableMapping, tableAlias, sbDependOn, dependency.RightOp, dependency.SecondaryProperty, !dependency.IsOuter,
                 ref isOuter, ref previousValue, ref lengthIndex, null, null, null);
-            AppendCondition(_this, tableMapping, operatorString, sbDependOn, dependency.SecondaryOp, dependency.ConditionProperty, !dependency.IsOuter,
+            AppendCondition(_this, tableMapping, tableAlias, sbDependOn, dependency.SecondaryOp, dependency.ConditionProperty, !dependency.IsOuter,
                 ref pendingPrefix, ref previousValue, ref lengthIndex, dependency.TargetProperty, dependency.SourceProperty, null);
 
             if (isOuter)
@@ -166,7 +166,7 @@ namespace PELRANOR.D3ORM.Common.Impl
 
             // The literal value is always appended last, and it is wrapped, so it applies to the
             // whole expression built so far.
-            AppendCondition(_this, tableMapping, operatorString, sbDependOn, dependency.SourceOp, null, true,
+            AppendCondition(_this, tableMapping, tableAlias, sbDependOn, dependency.SourceOp, null, true,
                 ref pendingPrefix, ref previousValue, ref lengthIndex, null, null, dependency.Value);
             result = sbDependOn.ToString();
         }
@@ -175,7 +175,7 @@ namespace PELRANOR.D3ORM.Common.Impl
         /// Appends one operator and operand to sb. It does nothing when op is null or when there is
         /// neither a column nor a value. Any op outside the listed cases throws.
         /// </summary>
-        private static void AppendCondition(D3Specification<TEntity> _this, AggregateContext tableMapping, string operatorString, StringBuilder sb,
+        private static void AppendCondition(D3Specification<TEntity> _this, AggregateContext tableMapping, string tableAlias, StringBuilder sb,
             CrossColumnOp? op, PropertyInfo column, bool wrap, ref bool pendingPrefix, ref string previousValue, ref int lengthIndex,
             PropertyInfo betweenLeft, PropertyInfo betweenRight, IComparable comparableParameterValue)
         {
@@ -258,7 +258,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             {
                 var columnNameQuoted = _this.D3Context.GetDbNameQuoted(column.Name);
                 var dbNameQuoted = _this.ResolveDbColumn(tableMapping.TreeKey, null, false, columnNameQuoted, true);
-                value = operatorString + '.' + dbNameQuoted;
+                value = tableAlias + '.' + dbNameQuoted;
             }
 
             // Range and In operands clear pendingPrefix instead of emitting it, so the prefix is
@@ -288,7 +288,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 else
                 {
                     var leftQuoted = _this.D3Context.GetDbNameQuoted(betweenLeft.Name);
-                    dbNameBetweenLeft = operatorString + '.' + _this.ResolveDbColumn(tableMapping.TreeKey, null, false, leftQuoted, true);
+                    dbNameBetweenLeft = tableAlias + '.' + _this.ResolveDbColumn(tableMapping.TreeKey, null, false, leftQuoted, true);
                 }
 
                 string dbNameBetweenRight;
@@ -299,7 +299,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 else
                 {
                     var rightQuoted = _this.D3Context.GetDbNameQuoted(betweenRight.Name);
-                    dbNameBetweenRight = operatorString + '.' + _this.ResolveDbColumn(tableMapping.TreeKey, null, false, rightQuoted, true);
+                    dbNameBetweenRight = tableAlias + '.' + _this.ResolveDbColumn(tableMapping.TreeKey, null, false, rightQuoted, true);
                 }
 
                 // When no explicit bound column is given, the left bound falls back to the
