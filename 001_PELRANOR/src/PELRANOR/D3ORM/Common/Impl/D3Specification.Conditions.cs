@@ -250,7 +250,7 @@ namespace PELRANOR.D3ORM.Common.Impl
                 var parameterValue = comparableParameterValue as string;
                 // A string value that starts with an ampersand is passed through verbatim instead
                 // of being formatted as a SQL literal.
-                value = parameterValue != null && parameterValue.FirstOrDefault() == (char)Symbol.Ampersand
+                value = parameterValue != null && parameterValue.FirstOrDefault() == '&'
                     ? parameterValue
                     : D3CommonHelpers.ToSqlValueString(_this.D3Context, comparableParameterValue);
             }
