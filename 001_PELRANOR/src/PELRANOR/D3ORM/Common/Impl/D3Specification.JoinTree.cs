@@ -21,11 +21,11 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
         // A non-empty id means this call is inside a nested block, so aliases are taken from the
         // quoted join-prefixed form rather than the plain context alias.
-        var isReverse = id.Length > 0;
+        var inNestedBlock = id.Length > 0;
         var context = clause.JoinContext;
-        var alias = GetQuotedAlias(clause, false, isReverse);
+        var alias = GetQuotedAlias(clause, false, inNestedBlock);
         var ownerContext = GetOwnerContext(clause);
-        var parentAlias = GetQuotedAlias(clause, true, isReverse);
+        var parentAlias = GetQuotedAlias(clause, true, inNestedBlock);
         var joinType = !context.SQLForceInnerJoin && clause.Owner != default
             ? StringResources.GetString(15955)
             : StringResources.GetString(15950);
@@ -70,9 +70,9 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
                         ResolveDbColumn(context.TreeKey, clause, true, context.OneToManyReverseFkProp, false);
         var parentColumn = parentAlias + (char)ConstantData.GetInt(33) +
                            ResolveDbColumn(ownerContext.TreeKey, clause, false, ownerContext.EntityMapping.PrimaryKeyPropName, false);
-        // A reverse join targets the quoted alias that is already in use; otherwise the table is
+        // A join in a nested block targets the quoted alias that is already in use; otherwise the table is
         // aliased by its plain context alias name.
-        var tableAlias = isReverse ? alias : GetQuotedAlias(clause, false, false);
+        var tableAlias = inNestedBlock ? alias : GetQuotedAlias(clause, false, false);
 
         if (childItems.Count > 0)
         {
