@@ -124,12 +124,12 @@ namespace PELRANOR.D3ORM.Common.Impl
                         }
                         if (navProp == null)
                         {
-                            var secondaryFilter = new SecondaryPatternFilter();
+                            var secondaryFilter = new WildcardPatternFilter();
                             secondaryFilter.Pattern = new Regex(D3CommonHelpers.GetPluralEntityNamePattern(
                                 nameFilter.Owner.Owner.EntityType.Name, nameFilter.Owner.Owner.EntityType.Name));
                             navProp = nameFilter.Owner.Entry.Value.Property.UnderlyingType
                                 .GetProperties()
-                                .FirstOrDefault(secondaryFilter.MatchesSecondaryPattern);
+                                .FirstOrDefault(secondaryFilter.MatchesWildcardPattern);
                             if (navProp == null)
                             {
                                 newContexts.Clear();
@@ -504,16 +504,6 @@ namespace PELRANOR.D3ORM.Common.Impl
             public Regex Pattern;
 
             public bool MatchesWildcardPattern(PropertyInfo property)
-            {
-                return Pattern.IsMatch(property.Name);
-            }
-        }
-
-        private class SecondaryPatternFilter
-        {
-            public Regex Pattern;
-
-            public bool MatchesSecondaryPattern(PropertyInfo property)
             {
                 return Pattern.IsMatch(property.Name);
             }
