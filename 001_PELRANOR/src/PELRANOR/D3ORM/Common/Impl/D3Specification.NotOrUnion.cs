@@ -420,7 +420,7 @@ namespace PELRANOR.D3ORM.Common.Impl
         internal override void CopyStateTo(D3CoreSpecification spec, QueryPart removePartFilter, int kind)
         {
 
-            #region Filter
+            #region AliasInfo
 
             if (kind != 0)
             {
@@ -507,7 +507,7 @@ namespace PELRANOR.D3ORM.Common.Impl
 
             #endregion
 
-            #region Filter
+            #region Select
 
             // Select covers OrderedGroups and UsedAliases, so aliases stay consistent with the
             // computed items that use them.
