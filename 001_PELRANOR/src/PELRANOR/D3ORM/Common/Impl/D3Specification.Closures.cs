@@ -42,56 +42,6 @@ public partial class D3Specification<TEntity>
             => entry.Key;
     }
 
-    private static class ChildSpecCopier
-    {
-        internal static List<D3CoreSpecification> Copy(List<D3CoreSpecification> specs) => new(specs);
-    }
-
-    private static class AliasMapCopier
-    {
-        internal static Dictionary<string, string> Copy(Dictionary<string, string> aliases) => new(aliases);
-    }
-
-    private static class PropertyMapCopier
-    {
-        internal static Dictionary<PropertyInfo, PropertyInfo> Copy(Dictionary<PropertyInfo, PropertyInfo> map) => new(map);
-    }
-
-    private static class ColumnNameCopier
-    {
-        internal static HashSet<string> Copy(HashSet<string> names) => new(names);
-    }
-
-    private static class UsedAliasLookup
-    {
-        internal static bool Contains(HashSet<string> aliases, string alias) => aliases.Contains(alias);
-    }
-
-    private static class FilterEntryLookup
-    {
-        internal static bool Contains(SortedList<string, AggregateDescriptor> entries, string treeKey) => entries.ContainsKey(treeKey);
-    }
-
-    private static class Counter
-    {
-        internal static int Count<TKey, TValue>(IDictionary<TKey, TValue> map) => map.Count;
-    }
-
-    private static class EntryCounter
-    {
-        internal static int Count(SortedDictionary<string, ColumnDescriptor> entries) => entries.Count;
-    }
-
-    private static class OrdinalText
-    {
-        internal static bool IsMatch(string value, string other) => string.Equals(value, other, StringComparison.Ordinal);
-    }
-
-    private enum Symbol
-    {
-        Ampersand = '&',
-    }
-
     private sealed class AggregateState
     {
         internal AggregateContext Aggregate;
