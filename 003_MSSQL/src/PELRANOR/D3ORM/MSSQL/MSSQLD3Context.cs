@@ -32,7 +32,7 @@ namespace PELRANOR.D3ORM.MSSQL
         /// <summary>
         /// Provides Last Inserted Indentity Command Text
         /// </summary>
-        public override string GetLastInsertedRowIdCommandText(string entityName) => SqlQueryBuilder.fb(StringLookup.GetString(9895), entityName, StringLookup.GetString(9934));
+        public override string GetLastInsertedRowIdCommandText(string entityName) => string.Concat(StringLookup.GetString(9895), entityName, StringLookup.GetString(9934));
 
         /// <summary>
         /// 이름으로 데이터 베이스 이름을 가져옴
@@ -42,7 +42,7 @@ namespace PELRANOR.D3ORM.MSSQL
         /// 값 타입으로 Convert
         /// </summary>
         public override object ConvertsDbValue(object value, Type propertyType)
-            => DbValueConverter.fd(this, value, propertyType);
+            => base.ConvertsDbValue(value, propertyType);
 
         /// <summary>
         /// Returns the paging format text from the string table; callers fill its placeholders with
