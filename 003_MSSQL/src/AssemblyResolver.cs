@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Reflection;
 
-#pragma warning disable 618
-
 internal class AssemblyResolver
 {
     private static Assembly loadedAssembly;
@@ -87,13 +85,11 @@ internal class AssemblyResolver
 
         if (resourceNames is not null)
         {
-            var strs = resourceNames;
-            for (int i = 0, t = strs.Length; i < t; ++i)
+            for (int i = 0, t = resourceNames.Length; i < t; ++i)
             {
-                var str2 = strs[i];
                 // Names are compared case-insensitively; every listed name maps to the same single
                 // loaded assembly.
-                if (string.Equals(name, str2, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(name, resourceNames[i], StringComparison.OrdinalIgnoreCase))
                     return loadedAssembly;
             }
         }
@@ -105,28 +101,28 @@ internal class AssemblyResolver
     private static Assembly LoadEmbeddedAssembly(Stream stream)
     {
         BinaryReader br = new BinaryReader(StreamWrapper.ex(stream));
-        int assemblyCount, length;
+        int nameCount, length;
         string[] resNames;
-        byte[] assByte;
-        string resnames;
+        byte[] assemblyBytes;
+        string encodedName;
 
         // The format is a masked name count, the names with each char XORed with 3848, then a
         // masked byte length and the raw assembly bytes.
-        assemblyCount = br.ReadInt32() ^ 665761075;
-        resNames = new string[assemblyCount];
-        for (int i = 0; i < assemblyCount; ++i)
+        nameCount = br.ReadInt32() ^ 665761075;
+        resNames = new string[nameCount];
+        for (int i = 0; i < nameCount; ++i)
         {
-            resnames = br.ReadString();
-            char[] names = new char[resnames.Length];
-            for (int j = 0; j < names.Length; j++) names[j] = (char)(resnames[j] ^ 3848);
+            encodedName = br.ReadString();
+            char[] chars = new char[encodedName.Length];
+            for (int j = 0; j < chars.Length; j++) chars[j] = (char)(encodedName[j] ^ 3848);
 
-            resNames[i] = new string(names);
+            resNames[i] = new string(chars);
         }
 
         length = br.ReadInt32() ^ 990237666;
-        assByte = new byte[length];
-        br.Read(assByte, 0, length);
-        loadedAssembly = Assembly.Load(assByte);
+        assemblyBytes = new byte[length];
+        br.Read(assemblyBytes, 0, length);
+        loadedAssembly = Assembly.Load(assemblyBytes);
 
         // Set only once the assembly is loaded, so no thread matches a name before it is there,
         // and a failed read or load leaves the names unset and is retried.
