@@ -17,23 +17,22 @@ internal class MemberBinder
     /// </summary>
     public static void BindMembers(int typeToken, int methodToken, int fieldToken)
     {
-        Type declaringType;
+        Type delegateType;
         MethodInfo method;
         FieldInfo fieldInfo;
         RuntimeTypeHandle typeHandle = moduleHandle.ResolveTypeHandle(typeToken ^ 378720196);
         RuntimeMethodHandle methodHandle = moduleHandle.ResolveMethodHandle(methodToken ^ 1301830624);
         fieldInfo = FieldInfo.GetFieldFromHandle(moduleHandle.ResolveFieldHandle(fieldToken ^ 1078875411));
-        declaringType = Type.GetTypeFromHandle(typeHandle);
+        delegateType = Type.GetTypeFromHandle(typeHandle);
         method = (MethodInfo)MethodBase.GetMethodFromHandle(methodHandle);
-        BindMethod(fieldInfo, declaringType, method);
+        BindMethod(fieldInfo, delegateType, method);
     }
 
-    private static void BindMethod(FieldInfo field, Type declaringType, MethodInfo method)
+    private static void BindMethod(FieldInfo field, Type delegateType, MethodInfo method)
     {
         ParameterInfo[] parameters;
-        Type[] arr;
+        Type[] parameterTypes;
         int i, len;
-        Delegate d;
         // Static methods bind directly to the field's delegate type; instance methods need a
         // dynamic thunk that takes the target as its first argument.
         if (method.IsStatic)
@@ -44,17 +43,17 @@ internal class MemberBinder
 
         parameters = method.GetParameters();
         len = parameters.Length + 1;
-        arr = new Type[len];
+        parameterTypes = new Type[len];
         // Value-type targets are passed by reference, so the call acts on the caller's instance
         // rather than a copy.
-        arr[0] = method.DeclaringType.IsValueType
+        parameterTypes[0] = method.DeclaringType.IsValueType
             ? method.DeclaringType.MakeByRefType()
             : typeof(object);
         for (i = 1; i < len; ++i)
-            arr[i] = parameters[i - 1].ParameterType;
+            parameterTypes[i] = parameters[i - 1].ParameterType;
         // Passing true skips visibility checks, so the thunk can call non-public methods; it is
-        // attached to declaringType.
-        DynamicMethod dm = new DynamicMethod(string.Empty, method.ReturnType, arr, declaringType, true);
+        // attached to delegateType.
+        DynamicMethod dm = new DynamicMethod(string.Empty, method.ReturnType, parameterTypes, delegateType, true);
         ILGenerator generator = dm.GetILGenerator();
         generator.Emit(OpCodes.Ldarg_0);
         // Argument 0 is loaded above, so loading continues from 1 up to len minus 1, covering
@@ -64,13 +63,12 @@ internal class MemberBinder
         // call.
         generator.Emit(field.IsAssembly ? OpCodes.Callvirt : OpCodes.Call, method);
         generator.Emit(OpCodes.Ret);
-        d = dm.CreateDelegate(declaringType);
-        field.SetValue(null, d);
+        field.SetValue(null, dm.CreateDelegate(delegateType));
     }
 
-    private static void LoadArguments(ILGenerator generator, int start, int count)
+    private static void LoadArguments(ILGenerator generator, int start, int end)
     {
-        for (int i = start; i < count; ++i)
+        for (int i = start; i < end; ++i)
             switch (i)
             {
                 case 0:
