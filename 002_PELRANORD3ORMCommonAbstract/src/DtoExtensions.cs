@@ -13,18 +13,18 @@ public static class DtoExtensions
     public static TDTO ToDTO<TDTO>(this object entity) where TDTO : class, new() =>
         ToDTO(entity, typeof(TDTO), new Stack<HashSet<string>>(new[] { new HashSet<string>() })) as TDTO ?? new TDTO();
 
-    private static object? ToDTO(this object objEntity, Type entityType, Stack<HashSet<string>> navigationPropStack)
+    private static object? ToDTO(this object objEntity, Type dtoType, Stack<HashSet<string>> navigationPropStack)
     {
         // Collections are rebuilt as the target collection type, or as List of the first generic
         // argument when that type is an interface; non-generic ones or types without Add map to
         // null. Value and string items are copied as they are.
-        if (typeof(IEnumerable).IsAssignableFrom(entityType))
+        if (typeof(IEnumerable).IsAssignableFrom(dtoType))
         {
             if (objEntity is IEnumerable enumerable
-                && entityType.GetGenericArguments().FirstOrDefault() is Type itemType
-                && entityType.GetMethod("Add") is MethodInfo methodInfo)
+                && dtoType.GetGenericArguments().FirstOrDefault() is Type itemType
+                && dtoType.GetMethod("Add") is MethodInfo methodInfo)
             {
-                var list = Activator.CreateInstance(entityType.IsInterface ? typeof(List<>).MakeGenericType(itemType) : entityType);
+                var list = Activator.CreateInstance(dtoType.IsInterface ? typeof(List<>).MakeGenericType(itemType) : dtoType);
                 foreach (var item in enumerable)
                     methodInfo.Invoke(list, new[] { itemType.IsValueType || itemType == typeof(string) ? item : item!.ToDTO(itemType, navigationPropStack) });
 
@@ -38,8 +38,8 @@ public static class DtoExtensions
         // skipped.
         if (objEntity is IDictionary<string, object?> sourceDictionary)
         {
-            var dictProps = entityType.GetProperties();
-            var domainObj = Activator.CreateInstance(entityType);
+            var dictProps = dtoType.GetProperties();
+            var domainObj = Activator.CreateInstance(dtoType);
             var parentKnownPropNames = navigationPropStack.Peek();
             foreach (var prop in sourceDictionary)
             {
@@ -54,8 +54,8 @@ public static class DtoExtensions
         }
 
         var entityProps = objEntity.GetType().GetProperties();
-        var dtoProps = entityType.GetProperties();
-        var dtoObj = Activator.CreateInstance(entityType);
+        var dtoProps = dtoType.GetProperties();
+        var dtoObj = Activator.CreateInstance(dtoType);
         var parentKnownPropertyNames = navigationPropStack.Peek();
 
         foreach (var prop in entityProps)
@@ -73,15 +73,15 @@ public static class DtoExtensions
         return dtoObj;
     }
 
-    private static PropertyInfo? GetDtoProp(this PropertyInfo entityPropInfo, object entity, object domainObj, PropertyInfo[] dtoProps)
+    private static PropertyInfo? GetDtoProp(this PropertyInfo entityPropInfo, object entity, object dtoObj, PropertyInfo[] dtoProps)
     {
-        var domainObjName = domainObj.GetType().Name;
+        var dtoTypeName = dtoObj.GetType().Name;
         var declaringTypeName = entityPropInfo.DeclaringType?.Name;
         // Strips the declaring type name, so Order.OrderId yields "Id" and can match OrderDtoId on
         // an OrderDto after its own name is removed.
         var extractedPropName = entityPropInfo.Name.Replace(declaringTypeName, string.Empty);
 
-        return dtoProps.FirstOrDefault(x => x.Name == entityPropInfo.Name || x.Name.Replace(domainObjName, string.Empty) == extractedPropName);
+        return dtoProps.FirstOrDefault(x => x.Name == entityPropInfo.Name || x.Name.Replace(dtoTypeName, string.Empty) == extractedPropName);
     }
 
     private static void SetValue(object obj, PropertyInfo prop, object? value, Stack<HashSet<string>> navigationPropStack, HashSet<string> parentKnownPropertyNames)
