@@ -18,8 +18,8 @@ partial class D3Specification<TEntity>
     {
         // Only specifications derived from D3BaseSpecification can be joined; any other
         // implementation of ISpecification is rejected below.
-        var selfNullable = (by as D3BaseSpecification)?.GetSelf();
-        if (selfNullable == null)
+        var joinedSpecification = (by as D3BaseSpecification)?.GetSelf();
+        if (joinedSpecification == null)
         {
             throw ExceptionFactory.CreateNotSupportedException(by.GetType());
         }
@@ -39,7 +39,7 @@ partial class D3Specification<TEntity>
 
             if (!self.D3Context.EntityMappings.TryGetValue(by.EntityType, out var entityMapping))
             {
-                throw ExceptionFactory.CreateTypeNotFoundException(selfNullable.EntityType);
+                throw ExceptionFactory.CreateTypeNotFoundException(joinedSpecification.EntityType);
             }
 
             var singlePropertyIsValidForComparing = new List<PropertyInfo>();
@@ -82,7 +82,7 @@ partial class D3Specification<TEntity>
                                     throw ExceptionFactory.CreateTypePairException(selectedProp.Name, self.EntityType, by.EntityType);
                                 }
 
-                                primaryKeyPropInfo = selfNullable.RootAggregate.EntityMapping.PrimaryKeyProp;
+                                primaryKeyPropInfo = joinedSpecification.RootAggregate.EntityMapping.PrimaryKeyProp;
                             }
                         }
                     }
@@ -103,7 +103,7 @@ partial class D3Specification<TEntity>
                 {
                     foreach (var aggregate in self.AggregateContexts.Values)
                     {
-                        foreach (var foreignKey in aggregate.EntityMapping.ForeignKeys.Where(x => x.Value == selfNullable.EntityType.Name).ToList())
+                        foreach (var foreignKey in aggregate.EntityMapping.ForeignKeys.Where(x => x.Value == joinedSpecification.EntityType.Name).ToList())
                         {
                             if (aggregate.EntityMapping.Props.TryGetValue(foreignKey.Key, out var foreignKeyProp) && foreignKeyProp.PropertyInfo != null)
                             {
@@ -128,7 +128,7 @@ partial class D3Specification<TEntity>
 
             // The joined specification is cloned and its aggregates are re-prefixed. This keeps
             // its aliases from colliding with those of `self` when it is nested as an inner query.
-            var anotherSpecificationAsSelf = selfNullable.CloneSpecification();
+            var anotherSpecificationAsSelf = joinedSpecification.CloneSpecification();
 
             var anotherPrefix = self.D3Context.InnerJoinPrefix + (char)ConstantData.GetInt(5);
 
@@ -176,20 +176,20 @@ partial class D3Specification<TEntity>
         // Direct merge is used when the joined specification has no aggregates of its own and
         // inclusion was not requested. It needs at least one aggregate of `self` that maps the
         // same entity type.
-        if (!selfNullable.HasAggregates && !requestForInclusion)
+        if (!joinedSpecification.HasAggregates && !requestForInclusion)
         {
-            contexts = self.AggregateContexts.Values.Where(x => x.EntityMapping.Entity == selfNullable.EntityType.Name).ToHashSet();
+            contexts = self.AggregateContexts.Values.Where(x => x.EntityMapping.Entity == joinedSpecification.EntityType.Name).ToHashSet();
 
             if (contexts != null && contexts.Count > 0)
             {
                 var queryPart = default(QueryPart);
 
-                if (selfNullable.FilterEntries.Count > 0)
+                if (joinedSpecification.FilterEntries.Count > 0)
                 {
                     queryPart |= QueryPart.Filter;
                 }
 
-                if (selfNullable.OrderedGroups.Count > 0)
+                if (joinedSpecification.OrderedGroups.Count > 0)
                 {
                     queryPart |= QueryPart.Sort;
                 }
@@ -198,15 +198,15 @@ partial class D3Specification<TEntity>
                 // The joined specification can merge on its filter and ordering alone only when it
                 // has no selections, property maps, cross-column state or forced join kind. Even
                 // then, a positive push-down level forces an inner merge.
-                if (self.HasCrossColumnOps == selfNullable.HasCrossColumnOps
-                    && selfNullable.SelectedKeys.Count == 0
-                    && selfNullable.PropertyMap.Count == 0
-                    && selfNullable.PropertySet.Count == 0
-                    && selfNullable.CrossColumnMap.Count == 0
-                    && !selfNullable.RootAggregate.SQLForceInnerJoin
-                    && !selfNullable.RootAggregate.SQLForceLeftJoin)
+                if (self.HasCrossColumnOps == joinedSpecification.HasCrossColumnOps
+                    && joinedSpecification.SelectedKeys.Count == 0
+                    && joinedSpecification.PropertyMap.Count == 0
+                    && joinedSpecification.PropertySet.Count == 0
+                    && joinedSpecification.CrossColumnMap.Count == 0
+                    && !joinedSpecification.RootAggregate.SQLForceInnerJoin
+                    && !joinedSpecification.RootAggregate.SQLForceLeftJoin)
                 {
-                    mergeAsInner = selfNullable.RootAggregate.PushDownInJoinContextUnsafe > 0;
+                    mergeAsInner = joinedSpecification.RootAggregate.PushDownInJoinContextUnsafe > 0;
                 }
                 else
                 {
@@ -216,13 +216,13 @@ partial class D3Specification<TEntity>
                 // Merging as inner, or a difference in nesting, requires MergeFrom plus
                 // propagation of join settings. The matching branch only applies the where/order
                 // parts.
-                if (self.IsNested != selfNullable.IsNested || mergeAsInner)
+                if (self.IsNested != joinedSpecification.IsNested || mergeAsInner)
                 {
                     if (mergeAsInner)
                     {
                         self = EnsurePreBuiltInner(self);
                     }
-                    else if (selfNullable.FilterEntries.Count == 0 && selfNullable.OrderedGroups.Count == 0)
+                    else if (joinedSpecification.FilterEntries.Count == 0 && joinedSpecification.OrderedGroups.Count == 0)
                     {
                         self = self.CloneAs<TEntity>(self, false);
                     }
@@ -231,28 +231,28 @@ partial class D3Specification<TEntity>
                         self = ApplyQueryPart(self, null, queryPart);
                     }
 
-                    MergeFrom(self, selfNullable);
+                    MergeFrom(self, joinedSpecification);
 
                     foreach (var anotherContextSelf in contexts)
                     {
-                        anotherContextSelf.SQLForceInnerJoin |= selfNullable.RootAggregate.SQLForceInnerJoin;
-                        anotherContextSelf.SQLForceLeftJoin |= selfNullable.RootAggregate.SQLForceLeftJoin;
+                        anotherContextSelf.SQLForceInnerJoin |= joinedSpecification.RootAggregate.SQLForceInnerJoin;
+                        anotherContextSelf.SQLForceLeftJoin |= joinedSpecification.RootAggregate.SQLForceLeftJoin;
                         // Each matching context gets the smaller push-down level of the two roots,
                         // capped by a constant. This means merging can only lower push-down, never
                         // raise it.
-                        anotherContextSelf.PushDownInJoinContextUnsafe = Math.Min((uint)ConstantData.GetInt(28), Math.Min(self.RootAggregate.PushDownInJoinContextUnsafe, selfNullable.RootAggregate.PushDownInJoinContextUnsafe));
+                        anotherContextSelf.PushDownInJoinContextUnsafe = Math.Min((uint)ConstantData.GetInt(28), Math.Min(self.RootAggregate.PushDownInJoinContextUnsafe, joinedSpecification.RootAggregate.PushDownInJoinContextUnsafe));
 
-                        UpdateExprByNameAdvanced(self, selfNullable, anotherContextSelf.TreeKey, StringResources.GetString(12623));
+                        UpdateExprByNameAdvanced(self, joinedSpecification, anotherContextSelf.TreeKey, StringResources.GetString(12623));
                     }
 
-                    AddMissingPropertyMappings(self, selfNullable.PropertyMap);
+                    AddMissingPropertyMappings(self, joinedSpecification.PropertyMap);
                 }
                 else
                 {
                     self = ApplyQueryPart(self, null, queryPart);
                 }
 
-                self.CreateWhereCheckAndExpressions(selfNullable, op, contexts);
+                self.CreateWhereCheckAndExpressions(joinedSpecification, op, contexts);
 
                 mergedDirectly = true;
             }
@@ -264,7 +264,7 @@ partial class D3Specification<TEntity>
         {
             self = EnsurePreBuiltInner(self);
 
-            MergeFrom(self, selfNullable);
+            MergeFrom(self, joinedSpecification);
 
             var tryAgain = false;
             var joined = false;
@@ -277,7 +277,7 @@ partial class D3Specification<TEntity>
 
                 // A joined parent property declared on the joined entity type fixes the single
                 // candidate context and skips the search.
-                if (self.IdProperty != null && self.IdProperty.DeclaringType == selfNullable.EntityType)
+                if (self.IdProperty != null && self.IdProperty.DeclaringType == joinedSpecification.EntityType)
                 {
                     candidateContexts = new List<AggregateContext>();
                     candidateContexts.Add(self.AggregateContexts[StringResources.GetString(12619)]);
@@ -287,7 +287,7 @@ partial class D3Specification<TEntity>
                     candidateContexts = null;
                 }
 
-                if (candidateContexts != null || self.TryGetNavPropsRecursively(ref selfNullable, tryAgain, out candidateContexts, out secondaryContexts))
+                if (candidateContexts != null || self.TryGetNavPropsRecursively(ref joinedSpecification, tryAgain, out candidateContexts, out secondaryContexts))
                 {
                     // Secondary contexts are preferred when the search returned them, or when it
                     // returned null. A non-empty secondary list replaces the candidates.
@@ -315,9 +315,9 @@ partial class D3Specification<TEntity>
                             // only the secondary context for that property is joined and
                             // collected. Contexts are collected only in this case, so the
                             // where-check receives an empty set otherwise.
-                            if (useSecondary && selfNullable.ParentPropToIncludeOnly != null)
+                            if (useSecondary && joinedSpecification.ParentPropToIncludeOnly != null)
                             {
-                                if (joinContext.Property.Name != selfNullable.ParentPropToIncludeOnly.Name)
+                                if (joinContext.Property.Name != joinedSpecification.ParentPropToIncludeOnly.Name)
                                 {
                                     continue;
                                 }
@@ -335,10 +335,10 @@ partial class D3Specification<TEntity>
                                 self.BuildLocalPath(joinContext, true);
                             }
 
-                            CtorInternalSetShortNNames(self, selfNullable, joinContext, i, useSecondary, joinContexts.Count > 1);
+                            CtorInternalSetShortNNames(self, joinedSpecification, joinContext, i, useSecondary, joinContexts.Count > 1);
                         }
 
-                        self.CreateWhereCheckAndExpressions(selfNullable, op, contexts);
+                        self.CreateWhereCheckAndExpressions(joinedSpecification, op, contexts);
                     }
                 }
 
@@ -358,9 +358,9 @@ partial class D3Specification<TEntity>
 
                     var aggregateTypeNames = self.AggregateContexts.Values.Select(x => x.EntityMapping.Entity).ToArray();
 
-                    if (selfNullable.ParentPropToIncludeOnly != null)
+                    if (joinedSpecification.ParentPropToIncludeOnly != null)
                     {
-                        throw ExceptionFactory.CreateMemberListException(selfNullable.ParentPropToIncludeOnly.DeclaringType!, aggregateTypeNames, selfNullable.ParentPropToIncludeOnly.Name);
+                        throw ExceptionFactory.CreateMemberListException(joinedSpecification.ParentPropToIncludeOnly.DeclaringType!, aggregateTypeNames, joinedSpecification.ParentPropToIncludeOnly.Name);
                     }
 
                     throw ExceptionFactory.CreateTypeMessageException(aggregateTypeNames, by.EntityType);
@@ -369,14 +369,14 @@ partial class D3Specification<TEntity>
                 tryAgain = true;
             }
 
-            AddMissingPropertyMappings(self, selfNullable.PropertyMap);
+            AddMissingPropertyMappings(self, joinedSpecification.PropertyMap);
         }
 
         // Child specifications of the joined specification become inner specifications of the
         // result on every path that reaches here.
-        if (selfNullable.ChildSpecs.Count > 0)
+        if (joinedSpecification.ChildSpecs.Count > 0)
         {
-            selfNullable.ChildSpecs.ForEach(x => self.AddInnerSpecification(x));
+            joinedSpecification.ChildSpecs.ForEach(x => self.AddInnerSpecification(x));
         }
 
         return self;
