@@ -42,7 +42,7 @@ partial class D3Specification<TEntity>
                 throw ExceptionFactory.CreateTypeNotFoundException(joinedSpecification.EntityType);
             }
 
-            var singlePropertyIsValidForComparing = new List<PropertyInfo>();
+            var comparedProperties = new List<PropertyInfo>();
 
             // By default the join compares on the primary key of the joined type. A selector in
             // `selectChild` can replace it.
@@ -63,7 +63,7 @@ partial class D3Specification<TEntity>
                     // the no-join path below.
                     if (D3CommonHelpers.CanBeDatabaseCellType(selectedProp.PropertyType))
                     {
-                        singlePropertyIsValidForComparing.Add(selectedProp);
+                        comparedProperties.Add(selectedProp);
 
                         // The selected property is looked up by exact name on the joined type
                         // first, then case-insensitively. If neither matches, the name must be an
@@ -97,7 +97,7 @@ partial class D3Specification<TEntity>
 
                 if (aggregateContext != null)
                 {
-                    singlePropertyIsValidForComparing.Add(aggregateContext.EntityMapping.PrimaryKeyProp!);
+                    comparedProperties.Add(aggregateContext.EntityMapping.PrimaryKeyProp!);
                 }
                 else
                 {
@@ -107,7 +107,7 @@ partial class D3Specification<TEntity>
                         {
                             if (aggregate.EntityMapping.Props.TryGetValue(foreignKey.Key, out var foreignKeyProp) && foreignKeyProp.PropertyInfo != null)
                             {
-                                singlePropertyIsValidForComparing.Add(foreignKeyProp.PropertyInfo);
+                                comparedProperties.Add(foreignKeyProp.PropertyInfo);
                             }
                         }
                     }
@@ -116,7 +116,7 @@ partial class D3Specification<TEntity>
 
             // No comparable property was found. Depending on ThrowWhenExpectedJoinNotSuccessful,
             // the query is either returned unchanged or an error is thrown.
-            if (singlePropertyIsValidForComparing.Count == 0)
+            if (comparedProperties.Count == 0)
             {
                 if (D3Specification.ThrowWhenExpectedJoinNotSuccessful == false)
                 {
@@ -128,22 +128,22 @@ partial class D3Specification<TEntity>
 
             // The joined specification is cloned and its aggregates are re-prefixed. This keeps
             // its aliases from colliding with those of `self` when it is nested as an inner query.
-            var anotherSpecificationAsSelf = joinedSpecification.CloneSpecification();
+            var innerSpecification = joinedSpecification.CloneSpecification();
 
-            var anotherPrefix = self.D3Context.InnerJoinPrefix + (char)ConstantData.GetInt(5);
+            var innerPrefix = self.D3Context.InnerJoinPrefix + (char)ConstantData.GetInt(5);
 
-            foreach (var aggregateContext1 in anotherSpecificationAsSelf.AggregateContexts.Values)
+            foreach (var innerAggregate in innerSpecification.AggregateContexts.Values)
             {
-                aggregateContext1.JoinPrefix = anotherPrefix;
+                innerAggregate.JoinPrefix = innerPrefix;
             }
 
-            for (var d = 0; d < singlePropertyIsValidForComparing.Count; d++)
+            for (var d = 0; d < comparedProperties.Count; d++)
             {
-                var singlePropertyIsValidForComparingItem = singlePropertyIsValidForComparing[d];
+                var comparedProperty = comparedProperties[d];
 
                 // The inner query selects only the comparison key. Filter entries and the inner
                 // context share one id, so the built expressions can be tied back to this join.
-                anotherSpecificationAsSelf.SelectIdPropOnly = primaryKeyPropInfo;
+                innerSpecification.SelectIdPropOnly = primaryKeyPropInfo;
 
                 // The id is generated only once. Every comparison in this loop therefore reuses
                 // the same id, which also stays positive for later iterations.
@@ -152,19 +152,19 @@ partial class D3Specification<TEntity>
                     id = ConstantData.GetInt(42) - self.random.Next(1, ConstantData.GetInt(43));
                 }
 
-                foreach (var item3 in anotherSpecificationAsSelf.FilterEntries)
+                foreach (var filterEntry in innerSpecification.FilterEntries)
                 {
-                    item3.Value.ExpressionId = id;
+                    filterEntry.Value.ExpressionId = id;
                 }
 
-                anotherSpecificationAsSelf.InnerContextId = id;
+                innerSpecification.InnerContextId = id;
 
                 // The inner specification must be pre-built before it is attached as a comparison
                 // target and as an inner specification.
-                anotherSpecificationAsSelf.PreBuild();
+                innerSpecification.PreBuild();
 
-                AddComparisonSpecification(self, null, singlePropertyIsValidForComparingItem, (ComparisonOp)op, anotherSpecificationAsSelf, logicalOp ?? LogicalOp.AND, self.InnerContextId, false, null, null);
-                self.AddInnerSpecification(anotherSpecificationAsSelf);
+                AddComparisonSpecification(self, null, comparedProperty, (ComparisonOp)op, innerSpecification, logicalOp ?? LogicalOp.AND, self.InnerContextId, false, null, null);
+                self.AddInnerSpecification(innerSpecification);
             }
 
             return self;
