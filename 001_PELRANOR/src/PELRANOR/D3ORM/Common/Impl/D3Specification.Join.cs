@@ -412,7 +412,7 @@ partial class D3Specification<TEntity>
         FilterEntries.Add(group.TreeKey, group);
 
         var rootKey = 0;
-        var stack = new Stack<(LogicalNode current, LogicalNode pop)>();
+        var stack = new Stack<(LogicalNode original, LogicalNode clone)>();
         foreach (var entry in specification.FilterEntries)
         {
             // Each entry is cloned and re-keyed below the group, keeping its own operator.

@@ -21,7 +21,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 		/// </summary>
 		private AggregateDescriptor BuildSpecificationTree(AggregateDescriptor specificationItem,
 										  ref int rootKey,
-										  Stack<(LogicalNode current, LogicalNode pop)> customStack,
+										  Stack<(LogicalNode original, LogicalNode clone)> customStack,
 										  LogicalNode lastKey,
 										  LogicalOp? op)
 		{
@@ -29,14 +29,14 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			// child. Otherwise the stack is unwound until an ancestor matches.
 			if (customStack.Count > 0
 				&& specificationItem.ParentTreeKey is not null
-				&& specificationItem.ParentTreeKey == customStack.Peek().current.TreeKey)
+				&& specificationItem.ParentTreeKey == customStack.Peek().original.TreeKey)
 			{
-				AggregateDescriptor prtItem = specificationItem;
+				AggregateDescriptor original = specificationItem;
 
 				specificationItem = D3Specification<TEntity>.CloneTreeNode(specificationItem);
-				specificationItem.TreeKey = NextChildKey(customStack.Peek().pop);
+				specificationItem.TreeKey = NextChildKey(customStack.Peek().clone);
 
-				PushTreeEntry(customStack, prtItem, specificationItem);
+				PushTreeEntry(customStack, original, specificationItem);
 			}
 			else
 			{
@@ -50,14 +50,14 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				while (0 < customStack.Count)
 				{
 					if (specificationItem.ParentTreeKey is not null
-						&& specificationItem.ParentTreeKey == customStack.Peek().current.TreeKey)
+						&& specificationItem.ParentTreeKey == customStack.Peek().original.TreeKey)
 					{
-						AggregateDescriptor prtItem = specificationItem;
+						AggregateDescriptor original = specificationItem;
 
 						specificationItem = D3Specification<TEntity>.CloneTreeNode(specificationItem);
-						specificationItem.TreeKey = NextChildKey(customStack.Peek().pop);
+						specificationItem.TreeKey = NextChildKey(customStack.Peek().clone);
 
-						PushTreeEntry(customStack, prtItem, specificationItem);
+						PushTreeEntry(customStack, original, specificationItem);
 
 						found = true;
 						break;
@@ -70,13 +70,13 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				// takes the next root key and rootKey moves forward by one.
 				if (found is false)
 				{
-					AggregateDescriptor prtItem = specificationItem;
+					AggregateDescriptor original = specificationItem;
 
 					if (lastKey is not null)
 					{
 						specificationItem = D3Specification<TEntity>.CloneTreeNode(specificationItem);
 						specificationItem.TreeKey = NextChildKey(lastKey);
-						PushTreeEntry(customStack, prtItem, specificationItem);
+						PushTreeEntry(customStack, original, specificationItem);
 					}
 					else
 					{
@@ -85,7 +85,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
 						rootKey++;
 
-						PushTreeEntry(customStack, prtItem, specificationItem);
+						PushTreeEntry(customStack, original, specificationItem);
 					}
 				}
 			}
@@ -101,11 +101,11 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 		/// Only pairs where both items are LogicalNode are pushed; other items leave the stack as
 		/// it was.
 		/// </summary>
-		private void PushTreeEntry(Stack<(LogicalNode current, LogicalNode pop)> stack, AggregateDescriptor by, AggregateDescriptor specificationItem)
+		private void PushTreeEntry(Stack<(LogicalNode original, LogicalNode clone)> stack, AggregateDescriptor original, AggregateDescriptor clone)
 		{
-			if (by is LogicalNode keyBy && specificationItem is LogicalNode keySpecificationItem)
+			if (original is LogicalNode originalNode && clone is LogicalNode cloneNode)
 			{
-				stack.Push((keyBy, keySpecificationItem));
+				stack.Push((originalNode, cloneNode));
 			}
 		}
 
