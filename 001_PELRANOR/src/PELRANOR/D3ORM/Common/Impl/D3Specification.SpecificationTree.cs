@@ -169,28 +169,28 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				// that slot is taken.
 				List<AggregateDescriptor> innerSpecification = new();
 
-				OperatorCondition rootKey = new OperatorCondition { Position = Math.Max(0, aggIdx) };
+				OperatorCondition condition = new OperatorCondition { Position = Math.Max(0, aggIdx) };
 
-				rootKey.Index = valueIsIndex ? (int?)value : null;
-				rootKey.Op = (Operator)comparisonOp;
-				rootKey.RelatedAggTreeKey = aggCtx?.TreeKey ?? String.Empty;
-				rootKey.Property = property;
+				condition.Index = valueIsIndex ? (int?)value : null;
+				condition.Op = (Operator)comparisonOp;
+				condition.RelatedAggTreeKey = aggCtx?.TreeKey ?? String.Empty;
+				condition.Property = property;
 				// When valueIsIndex is true the value is wrapped in single quotes and also stored as Index;
 				// this cast needs value to be an int or null by this point.
-				rootKey.Value = valueIsIndex ? $"'{value}'" : value;
-				rootKey.Logic = op;
+				condition.Value = valueIsIndex ? $"'{value}'" : value;
+				condition.Logic = op;
 
 				if (referenceProperty is not null)
 				{
-					innerSpecification.Add(rootKey);
+					innerSpecification.Add(condition);
 				}
 				else
 				{
 					// Each matching context gets its own copy of the condition.
 					foreach (KeyValuePair<string, AggregateContext> k in item.AggregateContexts)
 					{
-						if (D3Specification<TEntity>.HasMatchingType(k.Value, rootKey)
-							&& D3Specification<TEntity>.CloneTreeNode(rootKey) is OperatorCondition related)
+						if (D3Specification<TEntity>.HasMatchingType(k.Value, condition)
+							&& D3Specification<TEntity>.CloneTreeNode(condition) is OperatorCondition related)
 						{
 							related.RelatedAggTreeKey = k.Value.TreeKey;
 							innerSpecification.Add(related);
@@ -205,18 +205,18 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 					// carries the operator.
 					case > 1:
 					{
-						LogicalNode pop = new()
+						LogicalNode group = new()
 						{
 							Operation = op,
 							TreeKey = D3CoreSpecification.FormatTreeKeySuffix(cnt, null)
 						};
-						item.FilterEntries.TryAdd(pop.TreeKey, pop);
+						item.FilterEntries.TryAdd(group.TreeKey, group);
 
 						for (int i = 0; i < innerSpecification.Count; i++)
 						{
 							AggregateDescriptor innerSpecificationItem = innerSpecification[i];
 
-							innerSpecificationItem.TreeKey = string.Concat(pop.TreeKey,
+							innerSpecificationItem.TreeKey = string.Concat(group.TreeKey,
 																		   (char)ConstantData.GetInt(37),
 																		   D3CoreSpecification.FormatTreeKeySuffix(i, null));
 
@@ -240,7 +240,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 					// No match at all means the property belongs to no known aggregate, so this
 					// throws instead of adding an empty filter.
 					default:
-						throw ExceptionFactory.CreateNameTypeException(rootKey.ToString()!, property!.DeclaringType!);
+						throw ExceptionFactory.CreateNameTypeException(condition.ToString()!, property!.DeclaringType!);
 				}
 
 
