@@ -257,16 +257,16 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 														int aggIdx,
 														bool valueIsIndex)
 		{
-			PropertyInfo? others0 = CollectionExtensions2.GetPropertyFromLambda(others);
+			PropertyInfo? comparedProperty = CollectionExtensions2.GetPropertyFromLambda(others);
 
-			if (others0 is null)
+			if (comparedProperty is null)
 				throw ExceptionFactory.CreateExpressionException(others, "");
 
 			PropertyInfo? property = specification.ResolveAggregateContext(reference, out AggregateContext? aggCtx);
 			specification = D3Specification<TEntity>.WithAggregateSpecification(specification, aggCtx);
 			return D3Specification<TEntity>.AddComparisonSpecification(specification: specification,
 										reference: reference,
-										property: others0,
+										property: comparedProperty,
 										comparisonOp: comparisonOp,
 										value: value,
 										op: op,
@@ -328,19 +328,19 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 												   bool replaceOldSortOrder = true
 												   )
 		{
-			PropertyInfo? others0 = CollectionExtensions2.GetPropertyFromLambda(others);
+			PropertyInfo? sortProperty = CollectionExtensions2.GetPropertyFromLambda(others);
 
-			if (others0 is null)
+			if (sortProperty is null)
 				throw ExceptionFactory.CreateExpressionException(others!, @"");
 
 			PropertyInfo? property = specification.ResolveAggregateContext(reference, out AggregateContext? aggCtx);
 
 			// Ordinal 0 means "append": the item gets one more than the current number of groups,
 			// e.g. 3 groups gives 4.
-			ComputedItem joinCondition = new()
+			ComputedItem orderingItem = new()
 			{
 				IsRequired = desc,
-				Property = others0,
+				Property = sortProperty,
 				Ordinal = sortOrder is 0 ? (uint)(specification.OrderedGroups.Count + 1) : sortOrder,
 				RelatedAggTreeKey = aggCtx?.TreeKey ?? String.Empty
 			};
@@ -350,16 +350,16 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			// each matching aggregate context.
 			if (property is not null)
 			{
-				specification.AddOrderingItem(joinCondition, null);
+				specification.AddOrderingItem(orderingItem, null);
 				return specification;
 			}
 			foreach (var k in specification.AggregateContexts)
 			{
-				switch (D3Specification<TEntity>.HasMatchingType(k.Value, joinCondition))
+				switch (D3Specification<TEntity>.HasMatchingType(k.Value, orderingItem))
 				{ case true:
-						joinCondition = D3Specification<TEntity>.CloneAggregateNode(joinCondition);
-						joinCondition.RelatedAggTreeKey = k.Value.TreeKey;
-						specification.ApplyAggregateLinks(joinCondition, replaceOldSortOrder);
+						orderingItem = D3Specification<TEntity>.CloneAggregateNode(orderingItem);
+						orderingItem.RelatedAggTreeKey = k.Value.TreeKey;
+						specification.ApplyAggregateLinks(orderingItem, replaceOldSortOrder);
 						break;
 				}
 			}
@@ -371,7 +371,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 		/// true, when it has a higher ordinal, or when it has the same ordinal but a different
 		/// IsRequired flag. Otherwise the existing item is kept. An item with no match is added.
 		/// </summary>
-		private void ApplyAggregateLinks(ComputedItem joinCondition, bool replace)
+		private void ApplyAggregateLinks(ComputedItem orderingItem, bool replace)
 		{
 			bool found = false;
 
@@ -383,18 +383,18 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				{
 					ComputedItem existing = group[j];
 
-					if (existing.PropertyClrType == joinCondition.PropertyClrType
-						&& existing.RelatedAggTreeKey == joinCondition.RelatedAggTreeKey
-						&& existing.Property.Name == joinCondition.Property.Name)
+					if (existing.PropertyClrType == orderingItem.PropertyClrType
+						&& existing.RelatedAggTreeKey == orderingItem.RelatedAggTreeKey
+						&& existing.Property.Name == orderingItem.Property.Name)
 					{
 						if (replace
-							|| existing.Ordinal > joinCondition.Ordinal
-							|| existing.Ordinal == joinCondition.Ordinal && existing.IsRequired != joinCondition.IsRequired)
+							|| existing.Ordinal > orderingItem.Ordinal
+							|| existing.Ordinal == orderingItem.Ordinal && existing.IsRequired != orderingItem.IsRequired)
 						{
 							// The item is removed from the group named by its own ordinal, which
 							// assumes it was stored under that key.
 							OrderedGroups[existing.Ordinal].RemoveAt(j);
-							AddOrderingItem(joinCondition, null);
+							AddOrderingItem(orderingItem, null);
 						}
 
 						found = true;
@@ -404,7 +404,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 			}
 
 			if (!found)
-				AddOrderingItem(joinCondition, null);
+				AddOrderingItem(orderingItem, null);
 		}
 
 		/// <summary>
