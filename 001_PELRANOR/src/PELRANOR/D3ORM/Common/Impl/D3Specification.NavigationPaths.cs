@@ -228,7 +228,7 @@ namespace PELRANOR.D3ORM.Common.Impl
             return found;
         }
 
-        private string AdjustCommandAsNecessary(
+        private string NextFreeChildKey(
             SessionState state, string prefix,
             AggregateContext context,
             AggregateContext referenceContext, char marker)
@@ -325,9 +325,9 @@ namespace PELRANOR.D3ORM.Common.Impl
                 context.OneToMany ? 0 : nextIndex, true);
             // The suffix is relative to the block start, so each marker's keys are numbered from
             // zero.
-            var cmd = FormatTreeKeySuffix(nextIndex - blockStart, marker);
+            var suffix = FormatTreeKeySuffix(nextIndex - blockStart, marker);
             return (prefix.Length > 0 ? prefix + StringResources.GetString(12673) : string.Empty)
-                + cmd;
+                + suffix;
         }
 
         /// <summary>
