@@ -167,7 +167,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 				// Counted before this filter is added, so it becomes the next free root slot;
 				// TryAdd ignores a key that is already present, so the new entry is dropped if
 				// that slot is taken.
-				List<AggregateDescriptor> innerSpecification = new();
+				List<AggregateDescriptor> conditions = new();
 
 				OperatorCondition condition = new OperatorCondition { Position = Math.Max(0, aggIdx) };
 
@@ -182,7 +182,7 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 
 				if (referenceProperty is not null)
 				{
-					innerSpecification.Add(condition);
+					conditions.Add(condition);
 				}
 				else
 				{
@@ -193,12 +193,12 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 							&& D3Specification<TEntity>.CloneTreeNode(condition) is OperatorCondition related)
 						{
 							related.RelatedAggTreeKey = k.Value.TreeKey;
-							innerSpecification.Add(related);
+							conditions.Add(related);
 						}
 					}
 				}
 
-				switch (innerSpecification.Count)
+				switch (conditions.Count)
 				{
 					// Several matches are grouped under a new logical node in the root slot, and
 					// each child gets the key parent + separator + index. Only the first child
@@ -212,29 +212,29 @@ public partial class D3Specification<TEntity> : D3CoreSpecification, ISpecificat
 						};
 						item.FilterEntries.TryAdd(group.TreeKey, group);
 
-						for (int i = 0; i < innerSpecification.Count; i++)
+						for (int i = 0; i < conditions.Count; i++)
 						{
-							AggregateDescriptor innerSpecificationItem = innerSpecification[i];
+							AggregateDescriptor entry = conditions[i];
 
-							innerSpecificationItem.TreeKey = string.Concat(group.TreeKey,
+							entry.TreeKey = string.Concat(group.TreeKey,
 																		   (char)ConstantData.GetInt(37),
 																		   D3CoreSpecification.FormatTreeKeySuffix(i, null));
 
 							if (i is 0) //first
-								innerSpecificationItem.LogicalOp = op;
-							item.FilterEntries.TryAdd(innerSpecificationItem.TreeKey, innerSpecificationItem);
+								entry.LogicalOp = op;
+							item.FilterEntries.TryAdd(entry.TreeKey, entry);
 						}
 
 						break;
 					}
 					case 1:
 					{
-						var innerSpecificationItem = innerSpecification[0];
+						var entry = conditions[0];
 
-						innerSpecificationItem.TreeKey = D3CoreSpecification.FormatTreeKeySuffix(cnt, null);
-						innerSpecificationItem.LogicalOp = op;
+						entry.TreeKey = D3CoreSpecification.FormatTreeKeySuffix(cnt, null);
+						entry.LogicalOp = op;
 
-						item.FilterEntries.TryAdd(innerSpecificationItem.TreeKey, innerSpecificationItem);
+						item.FilterEntries.TryAdd(entry.TreeKey, entry);
 						break;
 					}
 					// No match at all means the property belongs to no known aggregate, so this
